@@ -1,0 +1,7 @@
+using System.Reflection;
+
+
+[assembly: AssemblyTitle("ZenbeTro")]
+[assembly: AssemblyCompany("Sysanix")]
+[assembly: AssemblyVersion("1.5.48.0")]
+[assembly: AssemblyFileVersion("1.5.48")]
