@@ -5,3 +5,4 @@ using System.Reflection;
 [assembly: AssemblyCompany("Sysanix")]
 [assembly: AssemblyVersion("1.5.48.0")]
 [assembly: AssemblyFileVersion("1.5.48")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ZenbeTro.Tests")]

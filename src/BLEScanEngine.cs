@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using Windows.Devices.Bluetooth.Advertisement;
 
 namespace ZenbeTro

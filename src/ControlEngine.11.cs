@@ -1,6 +1,4 @@
-using ZenbeTro.Constants;
-using ZenbeTro.Events;
-using ZenbeTro.Exceptions;
+using static ZenbeTro.Constants;
 
 using System;
 using System.Diagnostics.CodeAnalysis;
@@ -14,11 +12,8 @@ using System.Windows.Threading;
 using ZenbeTro.Helpers;
 using ZenbeTro.Services;
 using ZenbeTro.Services.Firmware;
-using ZenbeTro.Views.Engines;
 using ZenbeTro.Services.Updates;
-using ZenbeTro.Services.Network;
 using System.Text.Json;
-using ZenbeTro.Views;
 using ZenbeTro.Settings;
 
 namespace ZenbeTro

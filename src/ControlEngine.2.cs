@@ -16,7 +16,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
-using ZenbeTro.Helpers.PInvoke;
 using ZenbeTro.Services;
 using ZenbeTro.Models;
 using ZenbeTro;
@@ -24,7 +23,6 @@ using ZenbeTro.Helpers;
 using System.Windows;
 
 using ZenbeTro.Engines;
-using Microsoft.Web.WebView2.Core;
 
 using static ZenbeTro.Helpers.LoggingHelper;
 

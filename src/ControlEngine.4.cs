@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Threading;
 using ZenbeTro.Engines;
-using ZenbeTro.Engines.PdDetection;
 using ZenbeTro.Helpers;
 
 namespace ZenbeTro

@@ -335,7 +335,7 @@ namespace ZenbeTro
             // while the passthrough gate is held.
             settingsManager?.SaveSettingsIfStored(settings);
             vars.AnnounceSettingsUpdated(nameof(
-                ZenbeTro.Settings.Structures.DeviceSettingsStructure.DataPassthroughMode));
+                ZenbeTro.DeviceSettingsStructure.DataPassthroughMode));
             LoggingHelper.Log(
                 manualHeld
                     ? $"Data passthrough set to {requested}; held while Manual Switch owns the output"
@@ -384,7 +384,7 @@ namespace ZenbeTro
             ZenbeTro.Engines.Passthrough.PassthroughMode previous,
             long changeGeneration)
         {
-            ZenbeTro.Settings.Structures.DeviceSettingsStructure rolledBack;
+            ZenbeTro.DeviceSettingsStructure rolledBack;
             lock (passthroughGate)
             {
                 // If the generation moved, a newer change or attach owns the state and must not be
@@ -398,7 +398,7 @@ namespace ZenbeTro
             }
             settingsManager?.SaveSettingsIfStored(rolledBack);
             vars.AnnounceSettingsUpdated(nameof(
-                ZenbeTro.Settings.Structures.DeviceSettingsStructure.DataPassthroughMode));
+                ZenbeTro.DeviceSettingsStructure.DataPassthroughMode));
             LoggingHelper.Log(
                 $"Data passthrough change rolled back to {previous}: no command reached the unit",
                 nameof(ControlEngine));

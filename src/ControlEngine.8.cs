@@ -410,7 +410,7 @@ namespace ZenbeTro
             CancellationToken token,
             PowerModeTarget target,
             long? owner,
-            Func<bool>? additionalGuard)
+            Func<bool>? additionalGuard = null)
         {
             // The guard is checked on every attempt inside the write window. The extra guard runs
             // only after the disposal and bound-step checks pass.

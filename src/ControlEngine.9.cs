@@ -4,11 +4,10 @@ using System.ComponentModel;
 using System.Windows;
 using ZenbeTro.Engines;
 using ZenbeTro.Engines.Passthrough;
-using ZenbeTro.Engines.SchedulerOwnership;
+using static ZenbeTro.Engines.SchedulerOwnership;
 using ZenbeTro.Helpers;
 using ZenbeTro.Models;
 using Newtonsoft.Json;
-using ZenbeTro.ControlChannel;
 
 namespace ZenbeTro
 {

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ZenbeTro.Services;
 using ZenbeTro.Settings;
-using static ZenbeTro.Models.ChargingMode;
 using static ZenbeTro.Settings.Structures.SettingsManager;
 using ZenbeTro.Engines;
 using System.Timers;
@@ -389,35 +388,6 @@ namespace ZenbeTro
                 LiveDeviceAddress(),
                 ble?.ConnectionGeneration ?? 0,
                 ble?.IsConnected == true);
-        }
-
-        private async Task<Engines.ManualSwitch.ManualWriteResult> SendBoundPowerModeAsync(
-            BluetoothEngine connection, string command, CancellationToken token,
-            PowerModeTarget target, long? owner, Func<bool> additionalGuard = null)
-        {
-            // Valid is evaluated again at every check, including inside the send, so a step that
-            // loses its binding mid-write is not transmitted.
-            bool Valid() => MayWriteBoundStep(target, owner) && (additionalGuard?.Invoke() ?? true);
-
-            if (connection == null || token.IsCancellationRequested || !Valid())
-            {
-                return Engines.ManualSwitch.ManualWriteResult.NotWritten;
-            }
-            Helpers.LoggingHelper.Log($"Power mode command: {command}", sourceClass: "ControlEngine");
-            return await Engines.ManualSwitch.BoundWriteAwaiter.SendAsync(
-                command,
-                (boundCommand, onOutcome) => connection.SendString(
-                    boundCommand,
-                    token,
-                    "ControlEngine",
-                    Valid,
-                    onOutcome),
-                Valid,
-                Engines.ManualSwitch.ManualSwitchTiming.WriteWindow,
-                token,
-                e => Helpers.LoggingHelper.Log(
-                    $"Power mode write {command} failed: {e.Message}",
-                    sourceClass: "ControlEngine"));
         }
 
         /// <summary>

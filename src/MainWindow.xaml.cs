@@ -17,7 +17,7 @@ using ZenbeTro.Services.Layout;
 using ZenbeTro.Settings;
 using ZenbeTro.Settings.Structures;
 using Microsoft.Win32;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using ZenbeTro.Services.Updates;
 using ZenbeTro.Services.SoundAlarm;
 
@@ -494,7 +494,7 @@ namespace ZenbeTro
             trayNotificationAction = open;
             try
             {
-                notifyIcon.ShowBalloonTip(title, text, BalloonIcon.Info);
+                notifyIcon.ShowNotification(title, text, NotificationIcon.Info);
             }
             catch (Exception ex)
             {

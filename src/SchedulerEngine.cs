@@ -11,6 +11,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text.Encodings.Web;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace ZenbeTro
 {

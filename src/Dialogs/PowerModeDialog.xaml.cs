@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Hardcodet.Wpf.TaskbarNotification;
 using ZenbeTro.Engines;
 using ZenbeTro.Helpers;
 using ZenbeTro.Services.Layout;
@@ -22,11 +21,9 @@ using TextBox = System.Windows.Controls.TextBox;
 using CheckBox = System.Windows.Controls.CheckBox;
 using MessageBox = System.Windows.MessageBox;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using ZenbeTro.Engines.Sysanix;
 using Microsoft.Win32;
 using ZenbeTro.Extensions;
 using System.Windows.Threading;
-using ZenbeTro.Badges;
 using ZenbeTro.Engines.Battery;
 
 public partial class PowerModeDialog : Page, INotifyPropertyChanged

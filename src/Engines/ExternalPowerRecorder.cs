@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ZenbeTro.Settings.Structures;
-using DeviceSettingsStructure = ZenbeTro.Settings.Structures.DeviceSettingsStructure;
+using DeviceSettingsStructure = ZenbeTro.DeviceSettingsStructure;
 using Newtonsoft.Json.Linq;
 using Serilog;
 

@@ -4,7 +4,7 @@ using ZenbeTro.Pages;
 using ZenbeTro.Services.Fleet;
 using ZenbeTro.Services.Firmware;
 using ZenbeTro.Services.Updates;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Application = System.Windows.Application;

@@ -1,10 +1,8 @@
 using ZenbeTro.Common;
-using ZenbeTro.Common.Json;
 using ZenbeTro.Helpers;
 using ZenbeTro.Engines;
 using ZenbeTro.Services;
 using ZenbeTro.Settings.Structures;
-using ZenbeTro.Windows;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,4 +1,3 @@
-using ZenbeTro.Collections;
 using ZenbeTro.CustomControls;
 using ZenbeTro.Dialogs;
 using ZenbeTro.Engines;

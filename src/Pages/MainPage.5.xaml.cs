@@ -16,27 +16,14 @@ using System.Windows.Shapes;
 using ZenbeTro.Engines;
 using ZenbeTro.Engines.Battery;
 using ZenbeTro.Engines.Passthrough;
-using ZenbeTro.Engines.Scheduling;
-using ZenbeTro.Engines.ChargingProfileRecorder;
-using ZenbeTro.Engines.ChargingProfileRecorder.Analytics;
-using ZenbeTro.Engines.ChargingProfiles;
+using static ZenbeTro.Engines.ChargingProfileRecorder;
 using ZenbeTro.Extensions;
 using ZenbeTro.Helpers;
-using ZenbeTro.Interfaces;
 using ZenbeTro.Models;
-using ZenbeTro.Models.ChargingPlans;
-using ZenbeTro.ObjCBridge;
 using ZenbeTro.Services;
-using ZenbeTro.Services.AppUpdates;
-using ZenbeTro.Services.ChargeTime;
 using ZenbeTro.Services.Fleet;
-using ZenbeTro.Services.GlobalHotkeys;
-using ZenbeTro.Services.Onboarding;
-using ZenbeTro.Services.Reminders;
 using ZenbeTro.Services.SoundAlarm;
 using ZenbeTro.Settings;
-using ZenbeTro.Views.Pins;
-using static ZenbeTro.Utilities.MacTranslationHelper;
 
 namespace ZenbeTro.Pages
 {

@@ -556,26 +556,6 @@ namespace ZenbeTro.Pages
                 voltAmps);
         }
 
-        /// <summary>Identifies a live hardware-limiter link by meter and connection generation.</summary>
-        private readonly struct HardwareWarningLink
-        {
-            public HardwareWarningLink(object control, object bluetooth, ulong address, long generation)
-            {
-                Control = control;
-                Bluetooth = bluetooth;
-                DeviceAddress = address;
-                ConnectionGeneration = generation;
-            }
-
-            public object Control { get; }
-
-            public object Bluetooth { get; }
-
-            public ulong DeviceAddress { get; }
-
-            public long ConnectionGeneration { get; }
-        }
-
         /// <summary>The hardware-limiter link that is live right now, if any.</summary>
         private static HardwareWarningLink? CurrentHardwareWarningLink()
         {

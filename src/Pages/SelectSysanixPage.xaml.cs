@@ -6,7 +6,6 @@ using ZenbeTro.Helpers;
 using ZenbeTro.Models;
 using ZenbeTro.Services;
 using ZenbeTro.Services.Layout;
-using ZenbeTro.Services.Scanner;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,4 +1,4 @@
-using ZenbeTro.Engines.ChargingProfileRecorder;
+using static ZenbeTro.Engines.ChargingProfileRecorder;
 using ZenbeTro.Models;
 
 namespace ZenbeTro.Services

@@ -1,4 +1,3 @@
-using ZenbeTro.Services.Battery;
 using Microsoft.Win32;
 using System;
 using System.Threading.Tasks;

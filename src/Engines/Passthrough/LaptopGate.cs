@@ -1,9 +1,6 @@
 using System;
-using ZenbeTro.Devices;
 using ZenbeTro.Helpers;
-using ZenbeTro.Engines.Detection;
 using ZenbeTro.Settings;
-using ZenbeTro.Protocol;
 
 namespace ZenbeTro.Engines.Passthrough
 {

@@ -7,35 +7,6 @@ namespace ZenbeTro.Services.Firmware;
 // OadErrorKind names every failure so that callers can tell a precondition
 // such as "not connected" apart from a fault during the transfer.
 
-/// <summary>Every failure an OAD transfer can hit, named.</summary>
-public enum OadErrorKind
-{
-    /// <summary>
-    /// Only InvalidImage covers a bad file; every other kind is about the link, the server or the
-    /// device, so a user message can tell the two apart.
-    /// </summary>
-    InvalidImage,           // CRC mismatch, header, size
-    NotConnected,           // nothing to talk to
-    Disconnected,           // the link dropped mid-operation
-    Timeout,                // no reply within the deadline
-    Transport,              // an I/O error below the protocol
-    Server,                 // update server unreachable
-    Protocol,               // a reply we cannot interpret
-    /// <summary>
-    /// UpdateModeNotSupported and PinRequired are preconditions on the device, not faults in the
-    /// transfer, so a retry alone does not clear them.
-    /// </summary>
-    UpdateModeNotSupported, // device has no Bluetooth update mode
-    PinRequired,            // device demands a PIN first
-    WrongProduct,           // update is for a different model
-    Rejected,               // device refused the update
-    /// <summary>
-    /// VerifyFailed means the transfer finished but the result was bad, which is why its message
-    /// asks for another try.
-    /// </summary>
-    VerifyFailed,           // the update arrived damaged
-}
-
 /// <summary>An OAD failure with a user message and a named kind.</summary>
 public sealed class OadException : Exception
 {

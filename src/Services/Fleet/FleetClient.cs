@@ -258,12 +258,6 @@ internal sealed partial class FleetClient : IDisposable
     public void Dispose() => http.Dispose();
 }
 
-internal interface IFleetLinkProtection
-{
-    Task<byte[]> ProtectAsync(byte[] clear);
-    Task<byte[]> UnprotectAsync(byte[] protectedBytes);
-}
-
 internal sealed class DpapiLinkProtection : IFleetLinkProtection
 {
     public async Task<byte[]> ProtectAsync(byte[] clear)

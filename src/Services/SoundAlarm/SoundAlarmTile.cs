@@ -1,21 +1,5 @@
 namespace ZenbeTro.Services.SoundAlarm;
 
-public enum SoundAlarmTileKind
-{
-    /// <summary>Ordinary power controls: the alarm is off or the control
-    /// engine is running.</summary>
-    Power,
-
-    /// <summary>Armed and charging below the target.</summary>
-    Monitoring,
-
-    /// <summary>Armed, charging, and the target has been reached.</summary>
-    TargetReached,
-
-    /// <summary>Armed but not charging, or no valid battery reading.</summary>
-    Ready
-}
-
 public readonly record struct SoundAlarmTile(
     SoundAlarmTileKind Kind,
     string Title,

@@ -10,7 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using static ZenbeTro.Settings.Structures.DeviceSettingsStructure;
+using static ZenbeTro.DeviceSettingsStructure;
 
 namespace ZenbeTro.Settings.Structures
 {

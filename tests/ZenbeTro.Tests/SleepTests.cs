@@ -1,0 +1,25 @@
+using ZenbeTro.Engines;
+using Xunit;
+
+namespace ZenbeTro.Tests;
+
+/// <summary>Job 31: the overnight sleep plan.</summary>
+public class SleepTests
+{
+    [Fact]
+    public void SleepPlanTurnsDrainIntoOffAndOnTimers()
+    {
+        int resume = SleepChargePlanRules.ResumeLevel(limit: 80, allowedDrop: 10);
+        Assert.Equal(70, resume);
+        Assert.True(SleepChargePlanRules.TryCompute(80, resume, 2.0, 1200, 36000, out var timers));
+        Assert.Equal(18000, timers.OffSeconds);
+        Assert.Equal(1200, timers.OnSeconds);
+    }
+
+    [Fact]
+    public void NoPlanAtOrBelowTheResumeLevel()
+    {
+        Assert.False(SleepChargePlanRules.TryCompute(70, 70, 2.0, 1200, 36000, out _));
+        Assert.Equal(0, SleepChargePlanRules.ResumeLevel(5, 10));
+    }
+}
