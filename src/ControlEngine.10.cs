@@ -17,9 +17,9 @@ namespace ZenbeTro
     {
         #region Manual mode pipeline (ownership + intent + mode)
 
-        private async Task ExecutePdmo2TwoStepFlow(System.Threading.CancellationToken cancellationToken,
-            System.Nullable<PowerMode> pendingTarget, long ownership, PowerModeTarget? bound,
-            Action<PowerMode> reportOutcome, bool allowDuringPause = false)
+        private async Task ExecutePdmo2TwoStepFlow(long ownership, System.Threading.CancellationToken cancellationToken,
+            bool allowDuringPause = false, Action<PowerMode> reportOutcome = null,
+            System.Nullable<PowerMode> pendingTarget = null, PowerModeTarget? bound = null)
         {
             if (ControlEngineDisposed || ble == null)
             {
@@ -47,7 +47,7 @@ namespace ZenbeTro
                 // rampStaysHalf is passed into the firmware policy, so a half-power intent or
                 // setting can keep the flow off the direct full-power path.
                 var rampStaysHalf = PowerModeResumeRules.RampStaysHalf(pendingTarget, lastAppliedPowerMode)
-                    || Passthrough.PerDeviceHalfPower.IsEnabled(vars.settings);
+                    || Engines.Passthrough.PerDeviceHalfPower.IsEnabled(vars.settings);
                 if (DesktopChargingPolicy.CanStartFullPower(ble.IsLaptopService, FirmwareVersionThisConnection, rampStaysHalf))
                 {
                     // Direct +OIS+AD start completes the flow (wait/confirm, half-power backup).
@@ -101,7 +101,7 @@ namespace ZenbeTro
                         LoggingHelper.Log($"Already in full power mode with {lastWatts:F1}W - skipping ramp-up procedure entirely", nameof(ExecutePdmo2TwoStepFlow));
                         reportOutcome?.Invoke(PowerMode.FullPD);
                         // Still start power checker to monitor for any future desktop dongle changes
-                        StartPdPowerChecker(() => !isConnectedToDesktopUsb, nameof(ExecutePdmo2TwoStepFlow), ownership, bound);
+                        StartPdPowerChecker(() => lastWatts > ThresholdPDMO2, nameof(ExecutePdmo2TwoStepFlow), ownership, bound);
                         return;
                     }
                 }
@@ -138,13 +138,13 @@ namespace ZenbeTro
                 // send AT+HALF1 and STOP (no HALF0 full-power promotion and no ramp-up).
                 // On a no-target automatic global enforce pendingTarget is null and this falls through to
                 // the global HalfPowerModeOnly setting and Full-mode ramp-up path unchanged.
-                bool halfPowerOnly = Passthrough.PerDeviceHalfPower.IsEnabled(vars.settings) || PowerModeResumeRules.RampStaysHalf(pendingTarget, lastAppliedPowerMode);
+                bool halfPowerOnly = Engines.Passthrough.PerDeviceHalfPower.IsEnabled(vars.settings) || PowerModeResumeRules.RampStaysHalf(pendingTarget, lastAppliedPowerMode);
                 // This is the same condition that was given to the firmware gate. When it is true,
                 // HALF0 and the ramp-up are never sent.
                 if (halfPowerOnly)
                 {
                     // When HalfPowerModeOnly is enabled: Send AT+HALF1 to enable half power mode and skip ramp-up
-                    LoggingHelper.Log((Passthrough.PerDeviceHalfPower.IsEnabled(vars.settings) ? "HalfPowerModeOnly setting enabled" : "User selected Half Power mode") + " - sending AT+HALF1 and skipping ramp-up (no HALF0)", nameof(ExecutePdmo2TwoStepFlow));
+                    LoggingHelper.Log((Engines.Passthrough.PerDeviceHalfPower.IsEnabled(vars.settings) ? "HalfPowerModeOnly setting enabled" : "User selected Half Power mode") + " - sending AT+HALF1 and skipping ramp-up (no HALF0)", nameof(ExecutePdmo2TwoStepFlow));
                     
                     // Brief delay after PDMO2
                     await Task.Delay(500, cancellationToken);
@@ -158,7 +158,7 @@ namespace ZenbeTro
                         LoggingHelper.Log("AT+HALF1 sent - half power mode active (HALF0 will not be sent)", nameof(ExecutePdmo2TwoStepFlow));
                         
                         // Start monitoring to ensure half power mode is maintained
-                        StartPdPowerChecker(() => !isConnectedToDesktopUsb, nameof(ExecutePdmo2TwoStepFlow), ownership, bound);
+                        StartPdPowerChecker(() => lastWatts > ThresholdPDMO2, nameof(ExecutePdmo2TwoStepFlow), ownership, bound);
                     }
                     
                     return; // Skip ramp-up procedure entirely
@@ -178,7 +178,7 @@ namespace ZenbeTro
                         reportOutcome?.Invoke(PowerMode.FullPD);
                         
                         // Start monitoring to ensure full PD mode is maintained
-                        StartPdPowerChecker(() => !isConnectedToDesktopUsb, nameof(ExecutePdmo2TwoStepFlow), ownership, bound);
+                        StartPdPowerChecker(() => lastWatts > ThresholdPDMO2, nameof(ExecutePdmo2TwoStepFlow), ownership, bound);
                     }
                     
                     return; // Skip ramp-up procedure entirely
@@ -370,7 +370,7 @@ namespace ZenbeTro
                 }
                 
                 // Start monitoring to ensure full PD/half power mode is maintained
-                StartPdPowerChecker(() => !isConnectedToDesktopUsb, nameof(ExecutePdmo2TwoStepFlow), ownership, bound);
+                StartPdPowerChecker(() => lastWatts > ThresholdPDMO2, nameof(ExecutePdmo2TwoStepFlow), ownership, bound);
                 
                 // Clear the ramp-up task reference to avoid stale objects
                 rampUpTask = null;
@@ -386,6 +386,27 @@ namespace ZenbeTro
                 // Always clear the flag, even on exception/cancellation, so the flow can be restarted
                 pdmo2FlowInProgress = false;
             }
+        }
+
+        private async Task SilentReconnect()
+        {
+            await HandleSilentReconnectResult(await ble.SilentReconnect(
+                ActiveDevice.deviceAddress,
+                true,
+                3,
+                nameof(ExecutePdmo2TwoStepFlow),
+                defaultCancellationTokenSource.Token));
+        }
+
+        private void HandlePowerRampUpCompleted(bool success)
+        {
+            LoggingHelper.Log($"Power ramp-up completed: {(success ? "succeeded" : "failed or cancelled")}", nameof(HandlePowerRampUpCompleted));
+            FireHalfPowerModeEvent(false, 0);
+        }
+
+        private void HandleTemporaryModeChanged(string temporaryMode)
+        {
+            FireTemporaryPDModeEvent(temporaryMode);
         }
 
         #endregion

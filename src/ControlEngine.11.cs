@@ -60,7 +60,7 @@ namespace ZenbeTro
 
                     ble.AllowSilentReconnect();
 
-                    var recoveryResult = await ble.SilentReconnect(ActiveDevice.deviceAddress, silent: false, maxRetries: 3, reason: "ControlEngine.LoadData", linkedCts.Token);
+                    var recoveryResult = await ble.SilentReconnect(ActiveDevice.deviceAddress, silent: false, maxAttempts: 3, origin: "ControlEngine.LoadData", linkedCts.Token);
                     // Checked after the await because cancellation may arrive while
                     // SilentReconnect is still retrying.
                     ct.ThrowIfCancellationRequested();
@@ -128,7 +128,7 @@ namespace ZenbeTro
             LoggingHelper.Log("LoadData() method completing - power mode will be applied through charging flow");
         }
 
-        private async Task SystemEventsService_ExitSleep(object? sender, EventArgs e)
+        private async Task SystemEventsService_ExitSleep()
         {
             try
             {
@@ -168,8 +168,8 @@ namespace ZenbeTro
                 var silentReconnectResult = await ble.SilentReconnect(
                     this.ActiveDevice.deviceAddress,
                     silent: true,
-                    maxRetries: 5,
-                    reason: "SystemWakeReconnection",
+                    maxAttempts: 5,
+                    origin: "SystemWakeReconnection",
                     defaultCancellationTokenSource.Token
                 );
 
@@ -293,8 +293,8 @@ namespace ZenbeTro
                 {
                     await dispatcher.InvokeAsync(() =>
                     {
-                        response = MessageBox.Show(Localizer.L("S_W_BLUETOOTH_TX"),
-                            Localizer.L("S_W_BLUETOOTH_TXTTL"), MessageBoxButton.YesNo, MessageBoxImage.Warning,
+                        response = MessageBox.Show("The charging scheduler is active. Do you want to cancel?",
+                            "Cancel charging scheduler", MessageBoxButton.YesNo, MessageBoxImage.Warning,
                             MessageBoxResult.No);
                     });
                 }

@@ -510,8 +510,8 @@ namespace ZenbeTro
                     $"Sleep: no charge plan for the Sysanix (SoC {soc}%, limit {limit}%, resume {resume}%, charge {chargeSeconds} s)");
                 return;
             }
-            int offSeconds = timers.OffSeconds;
-            int onSeconds = timers.OnSeconds;
+            int offSeconds = (int)timers.OffSeconds;
+            int onSeconds = (int)timers.OnSeconds;
 
             // Remember the device the plan is sent to, so the mode readback confirms only this device.
             var connection = ble;
@@ -632,7 +632,7 @@ namespace ZenbeTro
                 && ChargerStuckPrompt.MessageFor(state) is { } copy)
             {
                 (System.Windows.Application.Current?.MainWindow as MainWindow)?
-                    .NotifyChargerStuck(copy.Message, copy.OpenChoice);
+                    .NotifyChargerStuck(copy.Title, copy.Message);
             }
         }
 

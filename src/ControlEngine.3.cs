@@ -281,7 +281,7 @@ namespace ZenbeTro
             while (true)
             {
                 InitialDecisionVerdict verdict = initialDecisionGate.TryBegin(ConfirmedLinkedDeviceAddress());
-                if (verdict != InitialDecisionVerdict.Begun)
+                if (verdict != InitialDecisionVerdict.Begin)
                 {
                     LoggingHelper.Log($"Initial charge decision deferred: {verdict}. Origin: {origin}", "ControlEngine");
                     return;
@@ -434,7 +434,7 @@ namespace ZenbeTro
                         if (!outcome.Proceed) return;
                         confirmedSent = outcome.Confirmed;
                     }
-                    else if (PowerModeResumeRules.PathFor(targetMode, isPdSupplyAvailable, isLaptopService) == PendingResumePath.Basic)
+                    else if (PowerModeResumeRules.PathFor(targetMode, isPdSupplyAvailable, isLaptopService) == PowerModeResumeRules.ResumePath.Basic)
                     {
                         if (connection.IsLaptopService || vars.settings.HasPowerDeliveryCapability || isPdSupplyAvailable)
                         {
@@ -674,6 +674,11 @@ namespace ZenbeTro
                 connection.IsLaptopService,
                 mode => RestoreBufferedLaptopHoldAsync(connection, mode, ownership, token, address, generation));
         }
+        private Task<bool> RestoreBufferedLaptopHoldAsync(BluetoothEngine connection, string command, long ownership,
+                                                          CancellationToken token, ulong address, long generation)
+        {
+            return SendPowerModeStepAsync(connection, command, token, ownership, new PowerModeTarget(address, generation));
+        }
         /// <summary>
         /// Builds the status text from one consistent snapshot. It is published only if the link is
         /// still the one read at the start and the text differs from the last one sent, which
@@ -796,7 +801,8 @@ namespace ZenbeTro
                         "AT+HWVR?",
                         CancellationToken.None,
                         "fleetDeviceInfo",
-                        IsFleetQueryCurrent);
+                        IsFleetQueryCurrent,
+                        null);
                 }
 
                 string[] queries = { "AT+MAXV?", "AT+SERI?" };
@@ -807,7 +813,8 @@ namespace ZenbeTro
                         query,
                         CancellationToken.None,
                         "fleetDeviceInfo",
-                        IsFleetQueryCurrent);
+                        IsFleetQueryCurrent,
+                        null);
                 }
             }
             catch (Exception ex)

@@ -142,7 +142,7 @@ namespace ZenbeTro
                 {
                     // Cancelling silent reconnect before dropping the ble reference keeps an
                     // attempt in flight from finishing against a destroyed engine.
-                    ble.CancelSilentReconnect(logCancellation: true);
+                    ble.CancelSilentReconnect();
                     ble.OnSysanixConnectionChanged -= Ble_OnSysanixConnectionChanged;
                     ble.StatMessageReceived -= Ble_StatMessageReceived;
                     ble.OutputStateReceived -= OnOutputStateReceived;

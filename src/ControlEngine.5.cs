@@ -442,8 +442,7 @@ namespace ZenbeTro
                 if (!IsRunning || !initialDecisionGate.PolicyOpen || vars.intendedDisconnect
                     || !ReferenceEquals(App.ControlEngine, this)
                     || !ReferenceEquals(App.BluetoothEngine, ble)
-                    || ConfirmedLinkedDeviceAddress() is not ulong linked
-                    || linked == 0
+                    || ConfirmedLinkedDeviceAddress() is var linked && linked == 0
                     || BoundDeviceProfile is not { ChargingSchedulerEnabled: true } profile
                     || profile.DeviceAddress != linked
                     || ManualSwitchState().ModeEnabled
@@ -665,7 +664,7 @@ namespace ZenbeTro
             {
                 return;
             }
-            check.StartedUtc = DateTime.UtcNow;
+            check = check with { StartedUtc = DateTime.UtcNow };
             var confirmation = new ZenbeTro.Engines.PowerModeResumeRules.LaptopPdConfirmation(
                 bound, check.StartedUtc);
             directFullPdCheck = StartPowerChecker(ref pdmo2CheckerCts,

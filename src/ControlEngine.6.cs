@@ -40,26 +40,25 @@ namespace ZenbeTro
 		{
 			// The same ShouldRecoverLaptopPd check is passed again to the retry loop, so a change
 			// of owner or a cancelled token stops later attempts as well.
-			if (!ControlEngine.ShouldRecoverLaptopPd(bound, owner, check, token))
+			if (!ShouldRecoverLaptopPd(bound, owner, check, token))
 			{
 				return;
 			}
 			expectedPowerState = PowerState.Charging;
 			lastRecoveryRun = DateTime.Now;
-			await PowerModeResumeRules.RetryLaptopPdAsync(check.HalfOnly ? PowerMode.HalfPD : DetermineEffectiveMode((PowerMode)check.SavedMode), () => ControlEngine.ShouldRecoverLaptopPd(bound, owner, check, token), async (string message) => await TakeChargeAction(message, true), async delegate
+			await PowerModeResumeRules.RetryLaptopPdAsync(check.HalfOnly ? PowerMode.HalfPD : DetermineEffectiveMode((PowerMode)check.SavedMode), () => ShouldRecoverLaptopPd(bound, owner, check, token), command => SendPowerModeStepAsync(ble, command, token, owner, bound), async delegate
 			{
-				if (check.HalfOnly)
+				// The cut counts once the reading drops under the PIO20 threshold, waiting at most 5 s.
+				for (int i = 0; i < 25 && lastWatts >= ThresholdPIO20; i++)
 				{
-					// In half-only recovery the pdmo and half values are passed explicitly; the
-					// other branch calls PutDeviceInChargingMode with no arguments.
-					GetDesiredPdmoAndHalf(out var pdmo2, out var half2);
-					await BlePairingHelper.PutDeviceInChargingMode(pdmo2, half2);
-				}
-				else
-				{
-					await BlePairingHelper.PutDeviceInChargingMode();
+					await Task.Delay(200, token);
 				}
 			});
+		}
+
+		private bool ShouldRecoverLaptopPd(PowerModeTarget bound, long owner, LaptopPdCheck check, CancellationToken token)
+		{
+			return !token.IsCancellationRequested && MayWriteBoundStep(bound, owner) && HasMatchingPowerPreference(check);
 		}
 
 		private void InitZeroPowerMonitor()
@@ -345,8 +344,8 @@ namespace ZenbeTro
 					return new ManualSwitchOutcome(true, "Manual Switch is already on.");
 				}
 				var earlyRefusal = EnableRefusalLocked(hardwareLimiterActiveReport == true
-					? AutoEnableGate.LimiterKnownActive
-					: AutoEnableGate.LimiterUnknown);
+					? AutoEnableGate.Active
+					: AutoEnableGate.Unknown);
 				if (earlyRefusal != EnableRefusal.None)
 				{
 					return new ManualSwitchOutcome(false, ManualSwitchRules.RefusalText(earlyRefusal));
@@ -460,7 +459,7 @@ namespace ZenbeTro
 				new ManualSwitchCommand("AT+PIO20"),
 				() => (stillOwner == null || stillOwner()) && BindingMayWrite(captured),
 				() => ArmFlip(false));
-			if (offSend == BlePasthroughHelper.PassthroughOutcome.Refused)
+			if (offSend == ManualWriteResult.NotWritten)
 			{
 				return new ManualSwitchOutcome(
 					false,
@@ -566,7 +565,7 @@ namespace ZenbeTro
 				new ManualSwitchCommand(ManualSwitchRules.PowerCommand(on)),
 				() => BindingMayWrite(captured),
 				() => ArmFlip(on));
-			if (sent == BlePasthroughHelper.PassthroughOutcome.Refused)
+			if (sent == ManualWriteResult.NotWritten)
 			{
 				return new ManualSwitchOutcome(
 					false, "The command could not be sent. The shown state is unchanged.");

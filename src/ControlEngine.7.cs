@@ -89,7 +89,11 @@ namespace ZenbeTro
             var query = new ZenbeTro.Engines.ManualSwitch.ManualSwitchCommand("AT+AUTO?");
             var reply = new System.Threading.Tasks.TaskCompletionSource<bool>(
                 System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
-            void onAuto(bool on) => reply.TrySetResult(on);
+            void onAuto(string command, string data)
+            {
+                // Only an AUTO reply of 0 or 1 answers the query; other hardware-mode data is ignored.
+                if (command == "AUTO" && data?.Trim() is "0" or "1") reply.TrySetResult(data.Trim() == "1");
+            }
             // The handler is attached before the query is sent, so a fast reply cannot arrive
             // before anyone is listening; the finally block always removes it.
             connection.HardwareModeDataReceived += onAuto;
@@ -281,16 +285,16 @@ namespace ZenbeTro
                 {
                     var binding = card.Value;
                     var facts = new ZenbeTro.Engines.Passthrough.PassthroughCardLiveFacts(
-                        BindingOwnerMatches: ReferenceEquals(binding.Engine, this),
-                        ControllerDisposed: controlEngineDisposed,
+                        SameEngine: ReferenceEquals(binding.Engine, this),
+                        Disposed: controlEngineDisposed,
                         Connected: ble?.IsConnected == true,
-                        ConnectionGeneration: ble?.ConnectionGeneration ?? 0,
-                        ActiveAddress: settings.DeviceAddress,
+                        LinkGeneration: ble?.ConnectionGeneration ?? 0,
+                        SettingsAddress: settings.DeviceAddress,
                         PolicyAddress: passthrough.Address,
                         PolicyGeneration: passthrough.Generation,
                         PolicyMode: passthrough.Mode,
                         StoredMode: ZenbeTro.Engines.Passthrough.PassthroughPolicy.FromStored(settings.DataPassthroughMode),
-                        ManualHeld: manualActive);
+                        ManualOn: manualActive);
                     var decision = ZenbeTro.Engines.Passthrough.PassthroughCardTapRules.Decide(binding, facts);
                     if (decision == ZenbeTro.Engines.Passthrough.PassthroughTapDecision.Stale)
                     {
@@ -315,7 +319,7 @@ namespace ZenbeTro
                 settings.DataPassthroughMode = (int)requested;
                 if (!manualHeld)
                 {
-                    commands = passthrough.ChangeMode(requested, chargingApplied: chargingActive);
+                    commands = passthrough.ChangeMode(requested, paused: chargingActive);
                     generation = passthrough.Generation;
                     // The manual generation is captured together with the passthrough generation
                     // so the later verification belongs to this exact moment.
@@ -452,13 +456,13 @@ namespace ZenbeTro
                 bool Allowed() => ble is { } currentBle
                     && ZenbeTro.Engines.DeviceConnectionPolicy.MayTransmit(
                         link, currentBle.ConnectionGeneration, currentBle.IsConnected)
-                    && passthrough.OwnsPassthroughRails(ManualSwitchState().Generation)
+                    && !ManualSwitchState().ModeEnabled
                     && passthrough.Generation == expectedGeneration;
                 if (!Allowed()) return (written, false);
                 LoggingHelper.Log($"Passthrough {origin}: {command}", nameof(ControlEngine));
                 var result = await ZenbeTro.Engines.ManualSwitch.BoundWriteAwaiter.SendAsync(
                     command,
-                    (text, token, claim, outcome) => connection.SendString(text, token, "passthrough", claim, outcome),
+                    (text, claim, outcome) => connection.SendString(text, defaultCancellationTokenSource.Token, "passthrough", claim, outcome),
                     Allowed,
                     ZenbeTro.Engines.ManualSwitch.ManualSwitchTiming.WriteWindow,
                     defaultCancellationTokenSource.Token,

@@ -123,8 +123,8 @@ namespace ZenbeTro
         /// saved only for the still-assigned device; a latched verdict sends the pause
         /// commands while charging is intentionally paused.
         /// </remarks>
-        private async System.Threading.Tasks.Task VerifySmartPassthroughAsync(long owner,
-                                                                              PassthroughPolicy.VerificationTicket ticket)
+        private async System.Threading.Tasks.Task CompleteTrickleVerificationAsync(PassthroughPolicy.VerificationTicket ticket,
+                                                                                   long owner)
         {
             try
             {
@@ -150,7 +150,7 @@ namespace ZenbeTro
                     var sample = new PassthroughPolicy.TrickleSample(connection, charging, sampled, lastWatts);
                     outcome = passthrough.Complete(ticket, sample);
                     // An unchanged verdict leaves settings, announcements and commands untouched.
-                    if (outcome.Verdict == TrickleVerdict.Unchanged) return;
+                    if (outcome.Verdict == TrickleVerdict.Stale) return;
                     var settings = vars.settings;
                     // The strike count is saved only when the ticket's device is still the
                     // assigned one, so a result for a replaced accessory never overwrites the new

@@ -224,7 +224,7 @@ namespace ZenbeTro
             var change = PerDeviceHalfPower.Apply(
                 settings,
                 enabled,
-                (PowerMode)settings.PowerDeliveryMode,
+                IsPowerModeChangeDeferred,
                 halfPowerModeActive || lastAppliedPowerMode == PowerMode.HalfPD,
                 connection.IsLaptopService);
             if (!change.Changed) return;
@@ -232,10 +232,8 @@ namespace ZenbeTro
             var outcome = settingsManager.SaveHalfPowerPreference(
                 target.Address,
                 enabled);
-            // Commands are sent only when the save reached the store; a save whose durability is
-            // uncertain is still treated as stored.
-            if (outcome is Settings.LocalProfileWriteOutcome.DurabilityUncertain
-                or Settings.LocalProfileWriteOutcome.StoreChanged)
+            // Commands are sent only when the save reached the store.
+            if (outcome == Settings.LocalProfileWriteOutcome.Changed)
             {
                 vars.AnnounceSettingsUpdated(
                     nameof(DeviceSettingsStructure.PowerDeliveryMode));
@@ -248,11 +246,11 @@ namespace ZenbeTro
                         defaultCancellationTokenSource.Token,
                         target,
                         ownership,
-                        () => settingsManager.SettingsInstance == settings);
+                        () => vars.settings == settings);
                     // One failed or stale step stops the rest, leaving halfPowerModeActive as it
                     // was after the last confirmed command.
                     if (result != Engines.ManualSwitch.ManualWriteResult.Written ||
-                        settingsManager.SettingsInstance != settings ||
+                        vars.settings != settings ||
                         !MayWriteBoundStep(target, ownership))
                     {
                         return;
@@ -265,7 +263,7 @@ namespace ZenbeTro
                 // The applied cache is updated only when at least one command went out and
                 // ownership still holds; with no commands the cache is left as it was.
                 if (change.Commands.Count > 0 &&
-                    settingsManager.SettingsInstance == settings &&
+                    vars.settings == settings &&
                     MayWriteBoundStep(target, ownership))
                 {
                     lastAppliedPowerMode = DetermineEffectiveMode(
@@ -442,9 +440,9 @@ namespace ZenbeTro
 
                     // Start PDMO1 checker
                     StartPowerChecker(ref pdmo1CheckerCts,
-                        checkFunction: () => lastWatts < ThresholdPDMO1,
+                        predicate: () => lastWatts < ThresholdPDMO1,
                         timeoutSeconds: DefaultCheckerTimeoutSeconds,
-                        caller: nameof(SendPowerModeCommands),
+                        origin: nameof(SendPowerModeCommands),
                         owner,
                         target);
                     break;

@@ -53,17 +53,28 @@ namespace ZenbeTro
         private readonly CancellationTokenSource manualLifetime = new CancellationTokenSource();
         private readonly Engines.Passthrough.PassthroughPolicy passthrough = new Engines.Passthrough.PassthroughPolicy();
         private readonly object passthroughGate = new object();
-        private PowerMode? lastAppliedPowerMode = null;
+        private PowerMode? lastAppliedPowerModeValue = null;
+        // The Control page refreshes its power mode text on "PowerMode" and "HalfPowerModeActive".
+        private PowerMode? lastAppliedPowerMode
+        {
+            get => lastAppliedPowerModeValue;
+            set { if (lastAppliedPowerModeValue == value) return; lastAppliedPowerModeValue = value; NotifyPropertyChanged("PowerMode"); }
+        }
         private bool isPdSupplyAvailable = false;
         private long? pdSupplyReportGeneration = null;
-        private bool halfPowerModeActive = false;
+        private bool halfPowerModeActiveValue = false;
+        private bool halfPowerModeActive
+        {
+            get => halfPowerModeActiveValue;
+            set { if (halfPowerModeActiveValue == value) return; halfPowerModeActiveValue = value; NotifyPropertyChanged("HalfPowerModeActive"); }
+        }
         private bool isPdSwitchGracePeriodActive = false;
         private bool wasPausedWithPDMO1 = false;
         private int? currentPdmoState = null;
         private bool? outputOn = null;
         private long? outputReportGeneration = null;
         private long? lowPowerReportGeneration = null;
-        private (long Link, DateTimeOffset Deadline)? pendingLimitCut = null;
+        private (long ConnectionGeneration, DateTimeOffset Expires)? pendingLimitCut = null;
         private bool stoppedOutputForLimit = false;
         private bool restoreBufferedOutput = false;
         private ulong? pendingSleepPlanAddress = null;
@@ -95,7 +106,7 @@ namespace ZenbeTro
         private SchedulerOwnership.Ticket? schedulerTicket;
         private bool? hardwareLimiterActiveReport;
         private ExternalPowerRecordingSession externalRecording;
-        private (long StartedAt, int Max, int Min, long Interval)? lastChargeDeadline;
+        private (long Generation, int Current, int Target, long SentTickMs)? lastChargeDeadline;
         internal const int MinFirmwareForOadi = 12;
         private const int MinFirmwareForSleepPlan = 15;
         private const int MaxTimerSeconds = 65535;
@@ -293,7 +304,7 @@ namespace ZenbeTro
             catch (Exception e)
             {
                 Helpers.LoggingHelper.Log($"Automatic write {command} failed: {e.Message}",
-                    sourceClass: "ControlEngine");
+                    category: "ControlEngine");
                 return false;
             }
         }
@@ -622,7 +633,7 @@ namespace ZenbeTro
                 profile => vars.settings = profile,
                 () => token.IsCancellationRequested);
 
-            if (verdict == ProfileHydrationVerdict.Bound)
+            if (verdict == ProfileHydrationVerdict.Ready)
             {
                 // The initial-decision gate learns that hydration finished only on a successful
                 // bind, and only for this address.
@@ -651,7 +662,7 @@ namespace ZenbeTro
             if (!schedulerHandoffGate.TryBegin(commit))
             {
                 Helpers.LoggingHelper.Log($"Scheduler not begun on handoff: {commit}",
-                    sourceClass: "ControlEngine");
+                    category: "ControlEngine");
                 return;
             }
 
