@@ -83,6 +83,7 @@ namespace ZenbeTro
         public bool IsCharging { get; private set; }
         private VariablesSingleton vars = VariablesSingleton.Instance;
         public PowerLineStatus PowerLineStatus { get; private set; } = PowerLineStatus.Unknown;
+        public PowerLineStatus CurrentPowerSource => PowerLineStatus;
 
         // A power-source event fires only on a confirmed AC-line transition,
         // not on a single raw mismatch between two reads.

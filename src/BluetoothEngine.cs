@@ -136,6 +136,9 @@ namespace ZenbeTro
         private readonly SemaphoreSlim silentReconnectSemaphore = new SemaphoreSlim(1, 1);
         private SynchronizedValue<bool> isReconnectingSync = new SynchronizedValue<bool>();
 
+        // The app keeps one BluetoothEngine for its whole run and nothing disposes it.
+        public bool IsDisposed => false;
+
         // Track desktop/laptop service usage for telemetry
         public bool IsLaptopService => sysanixService != null && DesktopChargingPolicy.IsLaptopService(sysanixService.Uuid);
         public Guid? ConnectedServiceUuid => sysanixService?.Uuid;

@@ -960,7 +960,8 @@ namespace ZenbeTro
                 : new SchedulerEngine.ManualLimitCommitResult(
                     previousLimit != newLimit
                         ? SchedulerEngine.ManualLimitCommitOutcome.EvaluationRequired
-                        : SchedulerEngine.ManualLimitCommitOutcome.NoChange);
+                        : SchedulerEngine.ManualLimitCommitOutcome.NoChange,
+                    false);
 
             if (result.Outcome == SchedulerEngine.ManualLimitCommitOutcome.EvaluationRequired)
             {

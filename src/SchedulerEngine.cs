@@ -921,7 +921,7 @@ namespace ZenbeTro
             return stateChanged;
         }
 
-        public void CheckScheduler(bool forcedStart, bool updated = false, string origin = "")
+        public void CheckScheduler(bool forcedStart = false, bool updated = false, string origin = "")
         {
             lock (checkSchedulerLock)
             {
