@@ -299,9 +299,9 @@ namespace ZenbeTro
 
                 // Load settings and initialize engine
                 LoggingHelper.Log("Loading ControlEngine data...");
-                // Auto-threshold is applied only to automatic attaches. A manual selection keeps
-                // the seeded or stored thresholds.
-                await attemptEngine.LoadData(attemptToken, useAutoThresholdForNewDevice: !requireExactLink, newDeviceSeed: newDeviceSeed);
+                // Only an automatic attach may reconnect a dropped link while loading. A manual
+                // selection needs its exact link.
+                await attemptEngine.LoadData(attemptToken, allowRecoveryReconnect: !requireExactLink, newProfileSeed: newDeviceSeed);
                 LoggingHelper.Log("ControlEngine.LoadData() completed");
                 // This is the first of up to three ownership checks. Each check repeats the full
                 // verdict, because every await before it can let the engine be replaced, disposed
@@ -376,17 +376,17 @@ namespace ZenbeTro
         private static bool ConfirmAttached(ControlEngine attempt, MyScanResult device, bool requireExactLink, CancellationToken cancellationToken, string stage)
         {
             // The verdict combines current-engine identity, disposal, cancellation and, for exact
-            // attaches, a live link to the requested address. Anything other than Confirmed
+            // attaches, a live link to the requested address. Anything other than Ready
             // rejects the stage; the verdict name is logged.
             var verdict = Engines.ControlEngineAttachCheck.Evaluate(
-                engineIsCurrent: ReferenceEquals(ControlEngine, attempt),
+                isCurrentEngine: ReferenceEquals(ControlEngine, attempt),
                 engineDisposed: attempt.ControlEngineDisposed,
-                cancellationRequested: cancellationToken.IsCancellationRequested,
+                cancelled: cancellationToken.IsCancellationRequested,
                 requireExactLink: requireExactLink,
-                bluetoothConnected: BluetoothEngine?.IsConnected ?? false,
-                currentBluetoothAddress: (ulong)(BluetoothEngine?.currentDeviceAddress ?? 0),
-                requestedAddress: device.deviceAddress);
-            if (verdict == Engines.ControlEngineAttachVerdict.Confirmed)
+                bleConnected: BluetoothEngine?.IsConnected ?? false,
+                linkedAddress: (ulong)(BluetoothEngine?.currentDeviceAddress ?? 0),
+                targetAddress: device.deviceAddress);
+            if (verdict == Engines.ControlEngineAttachVerdict.Ready)
                 return true;
 
             ZenbeTro.Helpers.LoggingHelper.Log($"ControlEngine attach not confirmed {stage}: {verdict}");

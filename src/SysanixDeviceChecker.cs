@@ -194,6 +194,59 @@ namespace ZenbeTro {
         }
 
         /// <summary>
+        /// Takes the scan results in order until one is confirmed. Each device gets up to
+        /// MAX_CONNECTION_RETRIES link attempts (the first bounded by FIRST_CONNECTION_TIMEOUT_MS,
+        /// later ones by CONNECTION_TIMEOUT_MS), then the 3-phase physical test; a device that
+        /// fails either is dropped and the next one is tried.
+        /// </summary>
+        private async Task<bool> TryNextSysanixAsync() {
+            var token = testingCancellationTokenSource!.Token;
+            while (scanResults != null && scanResults.Count > 0 && !token.IsCancellationRequested) {
+                var device = scanResults[0];
+                scanResults.RemoveAt(0);
+                selectedDevice = device;
+                _connectionStopwatch = Stopwatch.StartNew();
+                LoggingHelper.Log($"Trying {device.deviceName} / {BluetoothEngine.MacToHex(device.deviceAddress)}");
+
+                bool linked = false;
+                bool timedOut = false;
+                for (connectionAttempts = 1; connectionAttempts <= MAX_CONNECTION_RETRIES; connectionAttempts++) {
+                    using var attemptCts = CancellationTokenSource.CreateLinkedTokenSource(token);
+                    attemptCts.CancelAfter(connectionAttempts == 1 ? FIRST_CONNECTION_TIMEOUT_MS : CONNECTION_TIMEOUT_MS);
+                    linked = await ble.Connect(device.deviceAddress, attemptCts.Token, "SysanixDeviceChecker: TryNextSysanixAsync");
+                    timedOut = !linked && attemptCts.IsCancellationRequested && !token.IsCancellationRequested;
+                    if (linked || token.IsCancellationRequested || connectionAttempts == MAX_CONNECTION_RETRIES) break;
+                    LoggingHelper.Log($"Connection attempt {connectionAttempts}/{MAX_CONNECTION_RETRIES} failed, retrying in {RETRY_DELAY_MS}ms");
+                    await Task.Delay(RETRY_DELAY_MS, token);
+                }
+                if (token.IsCancellationRequested) break;
+
+                if (!linked) {
+                    if (timedOut) listenerCallback?.OnDeviceConnectionTimeout(device);
+                    else listenerCallback?.OnDeviceConnectionFailed(device, connectionAttempts);
+                    continue;
+                }
+
+                listenerCallback?.OnDeviceConnected(device);
+                if (await TestPhysicalConnectionAsync()) {
+                    return await ConfirmConnectionAsync(device);
+                }
+
+                // Not the charger this laptop is plugged into: drop the link and try the next one.
+                LoggingHelper.Log($"Physical test failed for {BluetoothEngine.MacToHex(device.deviceAddress)}");
+                vars.intendedDisconnect = true;
+                await ble.Disconnect(true, "TryNextSysanixAsync");
+                listenerCallback?.OnDeviceConnectionFailed(device, connectionAttempts);
+            }
+
+            selectedDevice = null;
+            if (!token.IsCancellationRequested) {
+                listenerCallback?.OnNoMoreDevicesToTry();
+            }
+            return false;
+        }
+
+        /// <summary>
         /// Tests physical connection using the 3-phase power testing algorithm.
         /// </summary>
         private async Task<bool> TestPhysicalConnectionAsync() {
