@@ -376,7 +376,7 @@ namespace ZenbeTro
         private static bool ConfirmAttached(ControlEngine attempt, MyScanResult device, bool requireExactLink, CancellationToken cancellationToken, string stage)
         {
             // The verdict combines current-engine identity, disposal, cancellation and, for exact
-            // attaches, a live link to the requested address. Anything other than Confirmed
+            // attaches, a live link to the requested address. Anything other than Ready
             // rejects the stage; the verdict name is logged.
             var verdict = Engines.ControlEngineAttachCheck.Evaluate(
                 engineIsCurrent: ReferenceEquals(ControlEngine, attempt),
@@ -386,7 +386,7 @@ namespace ZenbeTro
                 bluetoothConnected: BluetoothEngine?.IsConnected ?? false,
                 currentBluetoothAddress: (ulong)(BluetoothEngine?.currentDeviceAddress ?? 0),
                 requestedAddress: device.deviceAddress);
-            if (verdict == Engines.ControlEngineAttachVerdict.Confirmed)
+            if (verdict == Engines.ControlEngineAttachVerdict.Ready)
                 return true;
 
             ZenbeTro.Helpers.LoggingHelper.Log($"ControlEngine attach not confirmed {stage}: {verdict}");

@@ -169,3 +169,14 @@ public static class Constants
     /// </summary>
     public const string UpdateManifestFileId = "";
 }
+
+/// <summary>Tab indexes of the main window's tab bar.</summary>
+public static class AppConstants
+{
+    public const int TAB_SCAN = 0;
+    public const int TAB_CONTROL = 1;
+    public const int TAB_HWMODE = 2;
+    public const int TAB_SETTINGS = 3;
+    public const int TAB_SCHEDULE = 4;
+    public const int TAB_HELP = 5;
+}

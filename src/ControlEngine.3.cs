@@ -281,7 +281,7 @@ namespace ZenbeTro
             while (true)
             {
                 InitialDecisionVerdict verdict = initialDecisionGate.TryBegin(ConfirmedLinkedDeviceAddress());
-                if (verdict != InitialDecisionVerdict.Begun)
+                if (verdict != InitialDecisionVerdict.Begin)
                 {
                     LoggingHelper.Log($"Initial charge decision deferred: {verdict}. Origin: {origin}", "ControlEngine");
                     return;

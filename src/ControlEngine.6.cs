@@ -345,8 +345,8 @@ namespace ZenbeTro
 					return new ManualSwitchOutcome(true, "Manual Switch is already on.");
 				}
 				var earlyRefusal = EnableRefusalLocked(hardwareLimiterActiveReport == true
-					? AutoEnableGate.LimiterKnownActive
-					: AutoEnableGate.LimiterUnknown);
+					? AutoEnableGate.Active
+					: AutoEnableGate.Unknown);
 				if (earlyRefusal != EnableRefusal.None)
 				{
 					return new ManualSwitchOutcome(false, ManualSwitchRules.RefusalText(earlyRefusal));

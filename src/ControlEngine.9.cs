@@ -149,8 +149,8 @@ namespace ZenbeTro
                         : lastWattsUpdate.ToUniversalTime();
                     var sample = new PassthroughPolicy.TrickleSample(connection, charging, sampled, lastWatts);
                     outcome = passthrough.Complete(ticket, sample);
-                    // An unchanged verdict leaves settings, announcements and commands untouched.
-                    if (outcome.Verdict == TrickleVerdict.Unchanged) return;
+                    // A stale verdict leaves settings, announcements and commands untouched.
+                    if (outcome.Verdict == TrickleVerdict.Stale) return;
                     var settings = vars.settings;
                     // The strike count is saved only when the ticket's device is still the
                     // assigned one, so a result for a replaced accessory never overwrites the new

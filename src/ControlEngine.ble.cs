@@ -17,7 +17,7 @@ namespace ZenbeTro
         {
             // A failed reconnect to a device that has since been forgotten ends here before the
             // Failed branch, so no retry loop is started for a device that is no longer bound.
-            if (result != SilentReconnectResult.Success &&
+            if (result != SilentReconnectResult.Reconnected &&
                 ActiveReconnectTargetWasForgotten())
             {
                 // Teardown is requested only when no live link exists, so a forgotten-target
@@ -34,7 +34,7 @@ namespace ZenbeTro
                 }
                 return;
             }
-            if (result == SilentReconnectResult.Success)
+            if (result == SilentReconnectResult.Reconnected)
             {
                 // The field is read once into a local because Dispose sets ble to null; every
                 // later step then works on the same connection object.
@@ -142,14 +142,14 @@ namespace ZenbeTro
                         defaultCancellationTokenSource.Token);
                     // Checked on every failure so that a target forgotten while retrying gets its
                     // teardown from the shared handler instead of more retries.
-                    if (result != SilentReconnectResult.Success &&
+                    if (result != SilentReconnectResult.Reconnected &&
                         ActiveReconnectTargetWasForgotten())
                     {
                         await HandleSilentReconnectResult(result);
                         return;
                     }
 
-                    if (result == SilentReconnectResult.Success)
+                    if (result == SilentReconnectResult.Reconnected)
                     {
                         LoggingHelper.Log($"Continuous reconnection succeeded after {attemptCount} attempts");
                         

@@ -323,10 +323,9 @@ namespace ZenbeTro
         /// <summary>
         /// Open Scheduler Window
         /// </summary>
-        public void OpenSchedulerWindow()
+        public Task OpenSchedulerWindow()
         {
-            // The returned task is not awaited, so the caller returns before the page is shown.
-            NavigateToPage("SchedulerWindow");
+            return NavigateToPage("SchedulerWindow");
         }
         
         /// <summary>

@@ -9,4 +9,6 @@ public enum ConsentSaveStatus
     Saved,
     /// <summary>The box moved, but this install cannot remember it.</summary>
     NotSaved,
+    /// <summary>The answer changed while it was being written; it stays unsaved until a later call writes it.</summary>
+    Changed,
 }

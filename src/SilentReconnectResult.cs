@@ -1,0 +1,10 @@
+namespace ZenbeTro
+{
+    /// <summary>Outcome of BluetoothEngine.SilentReconnect.</summary>
+    public enum SilentReconnectResult
+    {
+        Reconnected,
+        Failed,
+        Cancelled,
+    }
+}
