@@ -1020,9 +1020,6 @@ namespace ZenbeTro
                     return;
                 }
 
-                // Only show the main window after confirming single instance
-                this.StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
-
                 FleetPairRelay.ApplyMachinePolicy();
                 FleetPairRelay.StartListening();
 
@@ -1162,6 +1159,9 @@ namespace ZenbeTro
             try
             {
                 LogEarlyMessage("App constructor starting...");
+
+                // Serilog is configured before anything else logs through it.
+                _ = LoggerManager.Instance;
 
                 // Initialize Sentry before anything else
                 InitializeSentry();
@@ -1523,6 +1523,9 @@ namespace ZenbeTro
                     SchedulerStatusMessageHandler = new SchedulerStatusMessageHandler();
                     SettingsManager = new SettingsManager();
                     JsonSettingsManager = new JsonSettingsManager();
+                    // The logger was built before the settings existed, so the stored choice is
+                    // applied now.
+                    LoggerManager.FileLoggingEnabled = JsonSettingsManager.Settings?.FileLoggingEnabled ?? true;
                     // The migration runs right after the settings managers are created, before any
                     // engine reads settings.
                     ZenbeTro.Engines.Passthrough.HalfPowerMigrationRunner.RunOnLoad(JsonSettingsManager, SettingsManager);
@@ -1718,6 +1721,10 @@ namespace ZenbeTro
                     bluetoothStateTimer.Tick += (_, _) => _ = RefreshBluetoothStateAsync();
                     bluetoothStateTimer.Start();
                 }
+
+                // The main window comes after the engines it subscribes to and hands to its pages,
+                // and before the reconnect, whose hand-off navigates it.
+                new MainWindow().Show();
 
                 // Attempt to reconnect to last device if available
                 if (BluetoothEngine != null && BluetoothState == BluetoothAvailability.Ready)
@@ -1983,7 +1990,7 @@ namespace ZenbeTro
             try
             {
                 // Use Windows API to find a window belonging to the existing instance of the application.
-                IntPtr hWnd = FindWindow(null, "Sysanix for Windows");
+                IntPtr hWnd = FindWindow(null, "Sysanix");
 
                 // Unminimize and activate the window.
                 ShowWindow(hWnd, SW_SHOWNORMAL);

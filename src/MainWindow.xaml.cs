@@ -323,10 +323,10 @@ namespace ZenbeTro
         /// <summary>
         /// Open Scheduler Window
         /// </summary>
-        public void OpenSchedulerWindow()
+        public Task OpenSchedulerWindow()
         {
-            // The returned task is not awaited, so the caller returns before the page is shown.
-            NavigateToPage("SchedulerWindow");
+            // Callers that don't await the returned task go on before the page is shown.
+            return NavigateToPage("SchedulerWindow");
         }
         
         /// <summary>
@@ -386,7 +386,7 @@ namespace ZenbeTro
                 // Dropping out of the control scope (manual disconnect or
                 // Back-to-Discover) makes this page re-list the scanner results -
                 // clear them so stale scans don't reappear immediately.
-                onLeave: () => App.ClearScanResults());
+                onPageExited: () => App.ClearScanResults());
 
             // Register MainPage (simplified battery/charging interface), sharing same services as the window
             _navigationManager.RegisterPage("MainPage", () =>
@@ -547,19 +547,19 @@ namespace ZenbeTro
                 // The tray actions reuse the XAML click handlers with a synthetic RoutedEventArgs,
                 // so both entry points behave the same.
                 ZenbeTro.Helpers.TrayMenu.Attach(notifyIcon, new ZenbeTro.Helpers.TrayMenu.Actions(
-                    open: () => TrayOpen_Click(this, new RoutedEventArgs()),
-                    startCharging: () => TrayCharging_Click(this, new RoutedEventArgs()),
-                    openSchedule: () =>
+                    Open: () => TrayOpen_Click(this, new RoutedEventArgs()),
+                    Charging: () => TrayCharging_Click(this, new RoutedEventArgs()),
+                    Scheduler: () =>
                     {
                         RestoreWindow();
-                        OpenSchedulerWindow();
+                        _ = OpenSchedulerWindow();
                     },
-                    resumeFleet: ResumeFleetFromTray,
-                    fleet: () => OpenFleet(),
-                    firmware: () => TrayFirmware_Click(this, new RoutedEventArgs()),
-                    sysanixUpdates: () => OpenUpdates(),
-                    whatsNew: () => OpenUpdates(showNotes: true),
-                    exit: () => ExitMenuItem_Click(this, new RoutedEventArgs())));
+                    ResumeFleet: ResumeFleetFromTray,
+                    Fleet: () => OpenFleet(),
+                    Firmware: () => TrayFirmware_Click(this, new RoutedEventArgs()),
+                    AppUpdates: () => OpenUpdates(),
+                    ReleaseNotes: () => OpenUpdates(showNotes: true),
+                    Quit: () => ExitMenuItem_Click(this, new RoutedEventArgs())));
             }
             catch (Exception ex)
             {
@@ -654,7 +654,7 @@ namespace ZenbeTro
         {
             // The order matters. The stop is cleared only when the capture is still current and
             // connected, so a stale capture never clears a Fleet stop.
-            if (!ConnectedChargeLimitCommit.IsCurrent(target, requireConnection: true) ||
+            if (!ConnectedChargeLimitCommit.IsCurrent(target) ||
                 !Services.Fleet.FleetController.ClearStopForDevice(target.Target.Address))
                 return;
 
@@ -719,7 +719,7 @@ namespace ZenbeTro
                     return;
 
                 App.ScanManager?.DisableScan();
-                await App.DisconnectFromDeviceAsync(revertProtectedSettingOnly: false);
+                await App.DisconnectFromDeviceAsync(resumeScanning: false);
             }
             catch (Exception ex)
             {
@@ -836,7 +836,7 @@ namespace ZenbeTro
                 ShowTrayNotification("Update for your Sysanix",
                     Services.Firmware.OtaText.NotificationText(r.Version),
                     () => FirmwareUpdateWindow.Present())));
-            checker.InterruptedUpdateFound += () => Dispatcher.BeginInvoke(new Action(() => FirmwareUpdateWindow.Present(resumeSuggested: true)));
+            checker.InterruptedUpdateFound += () => Dispatcher.BeginInvoke(new Action(() => FirmwareUpdateWindow.Present(automatic: true)));
 
             // Look for an interrupted update whenever the window is activated,
             // and once more shortly after launch.
@@ -908,6 +908,9 @@ namespace ZenbeTro
         private void Ble_OnSysanixConnectionChanged(object? sender, string sysanixDescription, bool isConnected )
         {
             _deviceScannerStatusHandler.SetScannerStatusMessage($"{sysanixDescription}");
+            // A link that drops without an intended disconnect is a lost connection.
+            if (!isConnected && !vars.intendedDisconnect)
+                ConnectionLost?.Invoke(this, EventArgs.Empty);
         }
         /// <summary>
         /// Connect to the device from a scan result
@@ -917,7 +920,7 @@ namespace ZenbeTro
             // A null result or an already cancelled token returns false without trying to connect.
             if (scanResult == null || cancellationToken.IsCancellationRequested) return false;
 
-            return await App.CreateControlEngineAsync(scanResult, cancellationToken, startScanAfterDelay: true);
+            return await App.CreateControlEngineAsync(scanResult, cancellationToken, requireExactLink: true);
         }
         
         /// <summary>
@@ -925,7 +928,7 @@ namespace ZenbeTro
         /// </summary>
         public async Task DisconnectFromDevice()
         {
-            await App.DisconnectFromDeviceAsync(revertProtectedSettingOnly: true);
+            await App.DisconnectFromDeviceAsync(resumeScanning: true);
         }
         
         /// <summary>
@@ -960,7 +963,8 @@ namespace ZenbeTro
                 : new SchedulerEngine.ManualLimitCommitResult(
                     previousLimit != newLimit
                         ? SchedulerEngine.ManualLimitCommitOutcome.EvaluationRequired
-                        : SchedulerEngine.ManualLimitCommitOutcome.NoChange);
+                        : SchedulerEngine.ManualLimitCommitOutcome.NoChange,
+                    false);
 
             if (result.Outcome == SchedulerEngine.ManualLimitCommitOutcome.EvaluationRequired)
             {
