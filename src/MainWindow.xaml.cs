@@ -325,7 +325,6 @@ namespace ZenbeTro
         /// </summary>
         public Task OpenSchedulerWindow()
         {
-            // Callers that don't await the returned task go on before the page is shown.
             return NavigateToPage("SchedulerWindow");
         }
         
