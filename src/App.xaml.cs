@@ -299,9 +299,9 @@ namespace ZenbeTro
 
                 // Load settings and initialize engine
                 LoggingHelper.Log("Loading ControlEngine data...");
-                // Auto-threshold is applied only to automatic attaches. A manual selection keeps
-                // the seeded or stored thresholds.
-                await attemptEngine.LoadData(attemptToken, useAutoThresholdForNewDevice: !requireExactLink, newDeviceSeed: newDeviceSeed);
+                // Only an automatic attach may reconnect a link that drops while loading; an exact
+                // (manual) attach gives up instead.
+                await attemptEngine.LoadData(attemptToken, allowRecoveryReconnect: !requireExactLink, newProfileSeed: newDeviceSeed);
                 LoggingHelper.Log("ControlEngine.LoadData() completed");
                 // This is the first of up to three ownership checks. Each check repeats the full
                 // verdict, because every await before it can let the engine be replaced, disposed
@@ -379,13 +379,13 @@ namespace ZenbeTro
             // attaches, a live link to the requested address. Anything other than Ready
             // rejects the stage; the verdict name is logged.
             var verdict = Engines.ControlEngineAttachCheck.Evaluate(
-                engineIsCurrent: ReferenceEquals(ControlEngine, attempt),
+                isCurrentEngine: ReferenceEquals(ControlEngine, attempt),
                 engineDisposed: attempt.ControlEngineDisposed,
-                cancellationRequested: cancellationToken.IsCancellationRequested,
+                cancelled: cancellationToken.IsCancellationRequested,
                 requireExactLink: requireExactLink,
-                bluetoothConnected: BluetoothEngine?.IsConnected ?? false,
-                currentBluetoothAddress: (ulong)(BluetoothEngine?.currentDeviceAddress ?? 0),
-                requestedAddress: device.deviceAddress);
+                bleConnected: BluetoothEngine?.IsConnected ?? false,
+                linkedAddress: (ulong)(BluetoothEngine?.currentDeviceAddress ?? 0),
+                targetAddress: device.deviceAddress);
             if (verdict == Engines.ControlEngineAttachVerdict.Ready)
                 return true;
 

@@ -632,7 +632,7 @@ namespace ZenbeTro
                 && ChargerStuckPrompt.MessageFor(state) is { } copy)
             {
                 (System.Windows.Application.Current?.MainWindow as MainWindow)?
-                    .NotifyChargerStuck(copy.Title, copy.Message);
+                    .NotifyChargerStuck(copy.Message, copy.OpenChoice);
             }
         }
 

@@ -18,6 +18,7 @@ using ZenbeTro.Settings;
 using ZenbeTro.Settings.Structures;
 using Microsoft.Win32;
 using H.NotifyIcon;
+using H.NotifyIcon.Core;
 using ZenbeTro.Services.Updates;
 using ZenbeTro.Services.SoundAlarm;
 
