@@ -201,7 +201,7 @@ internal static class DesktopChargingPolicy
     /// fall-back overlaps use the earlier reading.
     /// </summary>
     internal static DateTime NextWeeklyOccurrence(DateTime now, int dayOfWeek, int hour, int minute,
-        int graceSeconds, TimeZoneInfo? timeZone = null)
+        int graceSeconds = 0, TimeZoneInfo? timeZone = null)
     {
         timeZone ??= TimeZoneInfo.Local;
         var local = now.Kind == DateTimeKind.Utc

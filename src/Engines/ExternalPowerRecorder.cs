@@ -276,7 +276,7 @@ internal static class PendingPowerModeResume
         Action? onDirectFullWritten = null)
     {
         if (PowerModeResumeRules.PathFor(plan.Target, plan.LivePdSupply, plan.KnownCapableLaptop)
-            == PowerModeResumeRules.Path.Basic)
+            == PowerModeResumeRules.ResumePath.Basic)
         {
             // On the basic path, optionally select PDMO1 and turn half power off before replaying
             // the passthrough commands. Any refused write stops the sequence there.

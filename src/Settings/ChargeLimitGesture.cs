@@ -30,7 +30,7 @@ namespace ZenbeTro.Settings
                                           object currentEngine,
                                           ulong currentAddress)
             => OfflineLocalProfilePolicy.SameEditTarget(captured.Target, currentTarget)
-               && (captured.Target.Source != LocalProfileDataSource.Connected
+               && (captured.Target.Source != LocalProfileSource.Live
                    || OfflineLocalProfilePolicy.ConnectedEditApplies(
                        captured.ConnectedEngine, captured.Target.Address,
                        connectedNow, currentEngine, currentAddress));

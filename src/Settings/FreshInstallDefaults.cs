@@ -236,19 +236,19 @@ namespace ZenbeTro.Settings
             {
                 string path = FilePath(directory, address);
                 // An existing file wins even when its contents differ from the bound profile; a
-                // genuine file reports Unchanged.
+                // genuine file reports AlreadyGenuine.
                 if (File.Exists(path))
                 {
                     string existing;
                     try { existing = File.ReadAllText(path); }
                     catch (Exception) { return NewProfileCommitResult.NotGenuine; }
                     return OfflineLocalProfilePolicy.Classify(existing, address) == StoredProfileStatus.Genuine
-                        ? NewProfileCommitResult.Unchanged
+                        ? NewProfileCommitResult.AlreadyGenuine
                         : NewProfileCommitResult.NotGenuine;
                 }
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(boundProfile, Newtonsoft.Json.Formatting.Indented);
                 return CreateWithoutReplacing(path, json)
-                    ? NewProfileCommitResult.Written
+                    ? NewProfileCommitResult.Created
                     : NewProfileCommitResult.WriteFailed;
             }
         }

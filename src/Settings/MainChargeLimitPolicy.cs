@@ -34,7 +34,7 @@ public static class MainChargeLimitPolicy
     public static int? DisplayFor(LocalProfileSource source, int? profileLimit, int? savedFreshLimit) =>
         source switch
         {
-            LocalProfileSource.Daemon or LocalProfileSource.Cache when profileLimit is { } limit
+            LocalProfileSource.Live or LocalProfileSource.StoredKnown when profileLimit is { } limit
                 && OfflineChargeLimitPolicy.IsValidLimit(limit) => limit,
             LocalProfileSource.FreshDefaults =>
                 savedFreshLimit is { } saved && OfflineChargeLimitPolicy.IsValidLimit(saved)

@@ -76,7 +76,7 @@ namespace ZenbeTro.Settings
             bool? savedDisableDeviceCheck, int? savedAllowedChargeDrop, int? savedChargeLimit = null)
         {
             return FirstDeviceProfileAdoption.Prepare(
-                devicePreferenceWasAdopted: true,
+                freshInstall: true,
                 savedDisableDeviceCheck,
                 savedAllowedChargeDrop,
                 savedChargeLimit);
