@@ -299,8 +299,8 @@ namespace ZenbeTro
 
                 // Load settings and initialize engine
                 LoggingHelper.Log("Loading ControlEngine data...");
-                // Only an automatic attach may reconnect a link that drops while loading; an exact
-                // (manual) attach gives up instead.
+                // Only an automatic attach may reconnect a dropped link while loading. A manual
+                // selection needs its exact link.
                 await attemptEngine.LoadData(attemptToken, allowRecoveryReconnect: !requireExactLink, newProfileSeed: newDeviceSeed);
                 LoggingHelper.Log("ControlEngine.LoadData() completed");
                 // This is the first of up to three ownership checks. Each check repeats the full
