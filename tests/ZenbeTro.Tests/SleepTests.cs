@@ -22,4 +22,13 @@ public class SleepTests
         Assert.False(SleepChargePlanRules.TryCompute(70, 70, 2.0, 1200, 36000, out _));
         Assert.Equal(0, SleepChargePlanRules.ResumeLevel(5, 10));
     }
+
+    [Fact]
+    public void TimersAreCappedAndAZeroTimerGivesNoPlan()
+    {
+        Assert.True(SleepChargePlanRules.TryCompute(80, 70, 0.5, 99999, 36000, out var capped));
+        Assert.Equal(new SleepChargeTimers(36000, 36000), capped);
+        Assert.False(SleepChargePlanRules.TryCompute(80, 70, 2.0, 0, 36000, out _));
+        Assert.False(SleepChargePlanRules.TryCompute(71, 70, 1e9, 1200, 36000, out _));
+    }
 }
