@@ -120,7 +120,7 @@ namespace ZenbeTro.Dialogs
 
         /// <summary>
         /// Must run on the UI thread, since it sets control text before and after the await. The
-        /// "checking" text stays visible until GetBluetoothLEStatusAsync returns.
+        /// "checking" text stays visible until WindowsBluetoothAvailability.ReadAsync returns.
         /// </summary>
         private async Task CheckBluetoothStatusAsync()
         {
@@ -133,7 +133,9 @@ namespace ZenbeTro.Dialogs
                     "Checking Bluetooth Low Energy availability...";
 
                 // Check BLE status using the helper method
-                var (isAvailable, message) = await Utilities.GetBluetoothLEStatusAsync();
+                var availability = await Services.WindowsBluetoothAvailability.ReadAsync();
+                var (isAvailable, message) = (availability == Services.BluetoothAvailability.Ready,
+                    $"Bluetooth Low Energy status: {availability}.");
                 _bleAvailable = isAvailable;
                 _statusMessage = message;
 
