@@ -4,8 +4,16 @@ using Xunit;
 namespace ZenbeTro.Tests;
 
 /// <summary>Job 26: crash reports leave nothing secret behind, and analytics follow the stored consent.</summary>
-public sealed class AnalyticsTests
+public sealed class AnalyticsTests : IDisposable
 {
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "zenbetro-privacy-" + Guid.NewGuid().ToString("N"));
+    private string ConsentFile => Path.Combine(folder, AnalyticsConsent.FileName);
+
+    public void Dispose()
+    {
+        if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
+    }
+
     private static Exception Thrown(Exception exception)
     {
         try { throw exception; }
@@ -65,5 +73,48 @@ public sealed class AnalyticsTests
         Assert.Equal("state=[redacted]", sanitized.Message);
         Assert.Equal(typeof(ArgumentException).FullName, sanitized.OriginalTypeName);
         Assert.DoesNotContain("0123abcd", sanitized.ToString());
+    }
+
+    [Fact]
+    public async Task ConsentAnswerIsSavedAndReadBack()
+    {
+        var consent = new AnalyticsConsent(ConsentFile);
+        Assert.True(consent.IsGranted);
+        bool? raised = null;
+        consent.Changed += value => raised = value;
+
+        Assert.Equal(ConsentSaveStatus.Saved, await consent.SetGrantedAsync(false));
+        Assert.False(raised);
+        Assert.Equal("{\"analyticsConsentGranted\":false}", File.ReadAllText(ConsentFile));
+        Assert.Equal(ConsentSaveStatus.Unchanged, await consent.SetGrantedAsync(false));
+        Assert.False(new AnalyticsConsent(ConsentFile).IsGranted);
+    }
+
+    [Fact]
+    public async Task UnsavedAnswerIsWrittenAgainOnTheNextCall()
+    {
+        Directory.CreateDirectory(folder);
+        var blocked = Path.Combine(folder, "not-a-folder");
+        File.WriteAllText(blocked, "");
+        var consent = new AnalyticsConsent(Path.Combine(blocked, AnalyticsConsent.FileName));
+
+        Assert.Equal(ConsentSaveStatus.NotSaved, await consent.SetGrantedAsync(false));
+        Assert.False(consent.IsGranted);
+        Assert.False(consent.IsSaved);
+        File.Delete(blocked);
+        Assert.Equal(ConsentSaveStatus.Saved, await consent.SetGrantedAsync(false));
+        Assert.True(consent.IsSaved);
+    }
+
+    [Theory]
+    [InlineData(null, true)]
+    [InlineData("{}", true)]
+    [InlineData("{\"analyticsConsentGranted\":true}", true)]
+    [InlineData("{\"analyticsConsentGranted\":\"true\"}", false)]
+    [InlineData("[true]", false)]
+    [InlineData("{broken", false)]
+    public void StoredConsentOnlyGrantsWhenAbsentOrTrue(string? json, bool granted)
+    {
+        Assert.Equal(granted, AnalyticsConsent.InterpretStoredAnswer(json));
     }
 }
