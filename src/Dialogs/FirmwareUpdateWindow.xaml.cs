@@ -350,7 +350,7 @@ namespace ZenbeTro.Dialogs
             OtaServer.Release? release;
             try
             {
-                release = await checker.CheckAsync(mac, info, ct: ct);
+                release = await checker.CheckAsync(mac, info, notify: false, ct: ct);
             }
             catch (OperationCanceledException)
             {
@@ -386,7 +386,7 @@ namespace ZenbeTro.Dialogs
                 if (device.Info != null)
                 {
                     DeviceLine.Text = OtaText.DeviceVersion(device.Name ?? "Simulated Sysanix", device.Info.Version);
-                    release = await checker.CheckAsync("C0:FF:EE:00:00:01", device.Info, ct: ct);
+                    release = await checker.CheckAsync("C0:FF:EE:00:00:01", device.Info, notify: false, ct: ct);
                 }
                 else
                 {
