@@ -14,6 +14,8 @@ namespace ZenbeTro.Pages
         VariablesSingleton vars = VariablesSingleton.Instance;
         const int MAX_CHARGE_DROP = 75;
         private bool busy = false;
+        // Set when the page opened with no charger connected: the local profile it edits.
+        private LocalProfileView? offlineProfile;
 
         /// <summary>
         /// The setter marshals the label update to the UI thread, so slider callbacks from any
@@ -45,7 +47,10 @@ namespace ZenbeTro.Pages
 
         private void Page_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
-            ChargeDrop = vars.settings.AllowedChargeDrop;
+            offlineProfile = vars.settings is null
+                ? OfflineLocalProfileAccess.ReadLocalProfile(settingsManager, App.JsonSettingsManager)
+                : null;
+            ChargeDrop = offlineProfile?.AllowedChargeDrop ?? vars.settings.AllowedChargeDrop;
 
             ChargeDropSlider.SetValue(ChargeDrop);
         }
@@ -100,11 +105,20 @@ namespace ZenbeTro.Pages
             busy = true;
             try
             {
-                // Truncates toward zero; 12.7 is saved as 12. The in-memory setting changes before
-                // the save, so it stays changed even if SaveSettings throws.
-                vars.settings.AllowedChargeDrop = (int)ChargeDrop;
+                if (offlineProfile is { } local)
+                {
+                    // Offline, the drop goes to the local profile as the Control page's row writes it.
+                    if (!OfflineLocalProfileAccess.WriteOffline(local.Target, settingsManager,
+                            App.JsonSettingsManager, null, (int)ChargeDrop)) return;
+                }
+                else
+                {
+                    // Truncates toward zero; 12.7 is saved as 12. The in-memory setting changes before
+                    // the save, so it stays changed even if SaveSettings throws.
+                    vars.settings.AllowedChargeDrop = (int)ChargeDrop;
 
-                settingsManager.SaveSettings(vars.settings);
+                    settingsManager.SaveSettings(vars.settings);
+                }
                 // Navigation happens only after a successful save. On failure the page stays open
                 // and the error is only logged.
                 await _pageManager.Back();

@@ -27,7 +27,7 @@ internal static class ConnectedChargeLimitCommit
         var target = OfflineLocalProfileAccess.ReadLocalProfile(App.SettingsManager, App.JsonSettingsManager).Target;
         // An address of zero or one that differs from the loaded settings means the profile is not
         // the connected device, so no capture is made.
-        if (target.Source != TargetSource.ExistingProfile || target.Address == 0 || settings.DeviceAddress != target.Address)
+        if (target.Source != LocalProfileSource.Live || target.Address == 0 || settings.DeviceAddress != target.Address)
             return null;
         return new ConnectedLimitCapture(engine, bluetooth, target, settings, App.SchedulerEngine);
     }
@@ -116,9 +116,7 @@ internal static class ConnectedChargeLimitCommit
             captured.Target.Address, target);
         var outcome = control.CommitManualChargeLimit(previous, target);
         ResumeFromHardwareMode(captured);
-        // Unverified counts as success because the limit is already saved; only other outcomes
-        // return false.
-        return outcome.Outcome is SchedulerEngine.ManualLimitCommitOutcome.Applied
-            or SchedulerEngine.ManualLimitCommitOutcome.Unverified;
+        // Every outcome but a state mismatch counts as success because the limit is already saved.
+        return outcome.Outcome is not SchedulerEngine.ManualLimitCommitOutcome.StateMismatch;
     }
 }

@@ -292,7 +292,7 @@ namespace ZenbeTro.Pages
                 settings.HardwareMode.RemeasureTimeMinutes = _remeasureTimeValueInternal;
                 settings.HardwareMode.PowerInjectionAmount = _powerInjectionAmountValueInternal;
                 settings.HardwareMode.SmartModePercentage = _smartModePercentage;
-                settings.HardwareMode.HardwareLimiterMode = (uint)_hardwareLimiterMode;
+                settings.HardwareMode.HardwareLimiterMode = (int)_hardwareLimiterMode;
 
                 _settingsManager.Save(settings);
 

@@ -12,7 +12,7 @@ using System.Text.Json;
 
 namespace ZenbeTro.Pages
 {
-    public partial class SchedulerWindow
+    public partial class SchedulerWindow : System.Windows.Controls.Page
     {
         private readonly SchedulerViewModel viewModel;
         private readonly SettingsManager settingsManager;
@@ -203,7 +203,7 @@ namespace ZenbeTro.Pages
         // local profile's edit target.
         private bool ProfileStillCurrent() =>
             profileTarget is not { } target
-            || (target.Source is LocalProfileSource.Saved or LocalProfileSource.FreshSession or LocalProfileSource.FreshDefaults
+            || (target.Source is not LocalProfileSource.Unavailable
                 && OfflineLocalProfilePolicy.SameEditTarget(
                     target, OfflineLocalProfileAccess.ReadLocalProfile(settingsManager, App.JsonSettingsManager).Target));
 
@@ -218,7 +218,7 @@ namespace ZenbeTro.Pages
         // A box the engine does not own is saved but not charged live.
         private SchedulerEngine LiveScheduler =>
             schedulerEngine is not null && ReferenceEquals(schedulerEngine, App.SchedulerEngine)
-                && (profileTarget is not { } target || target.Source == LocalProfileSource.Saved)
+                && (profileTarget is not { } target || target.Source == LocalProfileSource.Live)
                 && ProfileStillCurrent()
                 && OfflineLocalProfileAccess.ManagedDeviceAddress() == deviceAddress
                 && deviceAddress != 0
@@ -287,7 +287,7 @@ namespace ZenbeTro.Pages
             if (enabled)
             {
                 engine.Resume();
-                engine.CheckScheduler(origin: "SetMasterEnabledByUser");
+                engine.CheckScheduler(false, origin: "SetMasterEnabledByUser");
             }
             else
             {
@@ -353,7 +353,7 @@ namespace ZenbeTro.Pages
         {
             var conflictContext = ScheduleConflictContext.ForEdit(
                 day, scheduleItem, viewModel.Schedules, LoadStoredWeek);
-            var scheduleDialog = new ScheduleSettingDialog(scheduleItem, isEdit: true, conflictContext);
+            var scheduleDialog = new ScheduleSettingDialog(scheduleItem, isExistingSchedule: true, conflictContext);
             ShowScheduleDialog(scheduleDialog, conflictContext);
         }
 
@@ -379,7 +379,7 @@ namespace ZenbeTro.Pages
             };
             var conflictContext = ScheduleConflictContext.ForNew(
                 day, viewModel.Schedules, LoadStoredWeek);
-            var scheduleDialog = new ScheduleSettingDialog(scheduleItem, isEdit: false, conflictContext);
+            var scheduleDialog = new ScheduleSettingDialog(scheduleItem, isExistingSchedule: false, conflictContext);
             ShowScheduleDialog(scheduleDialog, conflictContext);
         }
 
@@ -415,7 +415,7 @@ namespace ZenbeTro.Pages
         {
             // Leaving the page makes the live engine re-evaluate once, so recent edits take effect
             // even when their own saves skipped the check.
-            LiveScheduler?.CheckScheduler(origin: "CloseButton_Click");
+            LiveScheduler?.CheckScheduler(false, origin: "CloseButton_Click");
             if (System.Windows.Window.GetWindow(this) is Common.IPageManager window)
             {
                 await window.Back();
@@ -442,7 +442,7 @@ namespace ZenbeTro.Pages
                 ShowStatus("Could not clear the saved schedule pause.", isError: true);
                 return;
             }
-            engine.CheckScheduler(topUp: true, origin: "TopUpNowButton_Click");
+            engine.CheckScheduler(forcedStart: true, origin: "TopUpNowButton_Click");
             var nextTop = engine.NextTopUpLevel;
             // A NextTopUpLevel of zero or less is treated as there being no upcoming schedule.
             if (nextTop > 0)

@@ -130,6 +130,8 @@ namespace ZenbeTro.Pages
 
             InitializeComponent();
             DataContext = this;
+            // Set in code: the Items setter is what hooks the list's CollectionChanged.
+            ScanResults.Items = FoundDevices;
             AutoConnectCountdownGuidance.Text =
                 "No need to tap anything. Pressing Scan or connecting manually starts the process over.";
 
