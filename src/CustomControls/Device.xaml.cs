@@ -211,7 +211,7 @@ namespace ZenbeTro.CustomControls
             {
                 // Subscribed on each Loaded, but Device_Unloaded removes the Loaded handler, so
                 // this normally runs once.
-                DeviceButton.Clicked += DeviceButton_Click;
+                DeviceButton.Click += DeviceButton_Click;
             }
         }
 
