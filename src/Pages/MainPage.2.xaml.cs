@@ -175,7 +175,7 @@ namespace ZenbeTro.Pages
             int epoch = ++manualLimitPromptEpoch;
             Dispatcher.BeginInvoke(
                 DispatcherPriority.Normal,
-                () => _ = PromptManualLimitSelectionAsync(captured, epoch));
+                () => ShowManualLimitPromptAsync(epoch, captured));
         }
 
         private void CancelManualLimitPrompt()

@@ -624,8 +624,7 @@ namespace ZenbeTro.Pages
             _pendingOfflineDrop = (held, value);
             if (_offlineDropRow is { } row)
             {
-                row.Stored = value;
-                _offlineDropRow = row;
+                _offlineDropRow = row with { Stored = value };
             }
 
             NotifyPropertyChanged(nameof(AllowedChargeDropValue));

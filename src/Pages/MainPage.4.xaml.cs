@@ -768,7 +768,7 @@ namespace ZenbeTro.Pages
 					var state = scheduler?.CaptureStatusSelection(control);
 					if (state.HasValue)
 					{
-						status = state.Value.ChargingTarget ? "Charging to target" : "Enabled";
+						status = state.Value.TopUpInProgress ? "Charging to target" : "Enabled";
 						// Base-charge wording only replaces a plain "Enabled" status, for a
 						// non-skipped binding and a readable battery percent.
 						if (!state.Value.Binding.Skipped
@@ -916,8 +916,8 @@ namespace ZenbeTro.Pages
 				return;
 			}
 
-			ApplyChargeLimitEdit((int)limit, queueManualLimitPrompt: true,
-				gestureManualPrompt: manual, remote: true);
+			ApplyChargeLimitEdit((int)limit, fromSlider: true,
+				gestureManual: manual, capturedGesture: true);
 		}
 
 		private void ChargeLimitMinus_Click(object sender, RoutedEventArgs e) => StepChargeLimit(-1);
@@ -966,8 +966,7 @@ namespace ZenbeTro.Pages
 				return;
 			}
 
-			ApplyChargeLimitEdit(next, queueManualLimitPrompt: false, gestureManualPrompt: null,
-				remote: false);
+			ApplyChargeLimitEdit(next, fromSlider: false);
 		}
 
 		private void MarkChargeEdit(bool allowedChargeDrop = false)

@@ -3,13 +3,13 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Threading;
 using AppPage = System.Windows.Controls.Page;
 using AppPoint = System.Windows.Point;
 using AppWindow = System.Windows.Window;
 using Ellipse = System.Windows.Shapes.Ellipse;
-using ImagesVector = ZenbeTro.Images.Vector;
 using Path = System.IO.Path;
 using ShapePath = System.Windows.Shapes.Path;
 
@@ -99,8 +99,8 @@ namespace ZenbeTro.Pages
         private TextBlock SchedulerSummaryText;
         private Border manualSwitch;
         private Button ManualSwitchHeaderButton;
-        private ImagesVector.ic_lightbulb_grey ManualSwitchBulb;
-        private ImagesVector.ic_lightbulb_yellow ManualSwitchLitBulb;
+        private TextBlock ManualSwitchBulb;
+        private TextBlock ManualSwitchLitBulb;
         private Border ManualSwitchStateBadge;
         private TextBlock ManualSwitchStatusText;
         private Grid ManualSwitchPowerRow;
@@ -153,7 +153,11 @@ namespace ZenbeTro.Pages
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
-            ControlHeader = new ZenbeTro.CustomControls.PageHeader();
+            ControlHeader = new ZenbeTro.CustomControls.PageHeader { Title = "Control" };
+            // Ten taps on the header open the diagnostics panel.
+            ControlHeader.MouseLeftButtonDown += ControlHeader_MouseLeftButtonDown;
+            ControlHeader.MouseLeftButtonUp += ControlHeader_MouseLeftButtonUp;
+            ControlHeader.MouseLeave += ControlHeader_MouseLeave;
             AddToGrid(root, ControlHeader, 0, 0);
 
             ControlLayout = new ControlLayoutPanel();
@@ -166,7 +170,7 @@ namespace ZenbeTro.Pages
             ControlPane.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             ControlLayout.Children.Add(ControlPane);
 
-            SwipeHintText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center };
+            SwipeHintText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, Text = "Drag the battery ring to set the charge limit" };
             AddToGrid(ControlPane, SwipeHintText, 0, 0);
 
             QuickControlsScale = new ScaleTransform();
@@ -188,6 +192,7 @@ namespace ZenbeTro.Pages
             AddToGrid(QuickControlsRow, ChargeLimitMinusButton, 0, 0);
 
             ChargeLimitValueText = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Center };
+            ChargeLimitValueText.SetBinding(TextBlock.TextProperty, new Binding(nameof(ChargeLimitText)) { Source = this });
             AddToGrid(QuickControlsRow, ChargeLimitValueText, 0, 1);
 
             ChargeLimitPlusButton = new Button { Content = "+" };
@@ -196,6 +201,10 @@ namespace ZenbeTro.Pages
 
             BatteryShift = new TranslateTransform();
             BatteryComponent = new ZenbeTro.CustomControls.Battery();
+            // The battery sets its own DataContext, so the limit binds to this page directly.
+            BatteryComponent.SetBinding(ZenbeTro.CustomControls.Battery.BatteryLimitProperty,
+                new Binding(nameof(BatteryChargeLimit)) { Source = this });
+            BatteryComponent.BatteryLimitSliderMoved += OnBatteryLimitSliderMoved;
             var batteryHealthItem = new MenuItem { Header = "Battery health" };
             batteryHealthItem.Click += OnBatteryHealthMenuItem_Click;
             var batteryDetailsItem = new MenuItem { Header = "Battery details" };
@@ -224,6 +233,7 @@ namespace ZenbeTro.Pages
             HardwareModeWarningDismissButton.Click += HardwareModeWarningDismissButton_Click;
             hardwareModeWarning = new Border
             {
+                Name = ControlCardSlots.HardwareWarning,
                 Visibility = Visibility.Collapsed,
                 Child = HardwareModeWarningDismissButton
             };
@@ -246,6 +256,7 @@ namespace ZenbeTro.Pages
             SchedulerNoticeOpenButton.Click += SchedulerNoticeOpen_Click;
 
             SchedulerInfoLabel = new TextBlock { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+            SchedulerInfoLabel.SetBinding(TextBlock.TextProperty, new Binding(nameof(SchedulerInfoText)) { Source = this });
             SchedulerInfoCloseButton = new Button { Content = "x" };
             SchedulerInfoCloseButton.Click += SchedulerInfoCloseButton_Click;
 
@@ -254,7 +265,8 @@ namespace ZenbeTro.Pages
             AddToGrid(schedulerInfoGrid, SchedulerNoticeOpenButton, 0, 0);
             AddToGrid(schedulerInfoGrid, SchedulerInfoLabel, 0, 1);
             AddToGrid(schedulerInfoGrid, SchedulerInfoCloseButton, 0, 2);
-            SchedulerInfoCard = new Border { Visibility = Visibility.Collapsed, Child = schedulerInfoGrid };
+            SchedulerInfoCard = new Border { Name = ControlCardSlots.SchedulerNotification, Visibility = Visibility.Collapsed, Child = schedulerInfoGrid };
+            SchedulerInfoCard.SetBinding(VisibilityProperty, new Binding(nameof(SchedulerSectionVisibility)) { Source = this });
             SchedulerInfoCard.IsVisibleChanged += SchedulerCard_IsVisibleChanged;
             CardsPanel.Children.Add(SchedulerInfoCard);
 
@@ -279,7 +291,7 @@ namespace ZenbeTro.Pages
             AddToGrid(schedulerResumeGrid, SchedulerResumeTextPanel, 0, 1);
             AddToGrid(schedulerResumeGrid, SchedulerResumeButton, 0, 2);
             AddToGrid(schedulerResumeGrid, SchedulerResumeDismissButton, 0, 3);
-            SchedulerResumeCard = new Border { Visibility = Visibility.Collapsed, Child = schedulerResumeGrid };
+            SchedulerResumeCard = new Border { Name = ControlCardSlots.SchedulerResume, Visibility = Visibility.Collapsed, Child = schedulerResumeGrid };
             SchedulerResumeCard.IsVisibleChanged += SchedulerCard_IsVisibleChanged;
             SchedulerResumeCard.SizeChanged += SchedulerResumeCard_SizeChanged;
             CardsPanel.Children.Add(SchedulerResumeCard);
@@ -313,7 +325,7 @@ namespace ZenbeTro.Pages
             AddToGrid(chargingStatusGrid, chargingStatusText, 0, 1);
             AddToGrid(chargingStatusGrid, ChargingStatusHistoryButton, 0, 2);
             AddToGrid(chargingStatusGrid, ChargingStatusScheduleArrow, 0, 3);
-            ChargingStatusCard = new Border { Focusable = true, Child = chargingStatusGrid };
+            ChargingStatusCard = new Border { Name = ControlCardSlots.Charging, Focusable = true, Child = chargingStatusGrid };
             ChargingStatusCard.MouseLeftButtonDown += ChargingStatusCard_MouseLeftButtonDown;
             ChargingStatusCard.MouseLeftButtonUp += ChargingStatusCard_MouseLeftButtonUp;
             ChargingStatusCard.MouseLeave += ChargingStatusCard_MouseLeave;
@@ -322,18 +334,19 @@ namespace ZenbeTro.Pages
 
             // Fleet and scheduler summary
             FleetCardStatus = new TextBlock();
-            FleetCard = new Button { HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = FleetCardStatus };
+            FleetCard = new Button { Name = ControlCardSlots.Fleet, HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = FleetCardStatus };
             FleetCard.Click += FleetCard_Click;
             CardsPanel.Children.Add(FleetCard);
 
             SchedulerSummaryText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            SchedulerSummaryCard = new Button { HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = SchedulerSummaryText };
+            SchedulerSummaryCard = new Button { Name = ControlCardSlots.SchedulerSummary, HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = SchedulerSummaryText };
             SchedulerSummaryCard.Click += SchedulerSummary_Click;
             CardsPanel.Children.Add(SchedulerSummaryCard);
 
             // Manual switch card
-            ManualSwitchBulb = new ImagesVector.ic_lightbulb_grey();
-            ManualSwitchLitBulb = new ImagesVector.ic_lightbulb_yellow { Visibility = Visibility.Collapsed };
+            // Light-bulb glyphs: grey while the output is off, yellow while it is on.
+            ManualSwitchBulb = new TextBlock { Text = "\uEA80", FontFamily = new FontFamily("Segoe MDL2 Assets"), Foreground = Brushes.Gray, VerticalAlignment = VerticalAlignment.Center };
+            ManualSwitchLitBulb = new TextBlock { Text = "\uEA80", FontFamily = new FontFamily("Segoe MDL2 Assets"), Foreground = Brushes.Gold, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
             var bulbHost = new Grid();
             bulbHost.Children.Add(ManualSwitchBulb);
             bulbHost.Children.Add(ManualSwitchLitBulb);
@@ -365,11 +378,11 @@ namespace ZenbeTro.Pages
             manualSwitchContent.Children.Add(ManualSwitchHeaderButton);
             manualSwitchContent.Children.Add(ManualSwitchPowerRow);
             manualSwitchContent.Children.Add(ManualSwitchMessageText);
-            manualSwitch = new Border { Child = manualSwitchContent };
+            manualSwitch = new Border { Name = ControlCardSlots.ManualSwitch, Child = manualSwitchContent };
             CardsPanel.Children.Add(manualSwitch);
 
             // Compact status tiles
-            CompactStatusRow = new Grid();
+            CompactStatusRow = new Grid { Name = ControlCardSlots.Compact };
             CompactGapColumn = new ColumnDefinition { Width = new GridLength(8) };
             CompactConnectionColumn = new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) };
             CompactStatusRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -455,6 +468,7 @@ namespace ZenbeTro.Pages
             AllowedChargeDropMinusButton = new Button { Content = "-" };
             AllowedChargeDropMinusButton.Click += AllowedChargeDropMinus_Click;
             AllowedChargeDropValueText = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Center };
+            AllowedChargeDropValueText.SetBinding(TextBlock.TextProperty, new Binding(nameof(AllowedChargeDrop)) { Source = this });
             AllowedChargeDropPlusButton = new Button { Content = "+" };
             AllowedChargeDropPlusButton.Click += AllowedChargeDropPlus_Click;
             AllowedChargeDropResetButton = new Button { Content = "Reset" };
@@ -468,6 +482,7 @@ namespace ZenbeTro.Pages
             AddToGrid(allowedChargeDropGrid, AllowedChargeDropResetButton, 0, 3);
             AllowedChargeDropControl = new Border
             {
+                Name = ControlCardSlots.AllowedCharge,
                 ContextMenu = allowedChargeDropMenu,
                 Child = allowedChargeDropGrid
             };
@@ -483,11 +498,12 @@ namespace ZenbeTro.Pages
             AddToGrid(passthroughGrid, PassthroughGlyph, 0, 0);
             AddToGrid(passthroughGrid, PassthroughSubtitleText, 0, 1);
             AddToGrid(passthroughGrid, PassthroughStatusPill, 0, 2);
-            carPlayMode = new Button { HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = passthroughGrid };
+            carPlayMode = new Button { Name = ControlCardSlots.Passthrough, HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = passthroughGrid };
             carPlayMode.Click += PassthroughCard_Click;
             CardsPanel.Children.Add(carPlayMode);
 
             DidYouKnowCard = new ControlDidYouKnowCard();
+            ControlCardsPanel.SetSpanBoth(DidYouKnowCard, true);
             CardsPanel.Children.Add(DidYouKnowCard);
 
             Content = root;

@@ -206,7 +206,7 @@ namespace ZenbeTro.Pages
             // resolve to StoredKnown yields an unavailable view.
             var read = settingsManager.ReadStoredDeviceProfile(address);
             var resolved = OfflineLocalProfilePolicy.ResolveOffline(
-                address, read.Status, profileGroupExists: true);
+                address, read.Status, deviceProfilesExist: true);
             if (resolved.Source != LocalProfileSource.StoredKnown)
             {
                 return UnavailableView(address);
@@ -258,7 +258,7 @@ namespace ZenbeTro.Pages
                     target.Address, disableDeviceCheck, allowedChargeDrop, null);
                 // Unchanged counts as success, so writing the same values again is not reported as
                 // a failure.
-                if (pending is LocalProfileWriteOutcome.Saved
+                if (pending is LocalProfileWriteOutcome.Changed
                     or LocalProfileWriteOutcome.Unchanged) return true;
 
                 LoggingHelper.Log(
@@ -270,7 +270,7 @@ namespace ZenbeTro.Pages
             {
                 var result = FreshDefaultsStore.SaveDeviceFields(
                     jsonSettingsManager, disableDeviceCheck, allowedChargeDrop);
-                if (result is LocalProfileWriteOutcome.Saved
+                if (result is LocalProfileWriteOutcome.Changed
                     or LocalProfileWriteOutcome.Unchanged) return true;
                 LoggingHelper.Log($"Offline settings not saved: {result}", nameof(OfflineLocalProfileAccess));
                 return false;

@@ -200,6 +200,17 @@ namespace ZenbeTro.Pages
             UpdateChargeLimitButtons();
         }
 
+        // The - and + buttons follow the ring's gate. Offline they stop at 5 and
+        // ChargeLimitMaximum; connected, a press at a bound still counts (it serves a
+        // manual-power prompt or releases the hardware limiter).
+        private void UpdateChargeLimitButtons()
+        {
+            var current = (int)BatteryChargeLimit;
+            var editable = IsMainChargeLimitEditable() && !manualLimitPromptPending;
+            ChargeLimitMinusButton.IsEnabled = editable && (IsDeviceConnected || current > 5);
+            ChargeLimitPlusButton.IsEnabled = editable && (IsDeviceConnected || current < ChargeLimitMaximum);
+        }
+
         // One limit edit. Steps merge into a burst that commits later; the first step
         // captures the profile it edits, the connected device and the manual-limit prompt.
         private void ApplyChargeLimitEdit(int target, bool fromSlider,
@@ -228,7 +239,7 @@ namespace ZenbeTro.Pages
             if (firstStep)
             {
                 pendingLimitTarget = view.Target;
-                pendingLimitDevice = view.Target.Source == LocalProfileSource.Connected
+                pendingLimitDevice = view.Target.Source == LocalProfileSource.Live
                     ? CurrentDeviceBinding() : (DeviceBinding?)null;
                 // A drag passes the prompt it captured at gesture start, which may be null.
                 // Capturing afresh here would read the state after the drag had already moved the
@@ -264,7 +275,7 @@ namespace ZenbeTro.Pages
             // The engine is recorded only for a connected profile. Offline gestures carry null, so
             // the later reference comparison only matches connected resumes.
             _limitGesture = new ChargeLimitGesture(view.Target,
-                view.Target.Source == LocalProfileSource.Connected ? App.ControlEngine : null,
+                view.Target.Source == LocalProfileSource.Live ? App.ControlEngine : null,
                 (int)BatteryChargeLimit);
         }
 
@@ -302,7 +313,7 @@ namespace ZenbeTro.Pages
 
             // Otherwise a connected gesture resumes the limit held by hardware mode, but only
             // on the same profile and the same engine the gesture started on.
-            if (edit.Target.Source == LocalProfileSource.Connected)
+            if (edit.Target.Source == LocalProfileSource.Live)
             {
                 if (ConnectedChargeLimitCommit.Capture() is { } resume
                     && resume.Target == edit.Target && ReferenceEquals(resume.Engine, edit.ConnectedEngine))
@@ -337,7 +348,7 @@ namespace ZenbeTro.Pages
             // A connected burst also needs the device binding promised at its first step. With no
             // binding it is always treated as stale, even if the profile target still matches.
             var stillOwned = OfflineLocalProfilePolicy.SameEditTarget(captured, current)
-                && (captured.Source != LocalProfileSource.Connected
+                && (captured.Source != LocalProfileSource.Live
                     || (device is DeviceBinding promised && IsSameActiveDevice(promised)));
             if (!stillOwned)
             {
@@ -356,7 +367,7 @@ namespace ZenbeTro.Pages
                 {
                     QueueManualLimitPrompt(settled);
                 }
-                else if (captured.Source == LocalProfileSource.Connected
+                else if (captured.Source == LocalProfileSource.Live
                     && ConnectedChargeLimitCommit.Capture() is { } resume && resume.Target == captured)
                 {
                     ConnectedChargeLimitCommit.ResumeFromHardwareMode(resume);
@@ -365,7 +376,7 @@ namespace ZenbeTro.Pages
             }
             // Live and offline commits have separate gates. Offline writes are checked against
             // both the captured and the current target.
-            var result = captured.Source == LocalProfileSource.Connected
+            var result = captured.Source == LocalProfileSource.Live
                 ? CommitLiveChargeLimit(burst, captured, prompt)
                 : CommitOfflineChargeLimit(captured, current, burst.End);
             UpdateAllowedChargeDropButtons();
@@ -423,7 +434,7 @@ namespace ZenbeTro.Pages
             var outcome = captured.Source == LocalProfileSource.FreshDefaults
                 ? OfflineLocalProfileAdoption.SaveFreshDefaultChargeLimit(App.JsonSettingsManager, captured, current, limit)
                 : settingsManager.SaveOfflineChargeLimit(captured, current, limit, DateTime.Now);
-            if (outcome == LocalProfileWriteOutcome.Saved)
+            if (outcome == LocalProfileWriteOutcome.Changed)
             {
                 // A saved limit clears Fleet's stop marker for this device.
                 FleetController.ClearStopForDevice(captured.Address);
