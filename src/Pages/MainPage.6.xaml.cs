@@ -345,8 +345,8 @@ namespace ZenbeTro.Pages
 
             // Manual switch card
             // Light-bulb glyphs: grey while the output is off, yellow while it is on.
-            ManualSwitchBulb = new TextBlock { Text = "\uEA80", FontFamily = new FontFamily("Segoe MDL2 Assets"), Foreground = Brushes.Gray, VerticalAlignment = VerticalAlignment.Center };
-            ManualSwitchLitBulb = new TextBlock { Text = "\uEA80", FontFamily = new FontFamily("Segoe MDL2 Assets"), Foreground = Brushes.Gold, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
+            ManualSwitchBulb = new TextBlock { Text = "\uE82F", FontFamily = new FontFamily("Segoe MDL2 Assets"), Foreground = Brushes.Gray, VerticalAlignment = VerticalAlignment.Center };
+            ManualSwitchLitBulb = new TextBlock { Text = "\uE82F", FontFamily = new FontFamily("Segoe MDL2 Assets"), Foreground = Brushes.Gold, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
             var bulbHost = new Grid();
             bulbHost.Children.Add(ManualSwitchBulb);
             bulbHost.Children.Add(ManualSwitchLitBulb);
