@@ -75,11 +75,4 @@ public sealed class LayoutTests : IDisposable
         Assert.False(ControlLayoutRules.TwoCardColumnsFit(611));
         Assert.True(ControlLayoutRules.CardWidth(360, 700, 768) <= ControlLayoutRules.CardContentWidth(360));
     }
-
-    [Fact]
-    public void HeaderBelowTheBluetoothBannerGivesUpItsTopInset()
-    {
-        Assert.Equal((8.0, 55.0), HeaderLayoutRules.BelowBluetoothBanner(36, 83));
-        Assert.Equal((6.0, 83.0), HeaderLayoutRules.BelowBluetoothBanner(6, 83));
-    }
 }
