@@ -197,8 +197,8 @@ namespace ZenbeTro.Services.Firmware
         /// When <paramref name="reply"/> is given, the answer is only stored while that reply
         /// is still the newest and the same device is still connected.
         /// </summary>
-        public async Task<OtaServer.Release> CheckAsync(string mac, OadInfo info, bool notify,
-                                                        CancellationToken ct, long? reply = null)
+        public async Task<OtaServer.Release> CheckAsync(string mac, OadInfo info, bool notify = false,
+                                                        CancellationToken ct = default, long? reply = null)
         {
             if (info.Product == null)
                 throw new OadException(OadErrorKind.Protocol, "Unknown Sysanix product in firmware information");

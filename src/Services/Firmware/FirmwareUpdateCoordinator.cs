@@ -50,7 +50,7 @@ namespace ZenbeTro.Services.Firmware
                 {
                     App.ScanManager?.DisableScan();
                     if (App.BLEScanEngine?.IsScanning == true) App.BLEScanEngine.StopScan();
-                    await App.DisconnectFromDeviceAsync(clearDevices: false);
+                    await App.DisconnectFromDeviceAsync(resumeScanning: false);
                 });
             }
             catch (Exception)
@@ -117,7 +117,7 @@ namespace ZenbeTro.Services.Firmware
                             continue;
                         var known = new MyScanResult("Sysanix Laptops", address, -50, Array.Empty<byte>(),
                                                      new List<Guid>());
-                        if (await App.CreateControlEngineAsync(known, default, userInitiated: false)
+                        if (await App.CreateControlEngineAsync(known, default)
                             && App.BluetoothEngine?.IsConnected == true)
                         {
                             FirmwareUpdateChecker.Log("update: reconnected to the Sysanix");

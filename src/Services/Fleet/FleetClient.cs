@@ -26,6 +26,8 @@ internal sealed partial class FleetClient : IDisposable
 
     internal FleetClient() : this(FleetEndpoints.Production) { }
 
+    internal FleetClient(Uri api) : this(new HttpClient { BaseAddress = api }, DefaultFolder) { }
+
     internal FleetClient(HttpClient http, string folder, IFleetLinkProtection? protection = null)
     {
         this.http = http;

@@ -127,7 +127,7 @@ internal sealed class FleetController : IDisposable
     {
         if (disposed || lifetime.IsCancellationRequested) return false;
         bool replacing = session.IsLinked;
-        if (!await session.PairAsync(proposal.Token, lifetime.Token, proposal.Destination, required: true))
+        if (!await session.PairAsync(proposal.Token, lifetime.Token, proposal.Destination, replace: true))
             return false;
 
         LinkChanged?.Invoke();
@@ -617,7 +617,7 @@ internal sealed class FleetController : IDisposable
 
         if (limit is not null && engine.HardwareLimiterActiveReport == true)
         {
-            await engine.ExitHardwareLimiterForExplicitLimitAsync("Fleet", canApply: canApply);
+            await engine.ExitHardwareLimiterForExplicitLimitAsync("Fleet", requestStillApplies: canApply);
             // The engine's report must say plainly that the limiter is off. A null report counts
             // as still active, so the command stays pending and is retried.
             if (engine.HardwareLimiterActiveReport != false) return false;
@@ -680,7 +680,7 @@ internal sealed class FleetController : IDisposable
     // engine act on the new settings.
     private async Task ApplyLocalChange(ControlEngine engine, bool bufferedChanged)
     {
-        App.SchedulerEngine?.CheckScheduler(force: false, schedulerChange: true, source: "Fleet");
+        App.SchedulerEngine?.CheckScheduler(forcedStart: false, updated: true, origin: "Fleet");
         Changed?.Invoke();
         if (bufferedChanged) await engine.ApplyBufferedDischargeSetting();
         else await engine.TakeChargeAction("Fleet");

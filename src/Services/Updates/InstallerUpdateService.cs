@@ -26,6 +26,12 @@ namespace ZenbeTro.Services.Updates
         private readonly HttpClient http;
         private readonly Uri manifestUri;
 
+        /// <summary>
+        /// The handler follows no redirects: GetInstaller follows them itself and rechecks each hop.
+        /// </summary>
+        internal InstallerUpdateService()
+            : this(new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }), new Uri(Constants.UpdateManifestUrl)) { }
+
         internal InstallerUpdateService(HttpClient http, Uri manifestUri) { this.http = http; this.manifestUri = manifestUri; }
 
         internal async Task<UpdateCheckResult> CheckAsync(CancellationToken cancellation)

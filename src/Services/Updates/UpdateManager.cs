@@ -367,8 +367,8 @@ internal sealed class UpdateManager : IDisposable, IAppUpdateSource
             using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Windows could not launch Setup.");
             // The target version is saved before shutdown so the next start can report success or
             // failure in RestoreInstallationStatus.
-            App.JsonSettingsManager?.TrySetSettings((PendingInstalledVersionPath, version.LatestVersion.ToString()),
-                ("Updates.InstallerRelaunchPending", true));
+            App.JsonSettingsManager?.TrySetSettings(new (string path, object value)[] { (PendingInstalledVersionPath, version.LatestVersion.ToString()),
+                ("Updates.InstallerRelaunchPending", true) });
             // Cleared so Dispose during shutdown does not delete the installer that is now
             // running.
             installer = null;
