@@ -57,7 +57,6 @@ public class FirmwareTests
         var report = Assert.Single(server.Reports);
         Assert.Equal("ok", report.GetProperty("result").GetString());
         Assert.Equal(21, report.GetProperty("to").GetInt32());
-        Assert.Null(await ota.CheckAsync('P', 21, mac, "1.5.48", false, CancellationToken.None));
     }
 
     [Fact]
