@@ -223,12 +223,8 @@ public sealed class OtaCharger : IDisposable
         if (incoming is null || payload.Length != 18) return false;
         var index = U16(payload, 0);
         var count = incoming.Length / 16;
-        if (index != nextBlock)
-        {
-            // Out of turn: ask again for the block it wants.
-            notify(ImgBlock, [(byte)(nextBlock & 0xFF), (byte)(nextBlock >> 8)]);
-            return false;
-        }
+        // A block out of turn is dropped; the host hears nothing until it sends the one asked for.
+        if (index != nextBlock) return false;
         Array.Copy(payload, 2, incoming, index * 16, 16);
         blocksTaken++;
         nextBlock++;

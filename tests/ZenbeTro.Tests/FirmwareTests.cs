@@ -13,7 +13,7 @@ public class FirmwareTests
     {
         Connect = TimeSpan.FromSeconds(5),
         Reply = TimeSpan.FromSeconds(5),
-        Block = TimeSpan.FromSeconds(5),
+        Block = TimeSpan.FromSeconds(2),
         Restart = TimeSpan.FromSeconds(10),
         ReconnectPause = TimeSpan.FromMilliseconds(50),
         Settle = TimeSpan.Zero,
