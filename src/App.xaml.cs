@@ -299,9 +299,9 @@ namespace ZenbeTro
 
                 // Load settings and initialize engine
                 LoggingHelper.Log("Loading ControlEngine data...");
-                // Auto-threshold is applied only to automatic attaches. A manual selection keeps
-                // the seeded or stored thresholds.
-                await attemptEngine.LoadData(attemptToken, useAutoThresholdForNewDevice: !requireExactLink, newDeviceSeed: newDeviceSeed);
+                // Only an automatic attach may reconnect a dropped link while loading. A manual
+                // selection needs its exact link.
+                await attemptEngine.LoadData(attemptToken, allowRecoveryReconnect: !requireExactLink, newProfileSeed: newDeviceSeed);
                 LoggingHelper.Log("ControlEngine.LoadData() completed");
                 // This is the first of up to three ownership checks. Each check repeats the full
                 // verdict, because every await before it can let the engine be replaced, disposed
@@ -376,17 +376,17 @@ namespace ZenbeTro
         private static bool ConfirmAttached(ControlEngine attempt, MyScanResult device, bool requireExactLink, CancellationToken cancellationToken, string stage)
         {
             // The verdict combines current-engine identity, disposal, cancellation and, for exact
-            // attaches, a live link to the requested address. Anything other than Confirmed
+            // attaches, a live link to the requested address. Anything other than Ready
             // rejects the stage; the verdict name is logged.
             var verdict = Engines.ControlEngineAttachCheck.Evaluate(
-                engineIsCurrent: ReferenceEquals(ControlEngine, attempt),
+                isCurrentEngine: ReferenceEquals(ControlEngine, attempt),
                 engineDisposed: attempt.ControlEngineDisposed,
-                cancellationRequested: cancellationToken.IsCancellationRequested,
+                cancelled: cancellationToken.IsCancellationRequested,
                 requireExactLink: requireExactLink,
-                bluetoothConnected: BluetoothEngine?.IsConnected ?? false,
-                currentBluetoothAddress: (ulong)(BluetoothEngine?.currentDeviceAddress ?? 0),
-                requestedAddress: device.deviceAddress);
-            if (verdict == Engines.ControlEngineAttachVerdict.Confirmed)
+                bleConnected: BluetoothEngine?.IsConnected ?? false,
+                linkedAddress: (ulong)(BluetoothEngine?.currentDeviceAddress ?? 0),
+                targetAddress: device.deviceAddress);
+            if (verdict == Engines.ControlEngineAttachVerdict.Ready)
                 return true;
 
             ZenbeTro.Helpers.LoggingHelper.Log($"ControlEngine attach not confirmed {stage}: {verdict}");
@@ -1020,9 +1020,6 @@ namespace ZenbeTro
                     return;
                 }
 
-                // Only show the main window after confirming single instance
-                this.StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
-
                 FleetPairRelay.ApplyMachinePolicy();
                 FleetPairRelay.StartListening();
 
@@ -1162,6 +1159,9 @@ namespace ZenbeTro
             try
             {
                 LogEarlyMessage("App constructor starting...");
+
+                // Serilog is configured before anything else logs through it.
+                _ = LoggerManager.Instance;
 
                 // Initialize Sentry before anything else
                 InitializeSentry();
@@ -1523,6 +1523,9 @@ namespace ZenbeTro
                     SchedulerStatusMessageHandler = new SchedulerStatusMessageHandler();
                     SettingsManager = new SettingsManager();
                     JsonSettingsManager = new JsonSettingsManager();
+                    // The logger was built before the settings existed, so the stored choice is
+                    // applied now.
+                    LoggerManager.FileLoggingEnabled = JsonSettingsManager.Settings?.FileLoggingEnabled ?? true;
                     // The migration runs right after the settings managers are created, before any
                     // engine reads settings.
                     ZenbeTro.Engines.Passthrough.HalfPowerMigrationRunner.RunOnLoad(JsonSettingsManager, SettingsManager);
@@ -1718,6 +1721,10 @@ namespace ZenbeTro
                     bluetoothStateTimer.Tick += (_, _) => _ = RefreshBluetoothStateAsync();
                     bluetoothStateTimer.Start();
                 }
+
+                // The main window comes after the engines it subscribes to and hands to its pages,
+                // and before the reconnect, whose hand-off navigates it.
+                new MainWindow().Show();
 
                 // Attempt to reconnect to last device if available
                 if (BluetoothEngine != null && BluetoothState == BluetoothAvailability.Ready)
@@ -1983,7 +1990,7 @@ namespace ZenbeTro
             try
             {
                 // Use Windows API to find a window belonging to the existing instance of the application.
-                IntPtr hWnd = FindWindow(null, "Sysanix for Windows");
+                IntPtr hWnd = FindWindow(null, "Sysanix");
 
                 // Unminimize and activate the window.
                 ShowWindow(hWnd, SW_SHOWNORMAL);
