@@ -62,6 +62,19 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void TheDialShowsTheProfilesLimitOrTheFreshInstallOneAndNothingWhenUnavailable()
+    {
+        Assert.Equal(70, MainChargeLimitPolicy.DisplayFor(LocalProfileSource.StoredKnown, 70, null));
+        Assert.Equal(70, MainChargeLimitPolicy.DisplayFor(LocalProfileSource.Live, 70, null));
+        Assert.Null(MainChargeLimitPolicy.DisplayFor(LocalProfileSource.StoredKnown, 140, null));
+        Assert.Equal(MainChargeLimitPolicy.FreshInstallLimit, MainChargeLimitPolicy.DisplayFor(LocalProfileSource.FreshDefaults, 70, 140));
+        Assert.Null(MainChargeLimitPolicy.DisplayFor(LocalProfileSource.Unavailable, 70, 80));
+        Assert.False(MainChargeLimitPolicy.IsEditable(LocalProfileSource.Unavailable));
+        Assert.True(MainChargeLimitPolicy.IsButtonTarget(3, 4));
+        Assert.False(MainChargeLimitPolicy.IsButtonTarget(4, 3));
+    }
+
+    [Fact]
     public void ALimitBelowTheNextTopUpBecomesThatRowsBaseLimit()
     {
         var manager = DeviceOnDisk(s => s.WeekScheduleArray[3].Add(
