@@ -71,20 +71,20 @@ public class PowerModeTests
     }
 
     [Fact]
-    public void PendingHalfPdResumeWritesHalfPowerBeforePdmo2AndStopsAtARefusedWrite()
+    public async Task PendingHalfPdResumeWritesHalfPowerBeforePdmo2AndStopsAtARefusedWrite()
     {
         var plan = new PendingResumePlan(PowerMode.HalfPD, LivePdSupply: true, KnownCapableLaptop: false,
             SendPdmo1ForBasic: false, Laptop: true, Firmware: 20, HalfPowerOnly: false, HalfPowerActive: false,
             PassthroughResume: new[] { "AT+PIO21" });
         var sent = new List<string>();
 
-        var outcome = PendingPowerModeResume.RunAsync(plan, c => { sent.Add(c); return Task.FromResult(true); },
-            () => Task.FromResult<PowerMode?>(null)).Result;
+        var outcome = await PendingPowerModeResume.RunAsync(plan, c => { sent.Add(c); return Task.FromResult(true); },
+            () => Task.FromResult<PowerMode?>(null));
         Assert.Equal(new PendingResumeOutcome(true, PowerMode.HalfPD), outcome);
         Assert.Equal(new[] { "AT+HALF1", "AT+PIO21", "AT+PDMO2" }, sent);
 
-        var refused = PendingPowerModeResume.RunAsync(plan, c => Task.FromResult(c != "AT+PIO21"),
-            () => Task.FromResult<PowerMode?>(null)).Result;
+        var refused = await PendingPowerModeResume.RunAsync(plan, c => Task.FromResult(c != "AT+PIO21"),
+            () => Task.FromResult<PowerMode?>(null));
         Assert.False(refused.Proceed);
     }
 
