@@ -123,8 +123,8 @@ namespace ZenbeTro
         /// saved only for the still-assigned device; a latched verdict sends the pause
         /// commands while charging is intentionally paused.
         /// </remarks>
-        private async System.Threading.Tasks.Task VerifySmartPassthroughAsync(long owner,
-                                                                              PassthroughPolicy.VerificationTicket ticket)
+        private async System.Threading.Tasks.Task CompleteTrickleVerificationAsync(PassthroughPolicy.VerificationTicket ticket,
+                                                                                   long owner)
         {
             try
             {

@@ -45,7 +45,7 @@ namespace ZenbeTro
                 // tied to this exact link even if a later reconnect replaces it.
                 var address = connection.currentDeviceAddress;
                 var generation = connection.ConnectionGeneration;
-                connection.SetWatchdogTimer();
+                connection.SetWatchdogTimer(true);
                 RefreshChargingStatus();
                 // A sleep plan programmed for this address is cleared first, and timer mode is
                 // switched off, before any charge decision is sent to the device.
@@ -64,7 +64,8 @@ namespace ZenbeTro
                 await QueryFleetDeviceInfo(
                     connection,
                     address,
-                    generation);
+                    generation,
+                    false);
             }
             else if (result == SilentReconnectResult.Failed)
             {
