@@ -836,7 +836,7 @@ namespace ZenbeTro
                 ShowTrayNotification("Update for your Sysanix",
                     Services.Firmware.OtaText.NotificationText(r.Version),
                     () => FirmwareUpdateWindow.Present())));
-            checker.InterruptedUpdateFound += () => Dispatcher.BeginInvoke(new Action(() => FirmwareUpdateWindow.Present(automatic: true)));
+            checker.InterruptedUpdateFound += () => Dispatcher.BeginInvoke(new Action(() => FirmwareUpdateWindow.Present()));
 
             // Look for an interrupted update whenever the window is activated,
             // and once more shortly after launch.
