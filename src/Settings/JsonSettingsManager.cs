@@ -470,7 +470,7 @@ namespace ZenbeTro.Settings
                 var baseline = ReadFleetDeviceInfo(address);
                 return TrySetSettings(new[]
                 {
-                    ("KnownDeviceHistory", (object)new Dictionary<ulong, DateTimeOffset?> { [address] = connectedAt }),
+                    ("KnownDeviceHistory", (object)new Dictionary<ulong, DateTimeOffset?>(Settings.KnownDeviceHistory ?? new()) { [address] = connectedAt }),
                     ("LastManagedDeviceAddress", address),
                     ("LastManagedFleetDeviceInfo", baseline)
                 });

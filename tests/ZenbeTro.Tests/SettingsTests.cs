@@ -8,8 +8,8 @@ using ScheduleRow = ZenbeTro.DeviceSettingsStructure.ScheduleTimeStructure;
 namespace ZenbeTro.Tests;
 
 /// <summary>
-/// Jobs 5, 7, 8 and 13: the charge limit written offline, the allowed drop, the saved week and
-/// the hardware-mode settings, each on a temp folder.
+/// Jobs 5, 7, 8, 13 and 24: the charge limit written offline, the allowed drop, the saved week,
+/// the hardware-mode settings and the settings page's values, each on a temp folder.
 /// </summary>
 public sealed class SettingsTests : IDisposable
 {
@@ -164,6 +164,29 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal(5.5, reloaded.LowPowerThreshold);
         Assert.Equal(25, reloaded.SmartModePercentage);
         Assert.Equal(2, reloaded.HardwareLimiterMode);
+    }
+
+    [Fact]
+    public void SettingsPageValuesAreSavedAndReadBack()
+    {
+        var manager = new JsonSettingsManager(folder);
+
+        Assert.True(manager.TrySetSetting("ScanTimeoutSeconds", 25));
+        Assert.True(manager.TrySetSetting("EnablePowerRampUp", false));
+
+        var reloaded = new JsonSettingsManager(folder).Settings;
+        Assert.Equal(25, reloaded.ScanTimeoutSeconds);
+        Assert.False(reloaded.EnablePowerRampUp);
+    }
+
+    [Fact]
+    public void AFailedWriteLeavesTheSettingsInMemoryAsTheyWere()
+    {
+        Directory.CreateDirectory(Path.Combine(folder, "appsettings.json"));
+        var manager = new JsonSettingsManager(folder);
+
+        Assert.False(manager.TrySetSetting("ScanTimeoutSeconds", 25));
+        Assert.Equal(10, manager.Settings.ScanTimeoutSeconds);
     }
 
     [Fact]
