@@ -30,7 +30,7 @@ namespace ZenbeTro {
         private Stopwatch? _connectionStopwatch;
 
         // Timing constants
-        private const int FIRST_CONNECTION_TIMEOUT_MS = 12000;
+        internal const int FIRST_CONNECTION_TIMEOUT_MS = 12000;
         private const int CONNECTION_TIMEOUT_MS = 5000;
         private const int PHASE_TIMEOUT_MS = 8000;
         private const int POWER_UP_TIMEOUT_MS = 40000;

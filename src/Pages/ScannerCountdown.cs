@@ -5,11 +5,11 @@ namespace ZenbeTro.Pages
     /// <summary>
     /// The scanner's auto-connect countdown: a deadline that starts when the automatic phase
     /// (testing / connecting) begins and is dropped when it ends. The window is the checker's
-    /// first-connection timeout (SysanixDeviceChecker FIRST_CONNECTION_TIMEOUT_MS).
+    /// first-connection timeout.
     /// </summary>
     internal sealed class ScannerCountdown
     {
-        internal static readonly TimeSpan Window = TimeSpan.FromMilliseconds(12000);
+        internal static readonly TimeSpan Window = TimeSpan.FromMilliseconds(SysanixDeviceChecker.FIRST_CONNECTION_TIMEOUT_MS);
 
         private DateTime? deadlineUtc;
 
