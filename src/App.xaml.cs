@@ -308,6 +308,8 @@ namespace ZenbeTro
                 // or cancelled, or let the link move to another address.
                 if (!ConfirmAttached(attemptEngine, connectedDevice, requireExactLink, attemptToken, "after initialization"))
                     return false;
+                // The charger details page takes the attached charger from here, however it was connected.
+                vs.CurrentDeviceAddress = connectedDevice.deviceAddress;
 
                 LoggingHelper.Log("Starting ControlEngine...");
                 attemptEngine.Start();

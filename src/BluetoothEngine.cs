@@ -86,6 +86,7 @@ namespace ZenbeTro
         private Timer? watchdogTimer;
         private Timer? statConfirmationTimer;
         private long statDeadlineArmedUnder;
+        private long statDeadlineLink;
         private CancellationTokenSource? watchdogTimerCancellationTokenSource;
         private CancellationTokenSource? silentReconnectCancellationTokenSource;
         private readonly StatResponseDeadline statResponseDeadline = new StatResponseDeadline(
@@ -1322,9 +1323,9 @@ namespace ZenbeTro
 
                 var link = activeLink;
                 var device = selectedDevice;
-                // The timer may belong to an earlier link. Only the link whose generation armed
-                // the deadline is treated as lost.
-                if (link == null || device == null || link.Generation != statDeadlineArmedUnder)
+                // The timer may belong to an earlier link. Only the link the poll went out on is
+                // treated as lost.
+                if (link == null || device == null || link.Generation != statDeadlineLink)
                     return;
 
                 // Each send is gated on the same link and device still being installed. Send
@@ -1355,11 +1356,12 @@ namespace ZenbeTro
             }
         }
 
-        private void StartStatConfirmation(long armedUnder)
+        private void StartStatConfirmation(long armedUnder, long link)
         {
-            // The generation is stored before Start so Elapsed compares against the poll that
-            // armed it. Stop and reset give every poll the full deadline.
+            // The generations are stored before Start so Elapsed compares against the poll that
+            // armed it and the link it went out on. Stop and reset give every poll the full deadline.
             statDeadlineArmedUnder = armedUnder;
+            statDeadlineLink = link;
             statConfirmationTimer!.Stop();
             statConfirmationTimer.Interval = BleHeartbeatPolicy.ResponseDeadline.TotalMilliseconds;
             statConfirmationTimer.Start();
@@ -1551,7 +1553,7 @@ namespace ZenbeTro
                         if (pollArmedUnder.HasValue)
                         {
                             armedUnder = pollArmedUnder;
-                            StartStatConfirmation(pollArmedUnder.Value);
+                            StartStatConfirmation(pollArmedUnder.Value, queuedOnLink);
                         }
                         return true;
                     },
@@ -1944,6 +1946,10 @@ namespace ZenbeTro
                  .ToArray()
             ).Replace('-', ':');
         }
+
+        /// <summary>Reads back an address that <see cref="MacToHex"/> printed, its bytes low first.</summary>
+        public static bool TryParseMac(string text, out ulong address) =>
+            ulong.TryParse(string.Concat(text.Split(':', '-').Reverse()), System.Globalization.NumberStyles.HexNumber, null, out address);
 
         /** NotifyPropertyChanged(propName) */
         public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;

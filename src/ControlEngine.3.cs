@@ -391,7 +391,7 @@ namespace ZenbeTro
                 try
                 {
                     // Prevent computer from sleeping when lid is closed if enabled
-                    if (vars.settings.PreventSleepOnLidClosed)
+                    if (ZenbeTro.Settings.Settings.Default.PreventSleepOnLidClosed)
                     {
                         SleepPreventer.PreventSleep();
                     }
@@ -674,10 +674,12 @@ namespace ZenbeTro
                 connection.IsLaptopService,
                 mode => RestoreBufferedLaptopHoldAsync(connection, mode, ownership, token, address, generation));
         }
-        private Task<bool> RestoreBufferedLaptopHoldAsync(BluetoothEngine connection, string command, long ownership,
-                                                          CancellationToken token, ulong address, long generation)
+        private async Task<bool> RestoreBufferedLaptopHoldAsync(BluetoothEngine connection, string command, long ownership,
+                                                                CancellationToken token, ulong address, long generation)
         {
-            return SendPowerModeStepAsync(connection, command, token, ownership, new PowerModeTarget(address, generation));
+            // Sent on the owned path the pause itself uses, and only while the captured link is live.
+            return PowerModeHandoffRules.MayRestoreBufferedHold(new PowerModeTarget(address, generation), LivePowerModeLink(), AutomaticMayWrite(ownership))
+                && await SendOwnedAsync(connection, command, token, ownership);
         }
         /// <summary>
         /// Builds the status text from one consistent snapshot. It is published only if the link is

@@ -908,9 +908,6 @@ namespace ZenbeTro
         private void Ble_OnSysanixConnectionChanged(object? sender, string sysanixDescription, bool isConnected )
         {
             _deviceScannerStatusHandler.SetScannerStatusMessage($"{sysanixDescription}");
-            // A link that drops without an intended disconnect is a lost connection.
-            if (!isConnected && !vars.intendedDisconnect)
-                ConnectionLost?.Invoke(this, EventArgs.Empty);
         }
         /// <summary>
         /// Connect to the device from a scan result

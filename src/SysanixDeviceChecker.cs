@@ -43,7 +43,7 @@ namespace ZenbeTro {
 
         public bool TestingPDPowerDrop { get; set; }
 
-        /// <summary>Address of the most recent device that <see cref="Connect"/> connected to.</summary>
+        /// <summary>Address of the most recent device that <see cref="Connect"/> or the automatic run linked to.</summary>
         public ulong LastSuccessfulConnectedAddress { get; private set; }
 
         private readonly VariablesSingleton vars = VariablesSingleton.Instance;
@@ -227,6 +227,8 @@ namespace ZenbeTro {
                     continue;
                 }
 
+                // Recorded as Connect records it: once the link is up, before the physical test.
+                RecordConnectedAddress(device.deviceAddress);
                 listenerCallback?.OnDeviceConnected(device);
                 if (await TestPhysicalConnectionAsync()) {
                     return await ConfirmConnectionAsync(device);
@@ -555,11 +557,7 @@ namespace ZenbeTro {
                 // The address is saved as soon as the Bluetooth link is up, before the physical
                 // test, so a device that then fails the test is still stored as the last connected
                 // device.
-                LastSuccessfulConnectedAddress = scanResult.deviceAddress;
-                vars.CurrentDeviceAddress = scanResult.deviceAddress;
-                vars.GeneralSettings.LastConnectedDeviceAddress = scanResult.deviceAddress;
-                App.SettingsManager?.SaveSettings(vars.GeneralSettings);
-                LoggingHelper.Log($"Saved MAC address {scanResult.deviceAddress:X12} to GeneralSettings and persisted to disk");
+                RecordConnectedAddress(scanResult.deviceAddress);
 
                 // A cancellation that arrives during the connect is honoured by dropping the link
                 // at once rather than sending power commands.
@@ -607,6 +605,14 @@ namespace ZenbeTro {
                 // carries over into the next Connect call.
                 TestingPDPowerDrop = false;
             }
+        }
+
+        private void RecordConnectedAddress(ulong address) {
+            LastSuccessfulConnectedAddress = address;
+            vars.CurrentDeviceAddress = address;
+            vars.GeneralSettings.LastConnectedDeviceAddress = address;
+            App.SettingsManager?.SaveSettings(vars.GeneralSettings);
+            LoggingHelper.Log($"Saved MAC address {address:X12} to GeneralSettings and persisted to disk");
         }
 
         private async Task<bool> CheckPhysicalConnection(CancellationToken cancellationToken) {

@@ -49,6 +49,12 @@ internal static class PowerModeHandoffRules
     internal static bool MayWriteAutomatic(PowerModeTarget target, PowerModeLinkState live, bool ownershipCurrent, bool deliberatelyPaused) => ownershipCurrent && !deliberatelyPaused &&MayWrite(target, live);
 
     /// <summary>
+    /// The buffered-hold restore after a limit stop belongs to that deliberate pause, so only ownership and the
+    /// captured link decide it.
+    /// </summary>
+    internal static bool MayRestoreBufferedHold(PowerModeTarget captured, PowerModeLinkState live, bool ownershipCurrent) => ownershipCurrent && MayWrite(captured, live);
+
+    /// <summary>
     /// Recording an automatically applied mode additionally requires that policy ownership is still current.
     /// </summary>
     internal static bool MayRecordAutomaticApplied(bool allWritten, PowerModeTarget target, PowerModeLinkState live,

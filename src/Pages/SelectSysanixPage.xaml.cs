@@ -686,9 +686,9 @@ namespace ZenbeTro.Pages
             try
             {
                 // Remove device from global array
-                // Convert hex string back to ulong for removal
+                // Convert the address BluetoothEngine.MacToHex printed back to ulong for removal
                 string cleanHex = deviceAddress.Replace(":", "").Replace("-", "").ToUpper();
-                if (ulong.TryParse(cleanHex, System.Globalization.NumberStyles.HexNumber, null, out ulong addressValue))
+                if (BluetoothEngine.TryParseMac(deviceAddress, out ulong addressValue))
                 {
                     vars.RemoveDeviceFromGlobalResults(addressValue);
                     LoggingHelper.Log($"Removed device {deviceAddress} (0x{addressValue:X12}) from global scan results");

@@ -3,10 +3,12 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Win32;
 using ZenbeTro.Dialogs;
 using ZenbeTro.Engines;
 using ZenbeTro.Helpers;
 using ZenbeTro.Services.Firmware;
+using ZenbeTro.Services.Layout;
 using ZenbeTro.Settings.Structures;
 
 namespace ZenbeTro.Pages
@@ -55,7 +57,19 @@ namespace ZenbeTro.Pages
             MainWindow.FirmwareBadgeChanged += OnFirmwareBadgeChanged;
             ShowFirmwareBadge(FirmwareUpdateChecker.Instance.PendingVersion());
             RefreshDeviceRows();
+            LandscapeToggle.IsChecked = LandscapeWindowSync.Preference.IsEnabled;
+            foreach (ComboBoxItem item in AppearanceBox.Items)
+                if ((string)item.Tag == ShellThemeHelper.Appearance) AppearanceBox.SelectedItem = item;
         }
+
+        private void AppearanceBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (AppearanceBox.SelectedItem is ComboBoxItem { Tag: string mode })
+                ShellThemeHelper.SetAppearance(mode);
+        }
+
+        private void LandscapeToggle_Click(object sender, RoutedEventArgs e) =>
+            LandscapeWindowSync.SetEnabledByUser(LandscapeToggle.IsChecked == true);
 
         private void SettingsPage_Unloaded(object sender, RoutedEventArgs e)
         {
@@ -92,6 +106,9 @@ namespace ZenbeTro.Pages
             {
                 switch (e.PropertyName)
                 {
+                    case nameof(SettingsBinding.StartWithWindows):
+                        SetStartWithWindows(_binding.StartWithWindows);
+                        break;
                     case nameof(SettingsBinding.ScanTimeoutSeconds):
                         App.JsonSettingsManager?.TrySetSetting(nameof(SettingsBinding.ScanTimeoutSeconds), _binding.ScanTimeoutSeconds);
                         break;
@@ -107,6 +124,19 @@ namespace ZenbeTro.Pages
             {
                 LoggingHelper.Log($"Settings: could not apply {e.PropertyName}: {ex.Message}");
             }
+        }
+
+        /// <summary>
+        /// Registers the running program in the current user's Windows start (the Run key), or
+        /// removes it.
+        /// </summary>
+        private static void SetStartWithWindows(bool enabled)
+        {
+            using var run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+            if (enabled)
+                run.SetValue("ZenbeTro", '"' + Environment.ProcessPath + '"');
+            else
+                run.DeleteValue("ZenbeTro", throwOnMissingValue: false);
         }
 
         /// <summary>

@@ -19,6 +19,17 @@ public class ChargeControlTests
     }
 
     [Fact]
+    public void TheBufferedHoldIsRestoredDuringItsPauseOnlyOnTheCapturedLink()
+    {
+        var captured = new PowerModeTarget(0xABC, 7);
+        var live = new PowerModeLinkState(0xABC, 7, true);
+
+        Assert.True(PowerModeHandoffRules.MayRestoreBufferedHold(captured, live, ownershipCurrent: true));
+        Assert.False(PowerModeHandoffRules.MayRestoreBufferedHold(captured, live with { Link = 8 }, ownershipCurrent: true));
+        Assert.False(PowerModeHandoffRules.MayRestoreBufferedHold(captured, live, ownershipCurrent: false));
+    }
+
+    [Fact]
     public void RechargeStartsOnlyBelowLimitLessAllowedDrop()
     {
         var atRestartLevel = DesktopChargingPolicy.DecideCharge(75, false, false, false, 80, 5, 2);

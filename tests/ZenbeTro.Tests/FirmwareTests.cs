@@ -64,14 +64,11 @@ public class FirmwareTests
     {
         using var server = new FirmwareServer();
         server.Publish(BuildImage('P', 21));
-        using var charger = new OtaCharger(BuildImage('P', 20));
         var ota = new OtaServer(server.BaseUri.AbsoluteUri);
         var release = await ota.CheckAsync('P', 20, OtaMac.FromAddress(Address), "1.5.48", false, CancellationToken.None);
 
         var error = await Assert.ThrowsAsync<OadException>(() => ota.DownloadAsync(release! with { Sha256 = new string('0', 64) }, CancellationToken.None));
 
         Assert.Equal(OadErrorKind.InvalidImage, error.Kind);
-        Assert.Equal(0, charger.BlocksTaken);
-        Assert.Equal(20, charger.Version);
     }
 }

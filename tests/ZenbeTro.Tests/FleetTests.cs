@@ -47,6 +47,8 @@ public sealed class FleetTests : IDisposable
         history.Record(new ChargeEvent(now.AddMinutes(-5), ChargeEventKind.ChargingStopped, 75, 75, false));
         Assert.Equal(2, await session.UploadChargeEventsAsync(CancellationToken.None));
         Assert.Equal(["started", "stopped"], device.Events.Select(e => e.GetProperty("kind").GetString()));
+        // The cursor keeps whole milliseconds; the newest event is not sent again.
+        Assert.Equal(0, await session.UploadChargeEventsAsync(CancellationToken.None));
         Assert.Equal(1, (await session.DeviceSummaryAsync(CancellationToken.None)).Charging);
 
         // The link survives a restart: a new session loads it from the folder.

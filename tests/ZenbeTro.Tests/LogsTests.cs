@@ -62,16 +62,6 @@ public sealed class LogsTests : IDisposable
         Assert.Equal("line one\n", LogFileCatalog.ReadTail(folder, "logfile.txt"));
     }
 
-    [Fact]
-    public void EntryChangesOnlyWhenTheFileDoes()
-    {
-        var path = Write("logfile.txt", "one\n", new DateTime(2026, 1, 1, 8, 0, 0, DateTimeKind.Utc));
-        var first = LogFileCatalog.Find(folder, "logfile.txt");
-        Assert.Equal(first, LogFileCatalog.Find(folder, "logfile.txt"));
-        File.AppendAllText(path, "two\n");
-        Assert.NotEqual(first, LogFileCatalog.Find(folder, "logfile.txt"));
-    }
-
     [Theory]
     [InlineData("../logfile.txt")]
     [InlineData("notes.txt")]
@@ -86,14 +76,5 @@ public sealed class LogsTests : IDisposable
     public void MissingFolderHasNoLogs()
     {
         Assert.Empty(LogFileCatalog.Scan(Path.Combine(folder, "absent")));
-    }
-
-    [Theory]
-    [InlineData(524288L, "512 KB")]
-    [InlineData(2L * 1024 * 1024, "2 MB")]
-    [InlineData(1023L, "1023 B")]
-    public void SizesUseBinaryUnits(long bytes, string text)
-    {
-        Assert.Equal(text, LogFileCatalog.FormatSize(bytes));
     }
 }

@@ -33,6 +33,13 @@ public class ScanTests
     }
 
     [Fact]
+    public void AFailedChargersPrintedAddressReadsBackToTheSameAddress()
+    {
+        Assert.True(BluetoothEngine.TryParseMac(BluetoothEngine.MacToHex(Charger), out var address));
+        Assert.Equal(Charger, address);
+    }
+
+    [Fact]
     public void AnEndedOrSupersededRunIsNoLongerLive()
     {
         var run = new ScanRunLifecycle();

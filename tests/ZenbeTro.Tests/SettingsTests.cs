@@ -129,6 +129,16 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void ASchedulerAlreadyOnOrAPauseAlreadySetIsSavedAsIs()
+    {
+        var manager = DeviceOnDisk();
+
+        // Top Up Now turns on a scheduler that is on already.
+        Assert.True(manager.TrySaveSchedule(Reread(), expectedEnabled: true, null));
+        Assert.True(manager.TrySaveSchedulerPause(Address, null, null));
+    }
+
+    [Fact]
     public void SaveIsRecheckedAgainstTheRowsOnDisk()
     {
         var seven = new ScheduleRowState(1, 0, null, 7, 0, 90, null, false);

@@ -37,7 +37,8 @@ internal static class ChargeEventUpload
         var oldest = now - Window;
         return events
             .Where(e => e.Date >= oldest && e.Date <= now)
-            .Where(e => uploadedThrough is not { } through || e.Date > through)
+            // The cursor is stored in whole milliseconds, so events are compared at that precision.
+            .Where(e => uploadedThrough is not { } through || e.Date.ToUnixTimeMilliseconds() > through.ToUnixTimeMilliseconds())
             .OrderBy(e => e.Date)
             .Take(MaxBatch)
             .ToList();

@@ -275,7 +275,7 @@ namespace ZenbeTro.Settings.Structures
                 var write = OfflineDeviceFileReplace.ReplaceWithPlan(GetSettingsFilePath(edited.DeviceAddress),
                     (string json, out string updated) => ScheduleEditRevalidation.PlanStoredScheduleWrite(
                         json, edited, expectedEnabled, expectedWeek, out updated));
-                return write is LocalProfileWriteOutcome.Changed;
+                return write is LocalProfileWriteOutcome.Changed or LocalProfileWriteOutcome.Unchanged;
             }
         }
 
@@ -296,7 +296,7 @@ namespace ZenbeTro.Settings.Structures
                 var outcome = OfflineDeviceFileReplace.ReplaceWithPlan(GetSettingsFilePath(address),
                     (string json, out string updated) => SchedulerSkipRules.PlanPauseWrite(
                         json, address, expected, pause, clearOneTimePins, out updated));
-                return outcome is LocalProfileWriteOutcome.Changed;
+                return outcome is LocalProfileWriteOutcome.Changed or LocalProfileWriteOutcome.Unchanged;
             }
         }
 
