@@ -1964,6 +1964,7 @@ namespace ZenbeTro
 
             if (BLEScanEngine != null)
             {
+                ScanManager?.UpdateBLEScanEngine(BLEScanEngine);
                 BLEScanEngine.StartScan();
             }
         }
