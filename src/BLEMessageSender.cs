@@ -58,9 +58,9 @@ namespace ZenbeTro
         // --- Queue runner ---
         private async Task SendNextAsync(CancellationToken cancellationToken, string origin)
         {
-            // Returning here leaves queueIsRunning as it was, so a cancelled run can leave the
-            // flag set until Destroy clears it.
-            if (cancellationToken.IsCancellationRequested || toBeDisposed) return;
+            // Returning here clears queueIsRunning, so a cancelled run lets a later SendString
+            // start the queue again.
+            if (cancellationToken.IsCancellationRequested || toBeDisposed) { queueIsRunning = false; return; }
 
             if (!sendBuffer.TryDequeue(out var currentMessage))
             {
@@ -74,9 +74,10 @@ namespace ZenbeTro
             // A transmit gate may discard a queued command without ever writing it.
             currentMessage.OnOutcome?.Invoke(wasAccepted);
 
-            // Recursion drains the queue until it is empty or cancelled; each step awaits the
-            // previous write, so commands leave strictly in enqueue order.
-            await SendNextAsync(cancellationToken, origin);
+            // A command that was not accepted gets no OK, so recursion moves on to the next one;
+            // an accepted command waits for its OK, so commands leave strictly in enqueue order.
+            if (!wasAccepted)
+                await SendNextAsync(cancellationToken, origin);
         }
 
         public async Task SendString(string str, CancellationToken cancellationToken, string origin,
