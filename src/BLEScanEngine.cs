@@ -63,7 +63,7 @@ namespace ZenbeTro
 
                 CancelTimersLocked();
                 _run.BeginRun();
-                StartSessionLocked();
+                if (!StartSessionLocked()) return;
             }
 
             // OnScanStarted is raised after the lock is released, so handlers run without holding
