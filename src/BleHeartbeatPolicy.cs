@@ -101,8 +101,8 @@ namespace ZenbeTro
                 // Already armed, so the existing owner keeps its window and this caller gets null.
                 if (armedAt is not null) return null;
                 armedAt = clock(); // the transmit time — NOT the reply time
-                // Arming does not change the generation. Only Reset bumps it, so every arm within
-                // one session shares a generation.
+                // Arming bumps the generation, as does Reset, so every arm has its own generation.
+                generation++;
                 return generation;
             }
         }

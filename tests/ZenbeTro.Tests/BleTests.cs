@@ -51,6 +51,19 @@ public class BleTests
     }
 
     [Fact]
+    public void AnAnsweredPollCannotWithdrawTheNextPollsWindow()
+    {
+        var deadline = new StatResponseDeadline(() => now, BleHeartbeatPolicy.ResponseDeadline);
+        var first = deadline.ArmIfIdle();
+        deadline.OnReply();
+        var second = deadline.ArmIfIdle();
+
+        Assert.False(deadline.Withdraw(first!.Value));
+        Assert.Null(deadline.Remaining(first.Value));
+        Assert.Equal(BleHeartbeatPolicy.ResponseDeadline, deadline.Remaining(second!.Value));
+    }
+
+    [Fact]
     public void StoredHeartbeatSecondsResolveIntoRangeAndSetTheReadingWindow()
     {
         Assert.Equal(3, BleHeartbeatPolicy.Resolve(0));
