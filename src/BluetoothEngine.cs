@@ -903,6 +903,7 @@ namespace ZenbeTro
                 // untouched.
                 var deviceAtStart = selectedDevice;
                 var generationAtStart = connectionGeneration;
+                var connectedAtStart = IsConnected;
                 if (IsConnected)
                 {
                     try { await SendString("AT+DISC"); } catch (Exception ex) { LoggingHelper.Log($"AT+DISC send failed: {ex.Message}"); }
@@ -922,7 +923,8 @@ namespace ZenbeTro
                     // pass acquires Bluetooth exclusion. Never detach a newer connection from
                     // that older user action.
                     if (!ReferenceEquals(selectedDevice, deviceAtStart) ||
-                        connectionGeneration != generationAtStart)
+                        connectionGeneration != generationAtStart &&
+                        !(connectedAtStart && !IsConnected && connectionGeneration == generationAtStart + 1))
                         return;
                     ConnectionInProgress = false;
 
