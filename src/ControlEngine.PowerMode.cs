@@ -367,7 +367,7 @@ namespace ZenbeTro
                 {
                     LoggingHelper.Log($"Target charge level reached (SoC={batteryEngine.chargeLevel}%, target={vars.targetChargeLevel}%) - sending stop charging commands", nameof(SendPowerModeCommands));
                     // Send PDMO1 first, then PIO20 (stop charging)
-                    long commandOwner = CaptureAutomaticOwnership();
+                    long? commandOwner = owner;
                     if (!await SendPowerModeStepAsync(
                             ble,
                             "AT+PDMO1",
