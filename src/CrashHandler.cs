@@ -95,7 +95,7 @@ namespace ZenbeTro
             }
         }
 
-        private async void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
+        private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             try
             {
@@ -104,10 +104,11 @@ namespace ZenbeTro
                 // ExceptionObject need not be an Exception, so any other thrown object is wrapped
                 // to keep one report path.
                 var exception = e.ExceptionObject as Exception ?? new Exception($"Non-exception crash: {e.ExceptionObject}");
-                await Application.Current.Dispatcher.SafeInvokeAsync(async () =>
-                {
-                    await HandleCrash($"CurrentDomain_UnhandledException (IsTerminating={e.IsTerminating})", exception);
-                });
+                var crashTask = Application.Current.Dispatcher.Invoke<Task>(() =>
+                    HandleCrash($"CurrentDomain_UnhandledException (IsTerminating={e.IsTerminating})", exception));
+                // The runtime ends the process when this handler returns, so a worker thread waits
+                // here until the report and prompt are done.
+                if (!Application.Current.Dispatcher.CheckAccess()) crashTask.GetAwaiter().GetResult();
             }
             catch
             {
