@@ -106,8 +106,8 @@ namespace ZenbeTro.CustomControls
             initialized = true;
             Value = value;
             SliderComponent.Value = value;
-            Thumb thumbComponent = GetThumb();
-            MoveThumb(thumbComponent, ComputeThumbNewPosition(thumbComponent));
+            Thumb? thumbComponent = GetThumb();
+            if (thumbComponent != null) MoveThumb(thumbComponent, ComputeThumbNewPosition(thumbComponent));
         }
 
         private void ColoredSliderControl_Loaded(object? sender, RoutedEventArgs e)
@@ -189,28 +189,30 @@ namespace ZenbeTro.CustomControls
         {
             // Stopping makes this a one-shot; each wheel step restarts it.
             scrolledTimer.Stop();
-            // Runs on a timer thread, so ValueChanged handlers here are not on the UI thread.
-            ValueChanged?.Invoke(Value, false);
+            // Runs on a timer thread, so the notification is marshalled to the UI thread.
+            Dispatcher.InvokeAsync(() => ValueChanged?.Invoke(Value, false));
         }
 
         private void Slider_MouseWheel(object sender, MouseWheelEventArgs e)
         {
-            // Each wheel notch moves by exactly 1 regardless of delta size; the equality checks
-            // stop it at the bounds only when Value lands exactly on them.
+            // Each wheel notch moves by exactly 1 regardless of delta size; the checks stop it at
+            // the bounds and the step is clamped to them.
             if (e.Delta > 0)
             {
-                if (Value == Maximum) return;
-                SetValue(Value + 1);
+                if (Value >= Maximum) return;
+                SetValue(Math.Min(Value + 1, Maximum));
             }
             else
             {
-                if (Value == Minimum) return;
-                SetValue(Value - 1);
+                if (Value <= Minimum) return;
+                SetValue(Math.Max(Value - 1, Minimum));
             }
 
             // Restarting pushes the final notification back 400 ms after every notch, so rapid
             // scrolling produces one final event.
             scrolledTimer.Stop();
+            scrolledTimer.Elapsed -= ScrolledTimer_Elapsed;
+            scrolledTimer.Elapsed += ScrolledTimer_Elapsed;
             scrolledTimer.Start();
             ValueChanged?.Invoke(Value, true);
         }
