@@ -17,6 +17,11 @@ namespace ZenbeTro.CustomControls
             "computer. The next time you open Sysanix, the setting may show as on again. Try " +
             "saving again when the disk is available.";
 
+        private const string SessionOnlyOnMessage =
+            "Analytics is on for this session only. Sysanix could not save this choice to this " +
+            "computer. The next time you open Sysanix, the setting may show as off again. Try " +
+            "saving again when the disk is available.";
+
         // Loaded assignment is presentation data, not a user choice.
         private bool _syncingFromStore;
 
@@ -78,8 +83,8 @@ namespace ZenbeTro.CustomControls
 
         private void ShowSaveStatus(bool saved)
         {
-            // The text never changes. Only the panel's visibility reflects the save result.
-            SaveStatusText.Text = SessionOnlyMessage;
+            // The text follows the current choice. The panel's visibility reflects the save result.
+            SaveStatusText.Text = App.AnalyticsConsentStore.IsGranted ? SessionOnlyOnMessage : SessionOnlyMessage;
             SaveStatusPanel.Visibility = saved ? Visibility.Collapsed : Visibility.Visible;
         }
     }
