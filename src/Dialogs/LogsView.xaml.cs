@@ -490,12 +490,25 @@ public partial class LogsView : UserControl
         }
         // Rescan what the folder actually holds rather than deleting _files, the listing
         // on screen, which may be out of date.
-        var failed = 0;
+        int failed;
         // Files that appeared after the last listing are deleted too. Failures are only counted,
         // so one locked file does not stop the rest.
-        foreach (var entry in LogFileCatalog.Scan(_directory))
+        try
         {
-            if (!LogFileCatalog.TryDelete(_directory, entry.Name)) failed++;
+            failed = await Task.Run(() =>
+            {
+                var notDeleted = 0;
+                foreach (var entry in LogFileCatalog.Scan(_directory))
+                {
+                    if (!LogFileCatalog.TryDelete(_directory, entry.Name)) notDeleted++;
+                }
+                return notDeleted;
+            });
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            SetStatus("Could not delete log files: " + ex.Message);
+            return;
         }
         Helpers.LoggingHelper.Log($"User deleted all log files ({failed} could not be deleted)", nameof(LogsView));
         await ReloadAsync();
