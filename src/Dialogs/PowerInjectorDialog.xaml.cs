@@ -51,6 +51,7 @@ namespace ZenbeTro.Dialogs
         /// </summary>
         private Stopwatch _holdWatch;
         private double _holdProgress;
+        private bool _isSliderHeld;
 
         public double SelectedValue { get; private set; }
 
@@ -200,7 +201,7 @@ namespace ZenbeTro.Dialogs
         private void UpdateHoldState()
         {
             // IsLoaded keeps values set before the window is shown from starting a hold timer.
-            var shouldHold = IsLoaded && IsAtBaseMaximum;
+            var shouldHold = IsLoaded && _isSliderHeld && IsAtBaseMaximum;
             if (shouldHold && _holdWatch == null)
             {
                 BeginHold();
@@ -288,10 +289,14 @@ namespace ZenbeTro.Dialogs
 
         private void ValueSlider_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            _isSliderHeld = true;
+            UpdateHoldState();
         }
 
         private void ValueSlider_LostMouseCapture(object sender, MouseEventArgs e)
         {
+            _isSliderHeld = false;
+            UpdateHoldState();
         }
 
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
