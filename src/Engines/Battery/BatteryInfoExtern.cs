@@ -194,7 +194,7 @@ public static class BatteryInfoExtern {
     }
 
     /// <summary>
-    /// For the tag query: sends a zero-length input and reads a single uint output. It only returns
+    /// For the tag query: sends a uint input and reads a single uint output. It only returns
     /// true, and any failure throws even when the last Win32 error is zero.
     /// </summary>
     private static bool DeviceIoControl(nint deviceHandle, uint controlCode, ref uint output) {
@@ -205,7 +205,7 @@ public static class BatteryInfoExtern {
             deviceHandle,
             controlCode,
             ref input,
-            0,
+            (uint)Marshal.SizeOf(input),
             ref output,
             (uint)Marshal.SizeOf(output),
             out returnSize,
