@@ -302,7 +302,7 @@ public sealed class ChargingProfileRecorder
             Amps = FiniteOrNull(sample.Amps, 0, MaxAmps),
             WattHours = FiniteOrNull(sample.WattHours, 0, double.MaxValue),
             ChargerVolts = FiniteOrNull(sample.ChargerVolts, 0, MaxVolts),
-            ThermalLevel = null,
+            ThermalLevel = FiniteOrNull(sample.ThermalLevel, 0, double.MaxValue),
         };
     }
 
