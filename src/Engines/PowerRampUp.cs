@@ -363,11 +363,15 @@ public class PowerRampUp : IDisposable
             if (token.IsCancellationRequested)
             {
                 LoggingHelper.Log("Power ramp-up cancelled during delay before HALF0", "PowerRampUp");
+                OnTemporaryModeChanged?.Invoke(null);
                 return FinishRampUp(false, _getWatts());
             }
 
             if (!IsStillConnected("AT+HALF0"))
+            {
+                OnTemporaryModeChanged?.Invoke(null);
                 return FinishRampUp(false, _getWatts());
+            }
 
             LoggingHelper.Log("Phase 2: Sending AT+HALF0 for full power", "PowerRampUp");
             _vars.UpdatePowerRampUpPhase("HALF0", _getWatts(), null);
