@@ -23,6 +23,7 @@ namespace ZenbeTro.Extensions
                 {
                     // Token source already disposed; nothing to cancel.
                 }
+                await task;
             }
             else
             {
