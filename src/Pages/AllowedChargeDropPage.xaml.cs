@@ -59,15 +59,15 @@ namespace ZenbeTro.Pages
         {
             // Lower limit: decrements stop at 1.
             if (ChargeDrop < 2) return;
-            ChargeDrop--;
+            ChargeDrop = Math.Max(ChargeDrop - 1, 1);
             ChargeDropSlider.SetValue(ChargeDrop);
         }
 
         private void AddButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             // Upper limit: increments stop when the value reaches MAX_CHARGE_DROP (75).
-            if (ChargeDrop == MAX_CHARGE_DROP) return;
-            ChargeDrop++;
+            if (ChargeDrop >= MAX_CHARGE_DROP) return;
+            ChargeDrop = Math.Min(ChargeDrop + 1, MAX_CHARGE_DROP);
             ChargeDropSlider.SetValue(ChargeDrop);
         }
 
