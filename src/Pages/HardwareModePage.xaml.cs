@@ -446,6 +446,10 @@ namespace ZenbeTro.Pages
                 _updateTimer.Start();
                 LoggingHelper.Log("HardwareModePage: Timer started");
 
+                // The device may have changed while unloaded, so the PD status is read again.
+                _isPdSupply = null;
+                NotifyPdDependentState();
+
                 // If not connected now, the connection-changed handler requests the state later.
                 if (IsDeviceConnected)
                 {
