@@ -2308,7 +2308,7 @@ namespace ZenbeTro.Pages
             var minimumSignal = foundDevices.Min(x => x.ScanResult.RSSI);
 
             // Example: the list is [-50, -60, -80, -90] and the limit is -70. The weakest passing
-            // RSSI is -60, at index 1. One entry has that value, so the cut index is 2, and -80
+            // RSSI is -60, last at index 1, so the cut index is 2, and -80
             // and -90 become hidden.
             int index = 0;
             foreach (var device in foundDevices)
@@ -2319,8 +2319,7 @@ namespace ZenbeTro.Pages
                 }
             }
 
-            var count = foundDevices.Count(x => x.ScanResult.RSSI == minimumSignal);
-            index = index + count;
+            index = index + 1;
 
             DispatchOnUI(() =>
             {
@@ -2344,12 +2343,13 @@ namespace ZenbeTro.Pages
             DispatchOnUI(() =>
             {
                 // Each hidden entry is added with ignoreSignal, so it lands in sorted position.
-                // The entry at index 0 is removed afterwards, so the loop ends when HiddenDevices
+                // The entry at index 0 is removed first, so the loop ends when HiddenDevices
                 // is empty.
                 while (HiddenDevices.Count > 0)
                 {
-                    AddDevice(HiddenDevices[0], true);
+                    var hiddenDevice = HiddenDevices[0];
                     HiddenDevices.RemoveAt(0);
+                    AddDevice(hiddenDevice, true);
                 }
             });
         }
@@ -2482,8 +2482,8 @@ namespace ZenbeTro.Pages
                 DispatchOnUI(() =>
                 {
                     // Addresses are taken before removals. Only addresses not already in
-                    // FoundDevices are added.
-                    var uiAddresses = FoundDevices.Select(d => d.ScanResult?.deviceAddress ?? 0).ToHashSet();
+                    // FoundDevices or HiddenDevices are added.
+                    var uiAddresses = FoundDevices.Concat(HiddenDevices).Select(d => d.ScanResult?.deviceAddress ?? 0).ToHashSet();
                     var globalAddresses = globalDevices.Select(d => d.deviceAddress).ToHashSet();
 
                     // Remove failed devices (in UI but not in global array)
