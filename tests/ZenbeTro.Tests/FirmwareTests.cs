@@ -60,6 +60,14 @@ public class FirmwareTests
     }
 
     [Fact]
+    public void AnOadiReplyWithPaddingAfterItsPrefixOrMoreFieldsIsRecognised()
+    {
+        Assert.True(OadInfo.IsReply("OK+OADI: 1,B,002B,1000,CHGP"));
+        Assert.True(OadInfo.IsReply("1,B,002B,1000,CHGP,7"));
+        Assert.False(OadInfo.IsReply("OK+STAT:1.50/20.00"));
+    }
+
+    [Fact]
     public async Task AFileThatDoesNotHashToTheReleaseIsRefusedBeforeTheCharger()
     {
         using var server = new FirmwareServer();

@@ -79,6 +79,6 @@ public sealed record OadInfo(
 
     // Enabled, Slot, <hex>, <hex>, <text>.
     private static readonly Regex ReplyShape = new(
-        @"^(OK\+OADI:)?[01],[AB-],[0-9A-Fa-f]{4},[0-9A-Fa-f]{4},.{4}$",
+        @"^(OK\+OADI:[\0 \r\n\t]*)?[01],[AB-],[0-9A-Fa-f]{4},[0-9A-Fa-f]{4},.{4}(,.*)?$",
         RegexOptions.CultureInvariant);
 }
