@@ -794,14 +794,7 @@ namespace ZenbeTro.Settings.Structures
             string filePath = GetSettingsFilePath(deviceAddress);
             if (File.Exists(filePath))
             {
-                string json = File.ReadAllText(filePath);
-                Dictionary<string, DeviceSettingsStructure> settingsDictionary = JsonConvert.DeserializeObject<Dictionary<string, DeviceSettingsStructure>>(json);
-                if (settingsDictionary != null && settingsDictionary.ContainsKey(deviceAddress.ToString()))
-                {
-                    settingsDictionary.Remove(deviceAddress.ToString());
-                    string updatedJson = JsonConvert.SerializeObject(settingsDictionary);
-                    File.WriteAllText(filePath, updatedJson);
-                }
+                DeleteDeviceFile(filePath);
             }
         }
 
