@@ -639,7 +639,7 @@ namespace ZenbeTro {
             // Step 1: Device is charging - trigger intentional pause then send PIO20
             LoggingHelper.Log("device charging, sending PIO20");
             // The flag is set for the whole power-off wait and cleared right after it. A
-            // cancellation during the wait returns early and leaves it set.
+            // cancellation during the wait clears it and restores power before returning.
             vars.chargingIntentionallyPaused = true;
             await ble.SendString("AT+PDMO1", cancellationToken);
             await ble.SendString("AT+PIO20", cancellationToken);
@@ -649,8 +649,15 @@ namespace ZenbeTro {
             // Polls every 500 ms for up to 5000 ms, which is about 10 readings before giving up on
             // Discharging.
             while (BatteryEngine.CurrentPowerState != PowerState.Discharging && waitTime < CONNECTION_TIMEOUT_MS) {
-                await Task.Delay(500, cancellationToken);
+                try {
+                    await Task.Delay(500, cancellationToken);
+                } catch (OperationCanceledException) {
+                }
                 if (cancellationToken.IsCancellationRequested) {
+                    vars.chargingIntentionallyPaused = false;
+                    if (ble.IsCurrentLink(testedAddress, testedGeneration)) {
+                        await ble.SendOnLinkAsync("AT+PIO21", testedAddress, testedGeneration, () => true);
+                    }
                     return false;
                 }
                 batteryEngine.UpdateBatteryInfo();
