@@ -77,7 +77,7 @@ internal sealed class LaptopAdvertisementFilter
     /// name; it reads as a laptop anyway, not as an unnamed device. A name that is not
     /// blank is shown as the laptop announces it.</summary>
     internal static string DisplayName(string localName) =>
-        string.IsNullOrWhiteSpace(localName) || IsLaptopName(localName) ? LaptopLabel : localName;
+        string.IsNullOrWhiteSpace(localName) ? LaptopLabel : localName;
 
     private static bool IsLaptopName(string localName) =>
         !string.IsNullOrEmpty(localName) && localName.StartsWith(LaptopNamePrefix, StringComparison.OrdinalIgnoreCase);

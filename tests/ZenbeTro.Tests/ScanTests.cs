@@ -28,6 +28,7 @@ public class ScanTests
         Assert.True(run.IsLive(generation));
         Assert.Equal(LaptopAdvertisementFilter.LaptopLabel, LaptopAdvertisementFilter.DisplayName(null));
         Assert.Equal("Desk charger", LaptopAdvertisementFilter.DisplayName("Desk charger"));
+        Assert.Equal("Sysanix Laptop 2", LaptopAdvertisementFilter.DisplayName("Sysanix Laptop 2"));
 
         Assert.Equal(ControlEngineAttachVerdict.Ready, Attach());
     }
