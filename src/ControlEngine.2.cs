@@ -39,7 +39,7 @@ namespace ZenbeTro
                 if (externalRecording != null)
                 {
                     // Stop if no longer the connected voltmeter. The guard is position-independent, so
-                    // it holds whether or not the recorder is subscribed to the event (#110).
+                    // it holds whether or not the recorder is subscribed to the event.
                     if (ble?.IsConnected != true
                         || ble.currentDeviceAddress != session.Address
                         || ble.ConnectionGeneration != session.Generation
@@ -63,7 +63,7 @@ namespace ZenbeTro
             lock (stateLock)
             {
                 // Match RecordPowerSample below: the sample is bound to the connection link (address +
-                // generation, #95). Writing the shared field outside stateLock raced with the reset on a
+                // generation). Writing the shared field outside stateLock raced with the reset on a
                 // disconnect and caused intermittent BeginCharging skips on reconnect (SOC stuck at 0%).
                 if (ble?.IsCurrentLink(session.Address, session.Generation) != true) return;
 
@@ -102,7 +102,7 @@ namespace ZenbeTro
             lock (stateLock)
             {
                 // Stamp the link generation so a notification arriving on a link that has since
-                // dropped can be recognised as stale instead of speaking for the new device (#95).
+                // dropped can be recognised as stale instead of speaking for the new device.
                 outputOn = state == 1;
                 outputReportGeneration = link;
 
@@ -148,7 +148,7 @@ namespace ZenbeTro
                 }
 
                 // The readback confirms the last device we were handed. A result from a device that
-                // has since been replaced gets its own commit and never confirms the new one (#95).
+                // has since been replaced gets its own commit and never confirms the new one.
                 if (pendingSleepPlanAddress is { } address) { programmedSleepPlanAddress = address; pendingSleepPlanAddress = null; }
             }
         }
@@ -251,7 +251,7 @@ namespace ZenbeTro
             }
 
             // Header: current %, target %, then a five-digit estimate clamped at AT+TMON's 65535 s
-            // device maximum (#112).
+            // device maximum.
             await SendOwnedAsync(connection,
                 FormattableString.Invariant($"AT+LDLN{currentLevel:D3}{limit:D3}{estimatedSeconds:D5}"),
                 token, owner);
@@ -354,7 +354,7 @@ namespace ZenbeTro
                         await ble.SendString("AT+PIO2?");
                 }
 
-                // Stuck-charger check (#80). The query itself stays once-per-connection on
+                // Stuck-charger check. The query itself stays once-per-connection on
                 // laptop-service devices.
                 if (ChargerStuckPrompt.ShouldQuery(fwVersion))
                 {
@@ -618,7 +618,7 @@ namespace ZenbeTro
         }
 
         /// <summary>
-        /// Asks the main window to show the stuck-charger prompt for a device report (#80).
+        /// Asks the main window to show the stuck-charger prompt for a device report.
         /// Laptop-service devices only; a report without a message shows nothing.
         /// </summary>
         private void OnChargerStuckReported(string payload)
@@ -851,7 +851,7 @@ namespace ZenbeTro
                     // lock never see some cleared and others not.
                     lock (stateLock)
                     {
-                        // Everything a session learned about the device is dropped on loss (#81): a PD- or low-power
+                        // Everything a session learned about the device is dropped on loss: a PD- or low-power
                         // report, the charging sample, the output and waiting caches all describe a device
                         // that is gone. Keeping them let the buffered-output check observe a stale PD/low
                         // supply first and silently restore output with no connection at all.
