@@ -85,7 +85,7 @@ public sealed class ChargingProfileRecorder
     /// <param name="heartbeatSeconds">Active BLE heartbeat cadence for the step that opens;
     /// it sets that step's gap tolerance.</param>
     public Step? OnLevelChanged(int level, bool charging, bool connected, ulong address, long link,
-        bool sleeping, DateTime utcNow, int heartbeatSeconds = 3)
+        bool sleeping, DateTime utcNow, int heartbeatSeconds = BleHeartbeatPolicy.DefaultSeconds)
     {
         lock (gate)
         {

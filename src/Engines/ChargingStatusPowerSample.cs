@@ -17,11 +17,11 @@ readonly record struct ChargingStatusPowerSample(
         long generation,
         DateTime arrivedUtc,
         double watts,
-        int heartbeatSeconds = 3)
+        int heartbeatSeconds = BleHeartbeatPolicy.DefaultSeconds)
     {
         // Non-finite, negative or above-300 W readings are dropped and the previous sample stands,
         // so one bad reading never clears a good one.
-        if (!double.IsFinite(watts) || watts < 0 || watts > 300)
+        if (!double.IsFinite(watts) || watts < 0 || watts > ChargingProfileRecorder.MaxWatts)
             return previous;
         bool extendMaterial = false;
         if (previous is { Address: var previousAddress, Generation: var previousGeneration } previousSample
@@ -42,11 +42,11 @@ readonly record struct ChargingStatusPowerSample(
     }
 
     internal double? GetMaterialWatts(PowerModeLinkState live, DateTime nowUtc,
-        int heartbeatSeconds = 3)
+        int heartbeatSeconds = BleHeartbeatPolicy.DefaultSeconds)
         => Material ? GetFreshWatts(live, nowUtc, heartbeatSeconds) : null;
 
     internal double? GetFreshWatts(PowerModeLinkState live, DateTime nowUtc,
-        int heartbeatSeconds = 3)
+        int heartbeatSeconds = BleHeartbeatPolicy.DefaultSeconds)
     {
         // A negative elapsed time means the sample is dated after now, so it is treated as not
         // fresh rather than trusted.

@@ -40,8 +40,8 @@ public static class ControlEngineProfileHydration
         if (current.Generation != admitted.Generation) return ProfileHydrationVerdict.LinkChanged;
         // Running admission again on the current link catches a disconnect, or a different device
         // that linked during the load.
-        var linked = Admit(requestedAddress, current);
-        if (linked != ProfileHydrationVerdict.Ready) return linked;
+        var admission = Admit(requestedAddress, current);
+        if (admission != ProfileHydrationVerdict.Ready) return admission;
         // The loaded profile must carry the requested address, so a profile for another device is
         // never published.
         if (profileAddress != requestedAddress) return ProfileHydrationVerdict.WrongProfile;

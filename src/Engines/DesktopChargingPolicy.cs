@@ -38,7 +38,7 @@ internal static class DesktopChargingPolicy
             && double.TryParse(parts[1], System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out volts)
             && double.IsFinite(amps) && double.IsFinite(volts)
-            && amps >= 0 && volts >= 0 && amps * volts <= 300;
+            && amps >= 0 && volts >= 0 && amps * volts <= ChargingProfileRecorder.MaxWatts;
     }
 
     /// <summary>OUTPUT applies to the device's current link, reports on, and

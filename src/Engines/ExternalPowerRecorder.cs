@@ -112,8 +112,7 @@ internal sealed class ExternalPowerRecordingSession
     public static ExternalPowerRecordingSession TryStart(SettingsManager settings, ulong address, long generation, int profileIndex, int cadenceSeconds)
     {
         // Index 0 is refused, so only profiles at index 1 and above can be recorded into.
-        if (settings == null || profileIndex <= 0 || !settings.TryReadPowerProfiles(address, out var readBaseline, out var readSelection, out var readProfiles) || profileIndex >= readProfiles.Count || readProfiles[profileIndex] == null) return null;
-        var baseline = readBaseline; var selection = readSelection; var profiles = readProfiles;
+        if (settings == null || profileIndex <= 0 || !settings.TryReadPowerProfiles(address, out var baseline, out var selection, out var profiles) || profileIndex >= profiles.Count || profiles[profileIndex] == null) return null;
         var profile = profiles[profileIndex]; profile.Data ??= [];
         return new ExternalPowerRecordingSession(settings, address, generation, profileIndex, selection, baseline, profiles, cadenceSeconds);
     }

@@ -86,13 +86,13 @@ namespace ZenbeTro.Engines
             // Positive when the level was reached before target. Example: reached 20 min early
             // (1200 s > 900) → start 60 s later; reached 6 min late (-360 < -300) → start 90 s
             // earlier; anything between → no change.
-            double late = (topUp.Target - now).TotalSeconds;
-            if (late > ArrivalEarlySeconds)
+            double secondsEarly = (topUp.Target - now).TotalSeconds;
+            if (secondsEarly > ArrivalEarlySeconds)
             {
                 return -StartLaterBySeconds;
             }
 
-            return late < -ArrivalLateSeconds ? StartEarlierBySeconds : 0;
+            return secondsEarly < -ArrivalLateSeconds ? StartEarlierBySeconds : 0;
         }
 
         internal void Interrupt()

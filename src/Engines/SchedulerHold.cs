@@ -73,8 +73,8 @@ namespace ZenbeTro.Engines
                 if (!row.Active || row.Hour is < 0 or > 23 || row.Minute is < 0 or > 59)
                     continue;
 
-                var at = row.EngagedOccurrence is { } at0
-                    ? DesktopChargingPolicy.ReadPinnedScheduleTime(at0, now)
+                var at = row.EngagedOccurrence is { } engagedAt
+                    ? DesktopChargingPolicy.ReadPinnedScheduleTime(engagedAt, now)
                     : DesktopChargingPolicy.NextWeeklyOccurrence(now, day, row.Hour, row.Minute, graceSeconds);
 
                 if (row.EngagedOccurrence is null)
@@ -82,7 +82,7 @@ namespace ZenbeTro.Engines
                     // A recurring entry whose occurrence the engine finished
                     // aims at next week; the soonest raw occurrence is kept
                     // as the upcoming one.
-                    if (!row.OneTime && finished is { } fin && at == fin)
+                    if (!row.OneTime && finished is { } finishedAt && at == finishedAt)
                         at = DesktopChargingPolicy.NextWeeklyOccurrence(at.AddTicks(1), day, row.Hour, row.Minute);
                     // Taken from now with no grace, unlike the hold time above, so an occurrence
                     // already passed never counts as upcoming.
@@ -190,12 +190,12 @@ namespace ZenbeTro.Engines
             {
                 // Seconds until the occurrence: positive ahead of it, negative once it has passed;
                 // a forced start accepts down to minus the grace.
-                var past = (startAt - now).TotalSeconds;
-                var gate = DesktopChargingPolicy.ShouldStartTopUp(past, sel.SecondsToCharge, bufferSeconds, graceSeconds);
+                var secondsToStart = (startAt - now).TotalSeconds;
+                var gate = DesktopChargingPolicy.ShouldStartTopUp(secondsToStart, sel.SecondsToCharge, bufferSeconds, graceSeconds);
                 // && binds tighter than ||: a pinned one-time engages without the level or gate
                 // check.
                 if (sel.Row.OneTime && sel.Row.EngagedOccurrence is not null
-                    || battery < sel.Level && (gate || (forcedStart && past >= -graceSeconds)))
+                    || battery < sel.Level && (gate || (forcedStart && secondsToStart >= -graceSeconds)))
                     (s, trigger) = (Engage(sel, out pinned), Trigger.Start);
             }
 

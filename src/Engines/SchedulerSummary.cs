@@ -30,7 +30,7 @@ internal static class SchedulerSummary
         (DateTime UtcDue, int Percent)? next = null;
         var week = profile.WeekScheduleArray;
         // Only the first seven day slots are read, even if the array is longer.
-        for (int d = 0; week != null && d < Math.Min(7, week.Length); d++)
+        for (int d = 0; week != null && d < Math.Min(ScheduleConflictRules.DaysInWeek, week.Length); d++)
         {
             var entries = week[d];
             if (entries == null)

@@ -69,7 +69,7 @@ public static class BatteryInfoExtern {
                 Win32.FILE_ATTRIBUTES.Normal);
             // CreateFile below already throws on a zero or -1 handle, so this check only repeats
             // that rule.
-            if (deviceHandle is nint value && (value == IntPtr.Zero || value == new IntPtr(-1))) {
+            if (deviceHandle == IntPtr.Zero || deviceHandle == new IntPtr(-1)) {
                 var win32Error = Marshal.GetLastWin32Error();
                 throw new InvalidOperationException(
                     $"Failed to open battery device '{deviceInterfacePath}'. Error: {win32Error}");
@@ -89,26 +89,24 @@ public static class BatteryInfoExtern {
                 throw new InvalidOperationException("Battery tag is invalid (0)");
             }
 
-            Win32.BATTERY_INFORMATION batteryInfo;
-            batteryInfo = new Win32.BATTERY_INFORMATION();
-            Win32.BATTERY_INFORMATION bi = batteryInfo;
+            var batteryInfo = new Win32.BATTERY_INFORMATION();
             // InformationLevel must be set before StructureToPtr copies queryInfo into the
             // unmanaged buffer; a later change to the managed struct would not reach the driver.
             queryInfo.InformationLevel = Win32.BATTERY_QUERY_INFORMATION_LEVEL.BatteryInformation;
 
-            int dwOut = Marshal.SizeOf(queryInfo);
-            int outSize = Marshal.SizeOf(bi);
-            buffer = Marshal.AllocHGlobal(dwOut);
+            int queryInfoSize = Marshal.SizeOf(queryInfo);
+            int outSize = Marshal.SizeOf(batteryInfo);
+            buffer = Marshal.AllocHGlobal(queryInfoSize);
             Marshal.StructureToPtr(queryInfo, buffer, false);
             outBuffer = Marshal.AllocHGlobal(outSize);
             // The output struct is marshalled in first so the ByValArray fields have their fixed
             // sizes and the output buffer starts with defined contents.
-            Marshal.StructureToPtr(bi, outBuffer, false);
+            Marshal.StructureToPtr(batteryInfo, outBuffer, false);
             if (!DeviceIoControl(
                     deviceHandle,
                     Win32.IOCTL_BATTERY_QUERY_INFORMATION,
                     buffer,
-                    dwOut,
+                    queryInfoSize,
                     outBuffer,
                     outSize)) {
                 var win32Error = Marshal.GetLastWin32Error();
@@ -118,23 +116,21 @@ public static class BatteryInfoExtern {
             batteryInfo = (Win32.BATTERY_INFORMATION)Marshal.PtrToStructure(outBuffer, typeof(Win32.BATTERY_INFORMATION));
             // Timeout and the capacity limits stay zero, so the status query returns the current
             // status at once without waiting for a change.
-            Win32.BATTERY_WAIT_STATUS bws = new() {
+            Win32.BATTERY_WAIT_STATUS waitStatus = new() {
                 BatteryTag = queryInfo.BatteryTag
             };
-            Win32.BATTERY_STATUS batteryStatus;
-            batteryStatus = new Win32.BATTERY_STATUS();
-            Win32.BATTERY_STATUS bs = batteryStatus;
-            int wsize = Marshal.SizeOf(bws);
-            int statusSize = Marshal.SizeOf(bs);
-            waitBuffer = Marshal.AllocHGlobal(wsize);
-            Marshal.StructureToPtr(bws, waitBuffer, false);
+            var batteryStatus = new Win32.BATTERY_STATUS();
+            int waitStatusSize = Marshal.SizeOf(waitStatus);
+            int statusSize = Marshal.SizeOf(batteryStatus);
+            waitBuffer = Marshal.AllocHGlobal(waitStatusSize);
+            Marshal.StructureToPtr(waitStatus, waitBuffer, false);
             statusBuffer = Marshal.AllocHGlobal(statusSize);
-            Marshal.StructureToPtr(bs, statusBuffer, false);
+            Marshal.StructureToPtr(batteryStatus, statusBuffer, false);
             if (!DeviceIoControl(
                     deviceHandle,
                     Win32.IOCTL_BATTERY_QUERY_STATUS,
                     waitBuffer,
-                    wsize,
+                    waitStatusSize,
                     statusBuffer,
                     statusSize)) {
                 var win32Error = Marshal.GetLastWin32Error();
@@ -198,8 +194,6 @@ public static class BatteryInfoExtern {
     /// true, and any failure throws even when the last Win32 error is zero.
     /// </summary>
     private static bool DeviceIoControl(nint deviceHandle, uint controlCode, ref uint output) {
-        uint returnSize;
-
         uint input = 0;
         var result = Win32.DeviceIoControl(
             deviceHandle,
@@ -208,7 +202,7 @@ public static class BatteryInfoExtern {
             (uint)Marshal.SizeOf(input),
             ref output,
             (uint)Marshal.SizeOf(output),
-            out returnSize,
+            out _,
             IntPtr.Zero);
         if (result) {
             return true;
@@ -240,9 +234,9 @@ public static class BatteryInfoExtern {
             return true;
         }
 
-        var num = Marshal.GetLastWin32Error();
-        if (num != 0) {
-            throw new Win32Exception(num);
+        var win32Error = Marshal.GetLastWin32Error();
+        if (win32Error != 0) {
+            throw new Win32Exception(win32Error);
         }
 
         throw new Exception("DeviceIoControl call failed but Win32 didn't catch an error.");
@@ -252,17 +246,17 @@ public static class BatteryInfoExtern {
     /// Both zero and -1 (INVALID_HANDLE_VALUE) count as failure.
     /// </summary>
     private static IntPtr SetupDiGetClassDevs(Guid guid, Win32.DEVICE_GET_CLASS_FLAGS flags) {
-        var intPtr = Win32.SetupDiGetClassDevs(ref guid, null, IntPtr.Zero, flags);
-        if (intPtr == IntPtr.Zero || intPtr.ToInt64() == -1) {
+        var deviceInfoSet = Win32.SetupDiGetClassDevs(ref guid, null, IntPtr.Zero, flags);
+        if (deviceInfoSet == IntPtr.Zero || deviceInfoSet.ToInt64() == -1) {
             var win32Error = Marshal.GetLastWin32Error();
             if (win32Error != 0) {
                 throw new Win32Exception(win32Error);
             }
 
-            throw new Exception("SetupDiGetClassDev call returned a bad handle.");
+            throw new Exception("SetupDiGetClassDevs call returned a bad handle.");
         }
 
-        return intPtr;
+        return deviceInfoSet;
     }
 
     private static bool SetupDiEnumDeviceInterfaces(
@@ -280,12 +274,12 @@ public static class BatteryInfoExtern {
         var win32Error = Marshal.GetLastWin32Error();
         if (win32Error == 0) {
             throw new Exception(
-                "SetupDeviceInfoEnumerateDeviceInterfaces call failed but Win32 didn't catch an error.");
+                "SetupDiEnumDeviceInterfaces call failed but Win32 didn't catch an error.");
         }
 
         // 259 is ERROR_NO_MORE_ITEMS, meaning no device interface exists at this index.
         if (win32Error == 259) {
-            throw new Exception("SetupDeviceInfoEnumerateDeviceInterfaces ran out of batteries to enumerate.");
+            throw new Exception("SetupDiEnumDeviceInterfaces ran out of batteries to enumerate.");
         }
 
         throw new Win32Exception(win32Error);
@@ -331,9 +325,9 @@ public static class BatteryInfoExtern {
                 $"SetupDiGetDeviceInterfaceDetailW size probe failed (ok={sizeProbeSucceeded}).");
         }
 
-        const uint maxDetailSize = 64 * 1024; // Guard against corrupted sizes.
-        // The lower bound of 6 fits a 4-byte cbSize followed by at least one UTF-16 terminator.
-        if (requiredSize is < 6 or > maxDetailSize) {
+        // The lower bound fits a 4-byte cbSize followed by at least one UTF-16 terminator; the
+        // upper bound guards against corrupted sizes.
+        if (requiredSize is < BatteryDeviceInterfaceDetail.MinBufferBytes or > BatteryDeviceInterfaceDetail.MaxBufferBytes) {
             throw new InvalidOperationException(
                 $"SetupDiGetDeviceInterfaceDetailW reported an unusable size: {requiredSize}");
         }
@@ -381,17 +375,17 @@ public static class BatteryInfoExtern {
         FileShare shareMode,
         FileMode creation,
         Win32.FILE_ATTRIBUTES flags) {
-        var intPtr = Win32.CreateFile(filename, access, shareMode, IntPtr.Zero, creation, flags, IntPtr.Zero);
-        if (intPtr == IntPtr.Zero || intPtr == new IntPtr(-1)) {
-            var num = Marshal.GetLastWin32Error();
-            if (num != 0) {
-                throw new Win32Exception(num);
+        var handle = Win32.CreateFile(filename, access, shareMode, IntPtr.Zero, creation, flags, IntPtr.Zero);
+        if (handle == IntPtr.Zero || handle == new IntPtr(-1)) {
+            var win32Error = Marshal.GetLastWin32Error();
+            if (win32Error != 0) {
+                throw new Win32Exception(win32Error);
             }
 
             throw new Exception("CreateFile call failed but Win32 didn't catch an error.");
         }
 
-        return intPtr;
+        return handle;
     }
 
     internal static class Win32 {

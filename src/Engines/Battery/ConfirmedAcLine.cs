@@ -21,8 +21,7 @@ internal sealed class ConfirmedAcLine {
     }
 
     /// <summary>
-    /// Starts as 2, interpreted as an AcLineState, so the first known reading is compared against
-    /// that value.
+    /// Starts as Unknown, so the first known reading is compared against that value.
     /// </summary>
-    private int last = 2;
+    private int last = (int)AcLineState.Unknown;
 }

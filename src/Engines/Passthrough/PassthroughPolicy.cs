@@ -110,17 +110,17 @@ internal sealed class PassthroughPolicy
     {
         // Engagement is sampled before and after the mode change, so switching between Off and
         // Auto yields an empty batch because neither is engaged.
-        bool engaged = EngagedEffective;
+        bool wasEngaged = EngagedEffective;
         Mode = next;
         // Advanced even when the batch is empty, so any mode change invalidates a pending
         // verification.
         Generation++;
-        bool now = EngagedEffective;
+        bool isEngaged = EngagedEffective;
         var batch = new List<string>();
-        if (Capable && engaged != now)
+        if (Capable && wasEngaged != isEngaged)
         {
             if (PdCapable)
-                batch.Add(now ? Volt5 : Volt0);
+                batch.Add(isEngaged ? Volt5 : Volt0);
             // Pause commands are built after Mode is updated, so AAUT follows the new engagement;
             // for example, switching to AlwaysOn while paused yields VOLT5, PIO20, AAUT1.
             if (paused)

@@ -40,7 +40,7 @@ internal static class PerDeviceHalfPower
     {
         // When already at mode 3, the existing restore target is kept, so enabling twice cannot
         // overwrite it with 3 and lose the original mode.
-        int? nextRestore = mode == 3 ? restoreMode : mode;
+        int? nextRestore = mode == (int)PowerMode.HalfPD ? restoreMode : mode;
         IReadOnlyList<string> commands = Array.Empty<string>();
         if (!paused && pdCapable)
             commands = new[] { Pdmo2, Half1 };
@@ -61,7 +61,7 @@ internal static class PerDeviceHalfPower
     {
         // A restore value is applied only from mode 3; in any other mode the current mode is kept,
         // and the restore slot is always cleared.
-        int resumed = mode == 3 && restoreMode.HasValue
+        int resumed = mode == (int)PowerMode.HalfPD && restoreMode.HasValue
             ? restoreMode.Value
             : mode;
         IReadOnlyList<string> commands = Array.Empty<string>();
@@ -69,9 +69,9 @@ internal static class PerDeviceHalfPower
         {
             // Only modes 1 and 2 produce commands; any other resumed mode yields an empty batch
             // even while Half-Power is active.
-            if (resumed == 1)
+            if (resumed == (int)PowerMode.Basic)
                 commands = bufferedDischarge ? new[] { Half0 } : new[] { Half0, Pdmo1 };
-            else if (resumed == 2)
+            else if (resumed == (int)PowerMode.FullPD)
                 commands = new[] { Half0 };
         }
         return new HalfPowerChange(true, false, resumed, null, commands);

@@ -221,11 +221,11 @@ namespace ZenbeTro.Engines.Scheduler
             // Every minute the write will occupy must currently be free or hold
             // a row the editor already saw, otherwise the write is not what
             // the panel now shows.
-            var producedHours = new List<(int Hour, int Minute)> { (request.Hour, request.Minute) };
+            var producedTimes = new List<(int Hour, int Minute)> { (request.Hour, request.Minute) };
             // When applied to all days, the source's old time is also written on other days, so
             // rows there at that time are checked too.
             if (source is ScheduleRowState original && request.ApplyToAllDays)
-                producedHours.Add((original.Hour, original.Minute));
+                producedTimes.Add((original.Hour, original.Minute));
 
             foreach (var row in current)
             {
@@ -238,7 +238,7 @@ namespace ZenbeTro.Engines.Scheduler
                 if (!request.ApplyToAllDays && row.Day != request.ValidationDay)
                     continue;
 
-                if (!producedHours.Contains((row.Hour, row.Minute)))
+                if (!producedTimes.Contains((row.Hour, row.Minute)))
                     continue;
 
                 // Content must equal some opened row, on any day. For example, a 07:30 row added
