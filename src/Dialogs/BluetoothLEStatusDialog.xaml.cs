@@ -215,8 +215,7 @@ namespace ZenbeTro.Dialogs
                 var warningIconPath = "pack://application:,,,/Images/warning_icon.png";
 
                 var iconPath = success ? successIconPath : warningIconPath;
-                var bitmapImage = new BitmapImage(new Uri(iconPath));
-                StatusIcon.Source = bitmapImage;
+                StatusIcon.Source = new BitmapImage(new Uri(iconPath));
             }
             catch
             {

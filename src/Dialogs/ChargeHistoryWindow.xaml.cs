@@ -21,7 +21,7 @@ public partial class ChargeHistoryWindow : Window
 
     private readonly ChargeEventStore store = ChargeEventStore.Shared;
     private readonly FleetController fleet = FleetController.Instance;
-    private readonly System.Windows.Threading.DispatcherTimer minute = new() { Interval = TimeSpan.FromMinutes(1) };
+    private readonly System.Windows.Threading.DispatcherTimer minuteTimer = new() { Interval = TimeSpan.FromMinutes(1) };
     private readonly HashSet<string> expandedRows = [];
     private bool closed;
 
@@ -35,14 +35,14 @@ public partial class ChargeHistoryWindow : Window
         store.Changed += OnHistoryChanged;
         fleet.Changed += OnHistoryChanged;
         ShellThemeHelper.ThemeChanged += OnShellThemeChanged;
-        minute.Tick += (_, _) => Refresh();
-        minute.Start();
+        minuteTimer.Tick += (_, _) => Refresh();
+        minuteTimer.Start();
         Closed += (_, _) =>
         {
             // The closed flag is set before unsubscribing, so a Refresh that is already queued
             // through BeginInvoke sees it and does nothing.
             closed = true;
-            minute.Stop();
+            minuteTimer.Stop();
             // The store, fleet and theme sources are shared and outlive this sheet. Without these
             // removals they would keep the closed window alive and keep calling Refresh on it.
             store.Changed -= OnHistoryChanged;

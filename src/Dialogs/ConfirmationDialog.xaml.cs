@@ -20,7 +20,7 @@ namespace ZenbeTro.Dialogs
         {
             this.Dispatch(() =>
             {
-                this.InitializeComponent(); // FXAML must run on STA + dispatcher thread
+                this.InitializeComponent(); // XAML must run on STA + dispatcher thread
                 this.Description.Text = description;
                 this.Owner = owner;
                 // Closing by the title bar or Alt+F4 still completes the task, with false, so an

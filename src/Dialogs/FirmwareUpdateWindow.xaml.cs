@@ -214,7 +214,7 @@ namespace ZenbeTro.Dialogs
             if (App.GetCurrentDeviceAddressAsULong() == address
                 && App.ControlEngine?.FirmwareVersionThisConnection is int knownVersion)
             {
-                if (knownVersion < 12)
+                if (knownVersion < ControlEngine.MinFirmwareForOadi)
                 {
                     if (!SilentClose("this Sysanix has no Bluetooth update layout"))
                         ShowOwnerUpgrade(address, mac);
@@ -315,16 +315,16 @@ namespace ZenbeTro.Dialogs
             SetLook(Look.Idle);
             SetStatus("Upgrade to a newer Sysanix with Bluetooth firmware updates.");
             SetHint("Verified Sysanix owners get 20% off the list price with a one-time upgrade coupon.");
-            string? currentModel = originalModel switch
+            string? replacementModel = originalModel switch
             {
                 'A' => "Sysanix A Gold Edition",
                 'C' => "Sysanix C Basic",
                 'P' => "Sysanix for Laptops",
                 _ => null,
             };
-            if (currentModel != null)
+            if (replacementModel != null)
             {
-                NotesText.Text = $"Recommended replacement: {currentModel}";
+                NotesText.Text = $"Recommended replacement: {replacementModel}";
                 NotesBox.Visibility = Visibility.Visible;
             }
             // The model is appended in lower case. For example, 'C' gives "…&model=c".
@@ -935,8 +935,7 @@ namespace ZenbeTro.Dialogs
                 return;
             }
             StopRingSpin();
-            double fraction = look == Look.Done ? 1d : Math.Max(0d, progress);
-            UpdateRingArc(fraction);
+            UpdateRingArc(look == Look.Done ? 1d : Math.Max(0d, progress));
         }
 
         private void UpdateRingArc(double fraction)

@@ -220,8 +220,8 @@ namespace ZenbeTro.Dialogs
             }
             // Focus ownership must be captured before the panels swap. Otherwise focus would sit
             // in a collapsed panel and be lost.
-            var pairPopupOpen = PairPanel.IsKeyboardFocusWithin;
-            var linkedPopupOpen = LinkedPanel.IsKeyboardFocusWithin;
+            var pairPanelHadFocus = PairPanel.IsKeyboardFocusWithin;
+            var linkedPanelHadFocus = LinkedPanel.IsKeyboardFocusWithin;
             wasLinked = linked;
             LinkedBadge.Visibility = linked ? Visibility.Visible : Visibility.Collapsed;
             UnlinkedBadge.Visibility = linked ? Visibility.Collapsed : Visibility.Visible;
@@ -232,11 +232,11 @@ namespace ZenbeTro.Dialogs
             PairPanel.Visibility = linked ? Visibility.Collapsed : Visibility.Visible;
             DeviceName.Text = fleet.LinkedName ?? "This PC";
             HostName.Text = "sysanix.org";
-            if (linked && pairPopupOpen)
+            if (linked && pairPanelHadFocus)
             {
                 RefreshButton.Focus();
             }
-            else if (!linked && linkedPopupOpen)
+            else if (!linked && linkedPanelHadFocus)
             {
                 PairingCode.Focus();
             }
@@ -258,8 +258,7 @@ namespace ZenbeTro.Dialogs
             var status = fleet.Status;
             // The controller's status text is shown as a notice only while unlinked with no error,
             // and not when it is the plain not-connected message.
-            var notice = !linked && error == null && status != "Fleet is not connected." ? status : string.Empty;
-            NoticeText.Text = notice;
+            NoticeText.Text = !linked && error == null && status != "Fleet is not connected." ? status : string.Empty;
             NoticeText.Visibility = string.IsNullOrEmpty(NoticeText.Text) ? Visibility.Collapsed : Visibility.Visible;
         }
 

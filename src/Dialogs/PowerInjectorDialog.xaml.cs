@@ -282,7 +282,7 @@ namespace ZenbeTro.Dialogs
                 HoldRing.StrokeDashArray = new DoubleCollection
                 {
                     progress * HoldRingCircumferenceInStrokes,
-                    32.415926535897924
+                    HoldRingCircumferenceInStrokes + 1
                 };
             }
         }

@@ -379,10 +379,10 @@ public partial class PowerModeDialog : Page, INotifyPropertyChanged
 
         // Landscape only when strictly wider than tall; a square page uses portrait.
         var landscape = width > height;
-        var availableCardWidth = landscape ? LandscapeCardWidth : PortraitCardWidth;
+        var preferredCardWidth = landscape ? LandscapeCardWidth : PortraitCardWidth;
         // Card width is the preferred width capped to the page minus 24 on each side, but never
         // under 240; e.g. an 800×600 page gives min(680, 752) = 680.
-        CardHost.Width = Math.Max(240, Math.Min(availableCardWidth, width - 48));
+        CardHost.Width = Math.Max(240, Math.Min(preferredCardWidth, width - 48));
         CardHost.MaxHeight = Math.Max(240, height - 48);
         // Same orientation: only re-flow tiles and footer; reparenting is skipped.
         if (landscape == isLandscapeLayout)
@@ -943,10 +943,9 @@ public partial class PowerModeDialog : Page, INotifyPropertyChanged
             {
                 // The write carries the bound address and generation so it can be rejected if the
                 // link changed after the click.
-                var target = new PowerModeTarget(
+                var success = await controlEngine.SetPowerMode(mode, new PowerModeTarget(
                     boundDeviceAddress,
-                    boundLinkGeneration);
-                var success = await controlEngine.SetPowerMode(mode, target);
+                    boundLinkGeneration));
                 if (success)
                 {
                     LoggingHelper.Log($"Power mode changed to {mode.GetLabel()}");

@@ -57,12 +57,12 @@ public sealed class ProductBrowserCover
     {
         // Missing settings count as the preference being on, so a fresh install still shows the
         // browser.
-        var launch = App.JsonSettingsManager?.Settings;
-        var showLaunchScreen = launch?.ShowLaunchScreen ?? true;
+        var settings = App.JsonSettingsManager?.Settings;
+        var showLaunchScreen = settings?.ShowLaunchScreen ?? true;
 
         // The installer-relaunch switch is consumed on every launch,
         // whether or not the browser is the one shown.
-        var installerRelaunch = launch?.Updates?.InstallerRelaunchPending == true;
+        var installerRelaunch = settings?.Updates?.InstallerRelaunchPending == true;
         // Cleared before the due check so a pending relaunch suppresses only this one launch, even
         // when the browser would not have shown anyway.
         if (installerRelaunch)

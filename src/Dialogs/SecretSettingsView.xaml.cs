@@ -79,9 +79,9 @@ namespace ZenbeTro.Dialogs
             // Suppressing the slider handler here means the change is raised exactly once, by the
             // explicit invoke below.
             _loading = true;
-            ShowHeartbeat(3);
+            ShowHeartbeat(BleHeartbeatPolicy.DefaultSeconds);
             _loading = false;
-            HeartbeatIntervalChanged?.Invoke(3);
+            HeartbeatIntervalChanged?.Invoke(BleHeartbeatPolicy.DefaultSeconds);
         }
 
         private void SecretSettingsView_PreviewKeyDown(object sender, KeyEventArgs e)
