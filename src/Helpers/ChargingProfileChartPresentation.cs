@@ -78,7 +78,7 @@ public static class ChargingProfileChartPresentation
             ChargingProfileSeries.AverageMah => Finite(sample.WattHours) is double wattHours
                                                 && Finite(sample.ChargerVolts) is { } volts && volts > 0
                 ? Finite((wattHours / volts) * 1000.0)
-                : (double?)null,
+                : null,
             ChargingProfileSeries.Temperature => Finite(sample.ThermalLevel),
             ChargingProfileSeries.Duration => Finite(sample.DurationSeconds),
             _ => null,
@@ -198,12 +198,12 @@ public static class ChargingProfileChartPresentation
         // Example: data 12..87 has span 75, quarter 18.75, step 20; min 0, max 100 after the
         // clamp.
         var min = Math.Max(0, Math.Floor(dataMin / step) * step);
-        var max = Math.Min(100, Math.Ceiling(dataMax / step) * step);
+        var max = Math.Min(MaxChargeLevel, Math.Ceiling(dataMax / step) * step);
         // A single level at 100 gives min = max = 100, so the range grows downward to stay within
         // 0..100.
         if (max <= min)
         {
-            if (min + step <= 100) max = min + step;
+            if (min + step <= MaxChargeLevel) max = min + step;
             else min = max - step;
         }
 
@@ -233,9 +233,9 @@ public static class ChargingProfileChartPresentation
         var span = dataMax - dataMin;
         // A flat series has no span, so the pad becomes 10% of its value, at least 0.5. Example:
         // all values 4 give 3.6..4.4.
-        var magnitude = span > 0 ? span * ValuePaddingFraction : Math.Max(Math.Abs(dataMax) * ValuePaddingFraction, 0.5);
-        var min = dataMin - magnitude;
-        var max = dataMax + magnitude;
+        var pad = span > 0 ? span * ValuePaddingFraction : Math.Max(Math.Abs(dataMax) * ValuePaddingFraction, 0.5);
+        var min = dataMin - pad;
+        var max = dataMax + pad;
         if (floorAtZero && min < 0)
         {
             min = 0;

@@ -37,9 +37,9 @@ public class BatteryManager
     {
         // Both measurers receive the same baseline copy for this tick, even if the first one
         // updates the field.
-        int myCurrentChargeLevel = firstMeasuredChargeLevel;
-        MeasureDischargeRate(myCurrentChargeLevel);
-        MeasureChargeRate(myCurrentChargeLevel);
+        int baselineLevel = firstMeasuredChargeLevel;
+        MeasureDischargeRate(baselineLevel);
+        MeasureChargeRate(baselineLevel);
     }
 
     private void MeasureDischargeRate(int measuredChargeLevel)

@@ -56,8 +56,8 @@ public class MailManager
         else if (result == DialogResult.No)
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select, \"{filePath}\"") { UseShellExecute = true });
-            CustomMessageBox custmbox = new CustomMessageBox("Email details", $"Please send an email to {emailAddress} with the subject '{emailSubject}' and atttach the following file to the mail");
-            custmbox.ShowDialog();
+            CustomMessageBox detailsDialog = new CustomMessageBox("Email details", $"Please send an email to {emailAddress} with the subject '{emailSubject}' and atttach the following file to the mail");
+            detailsDialog.ShowDialog();
         }
 
     }

@@ -17,4 +17,4 @@ public interface IEnergyService
 /// Raised directly, this multicast delegate calls subscribers in turn, and one that throws stops
 /// the rest.
 /// </summary>
-public delegate void ValuesChangedHandler(double watts, double amps, double volts, StatusMessageArgs<(double device, double target, double difference)> messageArgs);
+public delegate void ValuesChangedHandler(double watts, double amps, double volts, StatusMessageArgs<(double Watts, double Amps, double Volts)> messageArgs);

@@ -33,7 +33,7 @@ namespace ZenbeTro.Services
 
             // Empty website_url and contact_subject are sent as fields; the handler receives them
             // blank rather than missing.
-            var request = await PostAsync(new()
+            var reply = await PostAsync(new()
             {
                 ["action"] = "sysanix_contact_form",
                 ["_nonce"] = nonce.Data.Nonce,
@@ -47,10 +47,10 @@ namespace ZenbeTro.Services
 
             // Null means sent; a non-null string is a server message to show the user; anything
             // else throws.
-            if (request.Success == true)
+            if (reply.Success == true)
                 return null;
-            if (request.Success == false && !string.IsNullOrWhiteSpace(request.Data?.Message))
-                return request.Data.Message;
+            if (reply.Success == false && !string.IsNullOrWhiteSpace(reply.Data?.Message))
+                return reply.Data.Message;
 
             throw new HttpRequestException("Invalid contact form response");
         }

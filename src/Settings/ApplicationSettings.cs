@@ -149,7 +149,7 @@ public class ApplicationSettings
     public int MinChargeLevel { get; set; } = 20;
     public int AllowedChargeDrop { get; set; } = 3;
     public bool EnableAutoRecharge { get; set; } = true;
-    public int ScanTimeoutSeconds { get; set; } = 10;
+    public int ScanTimeoutSeconds { get; set; } = Constants.DefaultScanTime;
     public bool EnablePowerRampUp { get; set; } = true;
     public bool StealthMode { get; set; }
     public bool BufferedDischargeWhilePaused { get; set; }

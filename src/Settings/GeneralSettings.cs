@@ -14,7 +14,7 @@ namespace ZenbeTro.Settings
 
         }
 
-        public int ScanTimeoutSeconds { get; set; } = 10;
+        public int ScanTimeoutSeconds { get; set; } = Constants.DefaultScanTime;
         public int RSSIFilterValue { get; set; } = -100;
         /// <summary>
         /// Charge and discharge times default to the values BatteryManager holds when the object is

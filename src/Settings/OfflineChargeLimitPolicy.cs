@@ -146,7 +146,7 @@ public static class OfflineChargeLimitPolicy
         // therefore reports Unchanged.
         var storedChargeLimit = savedChargeLimit is { } stored && IsValidLimit(stored)
             ? stored
-            : 90;
+            : NewDeviceProfileSeed.FreshDefaultChargeLimit;
         if (storedChargeLimit == chargeLimit) return LocalProfileWriteOutcome.Unchanged;
         newSavedChargeLimit = chargeLimit;
         return LocalProfileWriteOutcome.Changed;

@@ -10,9 +10,9 @@ public static class SchedulerSliderPolicy
     /// </summary>
     public static double Quantize(double value, double minimum, double maximum, double tick)
     {
-        var range = Math.Min(Math.Max(value, minimum), maximum);
-        if (tick <= 0) return range;
-        var steps = Math.Round((range - minimum) / tick, MidpointRounding.AwayFromZero);
+        var clamped = Math.Min(Math.Max(value, minimum), maximum);
+        if (tick <= 0) return clamped;
+        var steps = Math.Round((clamped - minimum) / tick, MidpointRounding.AwayFromZero);
         // Clamped again because a tick that does not divide the range can round past maximum.
         return Math.Min(Math.Max(minimum + steps * tick, minimum), maximum);
     }

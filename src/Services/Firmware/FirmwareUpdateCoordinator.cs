@@ -19,9 +19,9 @@ namespace ZenbeTro.Services.Firmware
         {
             // A zero engine address means no live connection, so the last address the update
             // checker saw is used instead; zero comes back only when neither is known.
-            ulong a = (ulong)(long)(App.BluetoothEngine?.currentDeviceAddress ?? 0);
-            if (a == 0) return FirmwareUpdateChecker.Instance.LastKnown()?.Address ?? 0;
-            return a;
+            ulong address = App.BluetoothEngine?.currentDeviceAddress ?? 0;
+            if (address == 0) return FirmwareUpdateChecker.Instance.LastKnown()?.Address ?? 0;
+            return address;
         }
 
         [DllImport("kernel32.dll", EntryPoint = "SetThreadExecutionState")]
@@ -98,8 +98,8 @@ namespace ZenbeTro.Services.Firmware
             {
                 try
                 {
-                    // 0xC0FFEE000001 is skipped along with zero; no reconnect is tried for it.
-                    if (address == 0 || address == 0xC0FFEE000001UL || App.BluetoothEngine == null)
+                    // The simulator's address is skipped along with zero; no reconnect is tried for it.
+                    if (address == 0 || address == FirmwareUpdateChecker.SimAddress || App.BluetoothEngine == null)
                         return;
                     // Up to 20 tries 1.5 s apart, about 30 s, before falling back to scanning.
                     for (int i = 0; i < 20; i++)

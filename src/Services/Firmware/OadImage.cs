@@ -57,7 +57,7 @@ public sealed class OadImage
     public char Product => UserId[3];
 
     /// <summary>Number of 16-byte transfer blocks.</summary>
-    public int BlockCount => Bytes.Length / 16;
+    public int BlockCount => Bytes.Length / OadUuids.BlockSize;
 
     /// <summary>SHA-256 of the image.</summary>
     public string Sha256 =>
@@ -66,7 +66,7 @@ public sealed class OadImage
     // -- the wire payloads --
 
     /// <summary>8 bytes: version · length · UserId.</summary>
-    public byte[] IdentifyPayload() => Bytes.Skip(4).Take(8).ToArray();
+    public byte[] IdentifyPayload() => Bytes.Skip(4).Take(OadUuids.IdentifySize).ToArray();
 
     /// <returns>
     /// <c>index:u16 LE · 16 B data</c> = 18 bytes.
@@ -76,11 +76,11 @@ public sealed class OadImage
         // The index is checked against BlockCount, so a u16 index never wraps on a valid image.
         if (index < 0 || index >= BlockCount)
             throw new ArgumentOutOfRangeException(nameof(index), $"block {index} out of range 0..{BlockCount - 1}");
-        var payload = new byte[2 + 16];
+        var payload = new byte[OadUuids.BlockWriteSize];
         // The index goes low byte first; block 300 (0x012C) is sent as 2C 01.
         payload[0] = (byte)(index & 0xFF);
         payload[1] = (byte)((index >> 8) & 0xFF);
-        System.Array.Copy(Bytes, index * 16, payload, 2, 16);
+        System.Array.Copy(Bytes, index * OadUuids.BlockSize, payload, 2, OadUuids.BlockSize);
         return payload;
     }
 
@@ -106,7 +106,7 @@ public sealed class OadImage
             throw Bad($"ver 0x{img.OadVersion:X4} is not an application (Image B) version");
         // The header length is in 4-byte words, so 0x0800 words must match a 8192-byte file
         // exactly.
-        if (img.LengthWords * 4 != raw.Length)
+        if (img.LengthWords * OadUuids.FlashWordSize != raw.Length)
             throw Bad($"header len {img.LengthWords} words != file size {raw.Length}");
         // Whole pages also make the size a multiple of 16, so BlockCount covers every byte with no
         // partial last block.
@@ -120,9 +120,9 @@ public sealed class OadImage
         if (img.Crc0 == 0x0000 || img.Crc0 == 0xFFFF)
             throw Bad($"crc0 0x{img.Crc0:X4} is reserved");
         // The CRC starts at byte 4 because bytes 0..3 hold the two CRC words themselves.
-        int rows = OadCrc16.Compute(img.Bytes);
-        if (rows != img.Crc0)
-            throw Bad($"CRC mismatch: header 0x{img.Crc0:X4}, data 0x{rows:X4}");
+        int computedCrc = OadCrc16.Compute(img.Bytes);
+        if (computedCrc != img.Crc0)
+            throw Bad($"CRC mismatch: header 0x{img.Crc0:X4}, data 0x{computedCrc:X4}");
         return img;
     }
 

@@ -191,15 +191,15 @@ public sealed class SimOtaTransport : IOtaTransport
                 var remaining = end - DateTime.UtcNow;
                 if (remaining <= TimeSpan.Zero)
                     throw OadException.Timeout($"simulator: no {ev} within {(int)timeout.TotalMilliseconds} ms");
-                JsonObject m2;
+                JsonObject received;
                 // A mailbox timeout is rethrown with the full timeout in the message. Any other
                 // failure, such as the disconnect the mailbox was closed with, passes through
                 // unchanged.
-                try { m2 = await events.NextAsync(remaining, ct); }
+                try { received = await events.NextAsync(remaining, ct); }
                 catch (OadException x) when (x.Kind == OadErrorKind.Timeout)
                 { throw OadException.Timeout($"simulator: no {ev} within {(int)timeout.TotalMilliseconds} ms"); }
-                if (Matches(m2, ev, uuid)) return m2;
-                stash.Add(m2);
+                if (Matches(received, ev, uuid)) return received;
+                stash.Add(received);
             }
         }
 

@@ -55,7 +55,7 @@ namespace ZenbeTro.Services.Firmware
         public static bool IsUpdateModeAdvertisement(BluetoothLEAdvertisement adv, out char? product)
         {
             product = null;
-            bool byService = false;
+            bool byManufacturerData = false;
             foreach (var md in adv.ManufacturerData)
             {
                 // Entries with another company id, or with data too short to hold the three-byte
@@ -63,14 +63,14 @@ namespace ZenbeTro.Services.Firmware
                 if (md.CompanyId != 0x000D || md.Data.Length < 3) continue;
                 byte[] d = md.Data.ToArray();
                 if (d[0] != 0x44 || d[1] != 0x46 || d[2] != 0x55) continue;
-                byService = true;
+                byManufacturerData = true;
                 // A fourth byte sets the product only when it is a known product code; otherwise
                 // the device still counts as in update mode, with no product.
                 if (d.Length >= 4 && OadImage.Products.ContainsKey((char)d[3])) product = (char)d[3];
             }
             // A null LocalName is treated as empty, so the name test returns false instead of
             // throwing.
-            return byService || (adv.LocalName ?? "").StartsWith("Sysanix DFU", StringComparison.Ordinal);
+            return byManufacturerData || (adv.LocalName ?? "").StartsWith("Sysanix DFU", StringComparison.Ordinal);
         }
 
         public static async Task<UpdateModeDevice> FindUpdateModeDeviceAsync(TimeSpan timeout, CancellationToken ct = default)

@@ -56,9 +56,9 @@ internal sealed class ChargeEventUploader
                 // Moving the watermark to the last event's date marks the whole page as done.
                 history.SetUploadedThrough(link.DeviceId, pending[^1].Date);
                 sent += pending.Count;
-                // A page under 500 is taken as the last one. This relies on Pending returning at
-                // most 500 events.
-                if (pending.Count < 500) break;
+                // A page under MaxBatch is taken as the last one. This relies on Pending returning at
+                // most MaxBatch events.
+                if (pending.Count < ChargeEventUpload.MaxBatch) break;
             }
         }
         catch (Exception)

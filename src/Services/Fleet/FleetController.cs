@@ -588,7 +588,7 @@ internal sealed class FleetController : IDisposable
             }
             else if (property.Name == "allowed_charge_drop"
                      && property.Value.ValueKind == JsonValueKind.Number
-                     && property.Value.TryGetInt32(out int commandedDrop) && commandedDrop >= 1 && commandedDrop <= 50)
+                     && property.Value.TryGetInt32(out int commandedDrop) && commandedDrop >= Settings.AllowedChargeDropPolicy.ControlFloor && commandedDrop <= Settings.AllowedChargeDropPolicy.Ceiling)
             {
                 allowedDrop = commandedDrop;
             }

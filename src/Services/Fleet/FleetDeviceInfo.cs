@@ -81,9 +81,9 @@ internal sealed class FleetDeviceInfo
         {
             info.Add(Row("Hardware revision", hardware));
         }
-        if (Normalize("MAXV", values.GetValueOrDefault("MAXV")) is string profile)
+        if (Normalize("MAXV", values.GetValueOrDefault("MAXV")) is string maxVoltage)
         {
-            info.Add(Row("Max PD voltage", profile + " V"));
+            info.Add(Row("Max PD voltage", maxVoltage + " V"));
         }
         if (info.Count > 0)
         {

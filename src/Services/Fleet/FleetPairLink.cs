@@ -33,9 +33,9 @@ namespace ZenbeTro.Services.Fleet {
             // without '=' rejects the whole link.
             foreach (var pair in (uri!.Query).TrimStart('?')
                 .Split('&', StringSplitOptions.RemoveEmptyEntries)) {
-                var name = pair.Split('=', 2);
-                if (name.Length != 2 || name[0] != "p" || encodedPayload != null) return null;
-                encodedPayload = name[1];
+                var parts = pair.Split('=', 2);
+                if (parts.Length != 2 || parts[0] != "p" || encodedPayload != null) return null;
+                encodedPayload = parts[1];
             }
             if (encodedPayload == null) return null;
             var json = DecodeBase64Url(encodedPayload);
