@@ -386,7 +386,7 @@ namespace ZenbeTro
                 cancelled: cancellationToken.IsCancellationRequested,
                 requireExactLink: requireExactLink,
                 bleConnected: BluetoothEngine?.IsConnected ?? false,
-                linkedAddress: (ulong)(BluetoothEngine?.currentDeviceAddress ?? 0),
+                linkedAddress: BluetoothEngine?.currentDeviceAddress ?? 0,
                 targetAddress: device.deviceAddress);
             if (verdict == Engines.ControlEngineAttachVerdict.Ready)
                 return true;
@@ -445,7 +445,7 @@ namespace ZenbeTro
                 ControlEngine,
                 ble?.IsConnected ?? false,
                 ble != null && ble.Disconnecting,
-                (ulong)((ble?.currentDeviceAddress) ?? 0),
+                ble?.currentDeviceAddress ?? 0,
                 device.deviceAddress);
             if (!published) {
                 ZenbeTro.Helpers.LoggingHelper.Log("Managed attach not published: engine or link changed during handoff");
@@ -495,7 +495,7 @@ namespace ZenbeTro
                 if (openedLink &&
                     BluetoothEngine != null &&
                     BluetoothEngine.IsConnected &&
-                    BluetoothEngine.currentDeviceAddress == (ulong)device.deviceAddress)
+                    BluetoothEngine.currentDeviceAddress == device.deviceAddress)
                 {
                     // intendedDisconnect is set before Disconnect, so the disconnect handlers
                     // treat it as deliberate and not as a link loss to recover from.
@@ -564,7 +564,7 @@ namespace ZenbeTro
             // Address and generation are captured together before any await. Every later step
             // checks them again, so work started for this link never lands on a replacement link
             // with the same or a different address.
-            var address = (ulong)(ble?.currentDeviceAddress ?? 0);
+            var address = ble?.currentDeviceAddress ?? 0;
             var generation = ble?.ConnectionGeneration ?? 0;
             // IsCurrentLink also requires the same ControlEngine. IsDetachedCurrent is used once
             // that engine has been disposed here, when ControlEngine is expected to be null.
@@ -944,7 +944,7 @@ namespace ZenbeTro
         {
             // The default of 10 seconds is used when settings are missing, the value is zero or
             // negative, or reading throws.
-            int defaultTimeout = 10;
+            int defaultTimeout = Constants.DefaultScanTime;
             try
             {
                 int timeout = JsonSettingsManager?.Settings?.ScanTimeoutSeconds ?? defaultTimeout;

@@ -74,7 +74,7 @@ namespace ZenbeTro
         public bool ConnectionInProgress = false;
         public ulong currentDeviceAddress = 0;
 
-        public int HeartbeatIntervalSeconds { get; private set; } = 3;
+        public int HeartbeatIntervalSeconds { get; private set; } = BleHeartbeatPolicy.DefaultSeconds;
 
         private BluetoothLEDevice? selectedDevice;
         private GattCharacteristic? sysanixCharacteristic;
@@ -761,7 +761,7 @@ namespace ZenbeTro
 
             // Increment the real generation before binding the link. IsConnected knows only
             // whether this increment is required; every connected path receives exactly one.
-            var links = new ZenbeTro.Engines.BleLinkRegistration<GattCharacteristic, BLEMessageSender>(
+            var link = new ZenbeTro.Engines.BleLinkRegistration<GattCharacteristic, BLEMessageSender>(
                 sysanixCharacteristic,
                 bleMessageSender,
                 selectedDevice.BluetoothAddress,
@@ -770,11 +770,11 @@ namespace ZenbeTro
             // because the IsConnected setter performs that increment. If a link was still marked
             // connected, it was cleared just above, so this path always sees exactly one
             // increment. The check below throws if the generation and the binding ever diverge.
-            activeLink = links;
+            activeLink = link;
             IsConnected = true;
-            if (connectionGeneration != links.Generation)
+            if (connectionGeneration != link.Generation)
                 throw new InvalidOperationException(
-                    $"Link generation {connectionGeneration} does not match the binding {links.Generation}");
+                    $"Link generation {connectionGeneration} does not match the binding {link.Generation}");
 
             // A successful connect clears any earlier intent to disconnect, so later drops may
             // reconnect silently.
@@ -1683,11 +1683,11 @@ namespace ZenbeTro
                         break;
                     statResponseDeadline.OnReply();
                     statConfirmationTimer?.Stop();
-                    if (DesktopChargingPolicy.TryReadStat(data, out var volts, out var watts))
+                    if (DesktopChargingPolicy.TryReadStat(data, out var amps, out var volts))
                     {
                         powerReadings.Record(new ZenbeTro.Engines.BlePowerReadings.Sample(
-                            arrival.Address, arrival.Generation, arrival.ArrivedUtc, volts, watts));
-                        StatMessageReceived?.Invoke((volts, watts), arrival);
+                            arrival.Address, arrival.Generation, arrival.ArrivedUtc, amps, volts));
+                        StatMessageReceived?.Invoke((amps, volts), arrival);
                     }
                     break;
                 case "PIO2":
@@ -1701,8 +1701,8 @@ namespace ZenbeTro
                         TimerOnReceived?.Invoke(remaining);
                     break;
                 case "PWMT":
-                    if (int.TryParse(data, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int totalOn))
-                        TimerModeReceived?.Invoke(totalOn);
+                    if (int.TryParse(data, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int mode))
+                        TimerModeReceived?.Invoke(mode);
                     break;
                 case "HWVR":
                     HardwareVersionReceived?.Invoke(data);
@@ -1832,7 +1832,7 @@ namespace ZenbeTro
             }
         }
 
-        private async void OnBLEErrorReceived(string error, string bleaddressulong)
+        private async void OnBLEErrorReceived(string error, string address)
         {
             try
             {
@@ -1970,7 +1970,7 @@ namespace ZenbeTro
 
         public delegate void ISPDReceivedEventHandler(bool isPdSupply);
         public delegate void PDMOStateReceivedEventHandler(int state);
-        public delegate void StatMessageReceivedHandler((double volts, double watts) data, ZenbeTro.Engines.ChargingProfileRecorder.BleSession session);
+        public delegate void StatMessageReceivedHandler((double amps, double volts) data, ZenbeTro.Engines.ChargingProfileRecorder.BleSession session);
         public delegate void HardwareModeDataReceivedEventHandler(string command, string data);
         public delegate void HardwareVersionReceivedHandler(string data);
     }

@@ -316,12 +316,12 @@ namespace ZenbeTro
             }
 
             // this method returns null if nothing is to do
-            PowerState? measuredPowerState = ChargeWanted(true);
-            if (!measuredPowerState.HasValue)
+            PowerState? wantedPowerState = ChargeWanted(true);
+            if (!wantedPowerState.HasValue)
             {
                 return;
             }
-            var powerState = measuredPowerState.Value;
+            var powerState = wantedPowerState.Value;
 
             // Each new charge action cancels the one still running and gets a fresh token; the
             // older action keeps its own token and stops at its next check.

@@ -30,7 +30,7 @@ namespace ZenbeTro
 {
     public partial class ControlEngine : IDisposable
     {
-        private void Ble_StatMessageReceived((double Voltage, double Current) data, ChargingProfileRecorder.BleSession session)
+        private void Ble_StatMessageReceived((double Amps, double Volts) data, ChargingProfileRecorder.BleSession session)
         {
             // The recorder is checked and fed under one gate, so a stop here and an Observe from a
             // concurrent report cannot interleave.
@@ -55,7 +55,7 @@ namespace ZenbeTro
                 // The null-conditional call matters because the block above may have just stopped
                 // and cleared the recorder. A sample from a link that no longer matches is then
                 // dropped, not observed.
-                externalRecording?.Observe(session, data.Voltage, data.Current);
+                externalRecording?.Observe(session, data.Amps, data.Volts);
             }
 
             // The link check and the sample write share stateLock with the disconnect reset. A
@@ -77,7 +77,7 @@ namespace ZenbeTro
                         session.Address,
                         session.Generation,
                         session.ArrivedUtc,
-                        data.Voltage * data.Current,
+                        data.Amps * data.Volts,
                         ble.HeartbeatIntervalSeconds);
                 }
             }
@@ -85,8 +85,8 @@ namespace ZenbeTro
             // These calls run even when the link check above returned early from the locked block,
             // because that return only leaves the method after it. A stale sample never reaches
             // them.
-            RecordPowerSample(data.Current, data.Voltage);
-            _energyService.UpdateValues(data.Voltage, data.Current, session);
+            RecordPowerSample(data.Volts, data.Amps);
+            _energyService.UpdateValues(data.Amps, data.Volts, session);
 
             // The refresh comes last so the status reads the sample, power record and energy
             // values stored just above.
@@ -168,7 +168,7 @@ namespace ZenbeTro
             var estimatedSeconds = (int)Math.Min(
                 schedulerEngine.GetChargeTimeToLevel(
                     (int)vars.targetChargeLevel),
-                65535);
+                MaxTimerSeconds);
             // A zero or negative estimate means there is nothing to time, so no failsafe is armed
             // and nothing is written.
             if (estimatedSeconds <= 0) return;
@@ -226,7 +226,7 @@ namespace ZenbeTro
                 return;
 
             var estimatedSeconds = (int)Math.Min(
-                schedulerEngine.GetChargeTimeToLevel(limit), 65535);
+                schedulerEngine.GetChargeTimeToLevel(limit), MaxTimerSeconds);
             if (estimatedSeconds <= 0)
                 return;
 
@@ -268,10 +268,10 @@ namespace ZenbeTro
             lastWattsUpdate = DateTime.Now;
 
             // --- Always check input power regardless of intended state ---
-            TryCancelCheckerOnPredicate(pio20CheckerCts, () => { return (lastWatts < 3); });
+            TryCancelCheckerOnPredicate(pio20CheckerCts, () => { return (lastWatts < ThresholdPIO20); });
             // Two checker pairs use the same 3 W threshold from opposite sides. Each checker is
             // cancelled once the reading passes to its side.
-            TryCancelCheckerOnPredicate(pio21CheckerCts, () => { return (lastWatts > 3); });
+            TryCancelCheckerOnPredicate(pio21CheckerCts, () => { return (lastWatts > ThresholdPIO21); });
             TryCancelCheckerOnPredicate(pdmo1CheckerCts, () => { return (lastWatts < ThresholdPDMO1); });
             // The PDMO2 check does not apply to laptop-service devices.
             if (ble?.IsLaptopService != true)
@@ -503,7 +503,7 @@ namespace ZenbeTro
             // The on window must cover recharging from the resume level back to the limit.
             var chargeSeconds = schedulerEngine.GetChargeTimeBetweenLevels(resume, limit);
             if (!SleepChargePlanRules.TryCompute(
-                    soc, resume, drain, chargeSeconds, 65_535,
+                    soc, resume, drain, chargeSeconds, MaxTimerSeconds,
                     out var timers))
             {
                 LoggingHelper.Log(
@@ -579,7 +579,7 @@ namespace ZenbeTro
 
             // Bit 0x10 of the capability mask is read as PD support. It is logged only; the mask
             // itself is passed on.
-            bool hasPdCapability = (capabilities & 0x10) != 0;
+            bool hasPdCapability = (capabilities & Constants.CAPA_PD) != 0;
             LoggingHelper.Log($"Device PD capability: {hasPdCapability}");
             AttachPassthroughForConnectedDevice(capabilities);
             SendPersistedCompleteDarkMode(capabilities);

@@ -210,12 +210,12 @@ namespace ZenbeTro
             }
 
             bool isCharging = batteryEngine.IsCharging;
-            PowerModeLinkState buffered = LivePowerModeLink();
+            PowerModeLinkState liveLink = LivePowerModeLink();
             bool holding;
             // The buffered-hold check reads shared state, so it is done under stateLock.
             lock (stateLock)
             {
-                holding = buffered.Connected && HasAppliedBufferedHold(buffered.Link);
+                holding = liveLink.Connected && HasAppliedBufferedHold(liveLink.Link);
             }
             var (targetPercent, hasSchedule, _) = engine.ResolveChargeTarget(battery);
             // The resolved target is written to vars only on request, so plain evaluations do not
@@ -227,7 +227,7 @@ namespace ZenbeTro
 
             DesktopChargingPolicy.ChargeDecision decision = DesktopChargingPolicy.DecideCharge(
                 battery, isCharging, hasSchedule, isInitialChargeDecision,
-                targetPercent, vars.settings.AllowedChargeDrop, 2, holding);
+                targetPercent, vars.settings.AllowedChargeDrop, Constants.AllowedChargeDropForScheduler, holding);
             if (!decision.WantsCharge.HasValue)
             {
                 return null;
@@ -546,34 +546,34 @@ namespace ZenbeTro
                     if (ShouldUseBufferedDischarge(currentDesiredChargingState))
                     {
                         bool powerOnline = batteryEngine.PowerLineStatus == PowerLineStatus.Online;
-                        bool failEdgeShut;
+                        bool canRetireFailsafe;
                         bool outputAlreadyOff;
                         lock (stateLock)
                         {
-                            failEdgeShut = chargingFailsafe.CanRetire(outputOn.GetValueOrDefault(), powerOnline, DateTimeOffset.UtcNow);
+                            canRetireFailsafe = chargingFailsafe.CanRetire(outputOn.GetValueOrDefault(), powerOnline, DateTimeOffset.UtcNow);
                             outputAlreadyOff = outputOn == false;
                         }
                         // The buffered output is restored only when both flags from a limit stop
                         // are set. That path is allowed even when the output already reads off.
-                        bool pendingForThisDevice = restoreBufferedOutput && stoppedOutputForLimit;
+                        bool restoreBufferedHold = restoreBufferedOutput && stoppedOutputForLimit;
                         // The output is already off and nothing needs restoring, so no command is
                         // sent.
-                        if (outputAlreadyOff && !pendingForThisDevice)
+                        if (outputAlreadyOff && !restoreBufferedHold)
                         {
                             return;
                         }
                         // PWMT0 is sent only when the failsafe says it can retire for the current
                         // output, power line and time.
-                        if (failEdgeShut && !await SendOwnedAsync(connection, "AT+PWMT0", cancellationToken, ownership)) return;
+                        if (canRetireFailsafe && !await SendOwnedAsync(connection, "AT+PWMT0", cancellationToken, ownership)) return;
                         // Already in buffered discharge with nothing to restore, so PDMO1 is not
                         // sent again.
-                        if (wasPausedWithPDMO1 && !pendingForThisDevice)
+                        if (wasPausedWithPDMO1 && !restoreBufferedHold)
                         {
                             return;
                         }
                         LoggingHelper.Log("Using buffered discharge mode (PDMO1) for low power idle", "StartChargeAction");
 
-                        if (pendingForThisDevice)
+                        if (restoreBufferedHold)
                         {
                             restoreBufferedOutput = false;
                             if (!await RestoreBufferedHoldAsync(connection, ownership, cancellationToken)) return;
@@ -608,7 +608,7 @@ namespace ZenbeTro
                         
                         StartPowerChecker(
                             ref pio20CheckerCts,
-                            () => lastWatts < 3.0,
+                            () => lastWatts < ThresholdPIO20,
                             DefaultCheckerTimeoutSeconds,
                             "StartChargeAction",
                             ownership);

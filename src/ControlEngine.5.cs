@@ -248,11 +248,11 @@ namespace ZenbeTro
             // Only a transition into active counts as a live limiter entry. Repeated AUTO1
             // reports, or the first report after a reset to null when already active, do not
             // re-invalidate the Manual Switch a second time.
-            bool exitedLive = active && hardwareLimiterActiveReport != true;
+            bool enteredLive = active && hardwareLimiterActiveReport != true;
             hardwareLimiterActiveReport = active;
             LoggingHelper.Log($"Hardware limiter AUTO report: active={active}");
 
-            if (exitedLive)
+            if (enteredLive)
             {
                 InvalidateManualSwitchForLiveAuto();
             }
@@ -334,11 +334,11 @@ namespace ZenbeTro
                 // hardware cap. The last desired PD mode was captured at the
                 // request's start; do not rely on lastAppliedPowerMode, which is
                 // cleared by the ordinary PD-connection refresh.
-                ZenbeTro.Engines.PowerMode liveDeviceMode = (ZenbeTro.Engines.PowerMode)desiredMode.Value;
+                ZenbeTro.Engines.PowerMode desiredPowerMode = (ZenbeTro.Engines.PowerMode)desiredMode.Value;
 
                 if (connection.IsLaptopService &&
-                    (liveDeviceMode == ZenbeTro.Engines.PowerMode.FullPD ||
-                     liveDeviceMode == ZenbeTro.Engines.PowerMode.HalfPD))
+                    (desiredPowerMode == ZenbeTro.Engines.PowerMode.FullPD ||
+                     desiredPowerMode == ZenbeTro.Engines.PowerMode.HalfPD))
                 {
                     // With charging active, PDMO2 replaces the limiter's HALF
                     // cap first. A paused hold owns its own state, so Exit must
@@ -868,16 +868,16 @@ namespace ZenbeTro
                 }
                 await Task.Delay(3000, defaultCancellationTokenSource.Token);
 
-                GetDesiredPdmoAndHalf(out int xPdmo, out int yHalf);
+                GetDesiredPdmoAndHalf(out int pdmo, out int half);
 
-                if (!await SendPowerModeStepAsync(ble, $"AT+PDMO{xPdmo}", defaultCancellationTokenSource.Token,
+                if (!await SendPowerModeStepAsync(ble, $"AT+PDMO{pdmo}", defaultCancellationTokenSource.Token,
                     owner, target))
                 {
                     return;
                 }
 
                 // Only send HALF when PDMO2 was selected
-                if (xPdmo == 2 && !await SendPowerModeStepAsync(ble, $"AT+HALF{yHalf}", defaultCancellationTokenSource.Token,
+                if (pdmo == 2 && !await SendPowerModeStepAsync(ble, $"AT+HALF{half}", defaultCancellationTokenSource.Token,
                     owner, target))
                 {
                     return;

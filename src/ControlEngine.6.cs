@@ -19,14 +19,14 @@ namespace ZenbeTro
 		/// </summary>
 		private void GetDesiredPdmoAndHalf(out int pdmo, out int half)
 		{
-			PowerMode valueOrDefault = (lastAppliedPowerMode ?? DetermineEffectiveMode((PowerMode)vars.settings.PowerDeliveryMode));
-			if (valueOrDefault == PowerMode.Basic)
+			PowerMode effectiveMode = (lastAppliedPowerMode ?? DetermineEffectiveMode((PowerMode)vars.settings.PowerDeliveryMode));
+			if (effectiveMode == PowerMode.Basic)
 			{
 				pdmo = 1;
 				half = 0;
 				return;
 			}
-			if (valueOrDefault == PowerMode.HalfPD)
+			if (effectiveMode == PowerMode.HalfPD)
 			{
 				pdmo = 2;
 				half = 1;

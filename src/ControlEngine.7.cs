@@ -269,7 +269,7 @@ namespace ZenbeTro
             }
             // This flag is read once, before the lock, and the same value drives both the command
             // list and the decision to verify a pause.
-            var chargingActive = vars.chargingIntentionallyPaused;
+            var chargingPaused = vars.chargingIntentionallyPaused;
             IReadOnlyList<string> commands = Array.Empty<string>();
             ZenbeTro.Engines.Passthrough.PassthroughPolicy.VerificationTicket? ticket = null;
             ZenbeTro.Engines.Passthrough.PassthroughMode previous =
@@ -305,7 +305,7 @@ namespace ZenbeTro
                         return ZenbeTro.Engines.Passthrough.PassthroughChangeResult.ManualSwitchOwnsOutput;
                     }
                 }
-                else if ((int)settings.DataPassthroughMode == (int)requested
+                else if (settings.DataPassthroughMode == (int)requested
                          && passthrough.Mode == requested)
                 {
                     return ZenbeTro.Engines.Passthrough.PassthroughChangeResult.Unchanged;
@@ -319,7 +319,7 @@ namespace ZenbeTro
                 settings.DataPassthroughMode = (int)requested;
                 if (!manualHeld)
                 {
-                    commands = passthrough.ChangeMode(requested, paused: chargingActive);
+                    commands = passthrough.ChangeMode(requested, paused: chargingPaused);
                     generation = passthrough.Generation;
                     // The manual generation is captured together with the passthrough generation
                     // so the later verification belongs to this exact moment.
@@ -328,7 +328,7 @@ namespace ZenbeTro
                             && settings.DeviceAddress == passthrough.Address;
                     // A pause verification is only scheduled when the command list actually
                     // contains the pause frame AT+PIO20 and the link is bound.
-                    if (bound && chargingActive
+                    if (bound && chargingPaused
                         && commands.Contains("AT+PIO20"))
                     {
                         ticket = passthrough.BeginPauseVerification(DateTime.UtcNow);

@@ -42,7 +42,7 @@ namespace ZenbeTro
                     }
 
                     // Captured before the silent-reconnect gate.
-                    if (!batteryEngine.TryGetCurrentPercent(out var downloadedBatteryPercentage))
+                    if (!batteryEngine.TryGetCurrentPercent(out var percentAtEvent))
                     {
                         return;
                     }
@@ -63,9 +63,9 @@ namespace ZenbeTro
                         && !ControlEngineDisposed && ReferenceEquals(this.ble, ble)
                         && connectionGeneration == ble.ConnectionGeneration
                         && batteryEngine.TryGetCurrentPercent(out var batteryNow)
-                        && downloadedBatteryPercentage == batteryNow)
+                        && percentAtEvent == batteryNow)
                     {
-                        LoggingHelper.Log($"Battery level changed: {downloadedBatteryPercentage}%");
+                        LoggingHelper.Log($"Battery level changed: {percentAtEvent}%");
                         // When the scheduler has already re-checked with this ticket, no separate
                         // charge action follows; without a ticket there is no recheck and the
                         // normal trigger test decides.
@@ -73,13 +73,13 @@ namespace ZenbeTro
                                                 && (schedulerEngine?.RecheckAfterBatteryChange(
                                                     ownership.Value,
                                                     connectionGeneration,
-                                                    downloadedBatteryPercentage) ?? false);
+                                                    percentAtEvent) ?? false);
                         // No await between these checks and the decision entry, so a
                         // disposal or connection replacement cannot slip in.
                         if (!ControlEngineDisposed && ReferenceEquals(this.ble, ble)
                             && connectionGeneration == ble.ConnectionGeneration
                             && batteryEngine.TryGetCurrentPercent(out var batteryThen)
-                            && downloadedBatteryPercentage == batteryThen)
+                            && percentAtEvent == batteryThen)
                         {
                             // The first decision takes precedence over the level-change trigger,
                             // even when the scheduler already re-checked.

@@ -367,12 +367,11 @@ namespace ZenbeTro
                 {
                     LoggingHelper.Log($"Target charge level reached (SoC={batteryEngine.chargeLevel}%, target={vars.targetChargeLevel}%) - sending stop charging commands", nameof(SendPowerModeCommands));
                     // Send PDMO1 first, then PIO20 (stop charging)
-                    long? commandOwner = owner;
                     if (!await SendPowerModeStepAsync(
                             ble,
                             "AT+PDMO1",
                             defaultCancellationTokenSource.Token,
-                            commandOwner,
+                            owner,
                             target))
                     {
                         return false;
@@ -381,7 +380,7 @@ namespace ZenbeTro
                             ble,
                             "AT+PIO20",
                             defaultCancellationTokenSource.Token,
-                            commandOwner,
+                            owner,
                             target))
                     {
                         return false;
@@ -392,7 +391,7 @@ namespace ZenbeTro
                                 ble,
                                 "AT+HALF0",
                                 defaultCancellationTokenSource.Token,
-                                commandOwner,
+                                owner,
                                 target))
                         {
                             return false;

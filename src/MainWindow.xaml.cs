@@ -1063,12 +1063,12 @@ namespace ZenbeTro
                     // unknown index is skipped, but the loop still continues.
                     string? pageName = targetTab switch
                     {
-                        0 => "SelectSysanixPage",
-                        1 => "MainPage",
-                        2 => "HardwareModePage",
-                        3 => "SettingsPage",
-                        4 => "SchedulerWindow",
-                        5 => "HelpPage",
+                        AppConstants.TAB_SCAN => "SelectSysanixPage",
+                        AppConstants.TAB_CONTROL => "MainPage",
+                        AppConstants.TAB_HWMODE => "HardwareModePage",
+                        AppConstants.TAB_SETTINGS => "SettingsPage",
+                        AppConstants.TAB_SCHEDULE => "SchedulerWindow",
+                        AppConstants.TAB_HELP => "HelpPage",
                         _ => null
                     };
 
@@ -1116,22 +1116,22 @@ namespace ZenbeTro
                 switch (pageName)
                 {
                     case "SelectSysanixPage":
-                        tabIndex = 0;
+                        tabIndex = AppConstants.TAB_SCAN;
                         break;
                     case "MainPage":
-                        tabIndex = 1;
+                        tabIndex = AppConstants.TAB_CONTROL;
                         break;
                     case "HardwareModePage":
-                        tabIndex = 2;
+                        tabIndex = AppConstants.TAB_HWMODE;
                         break;
                     case "SettingsPage":
-                        tabIndex = 3;
+                        tabIndex = AppConstants.TAB_SETTINGS;
                         break;
                     case "SchedulerWindow":
-                        tabIndex = 4;
+                        tabIndex = AppConstants.TAB_SCHEDULE;
                         break;
                     case "HelpPage":
-                        tabIndex = 5;
+                        tabIndex = AppConstants.TAB_HELP;
                         break;
                 }
                 

@@ -767,7 +767,7 @@ namespace ZenbeTro
         /// address.
         /// </summary>
         private bool MayOwn(SchedulerOwnership.Ticket ticket)
-            => !disposed && ownership.MayAct(ticket, (ulong)(ble?.currentDeviceAddress ?? 0));
+            => !disposed && ownership.MayAct(ticket, ble?.currentDeviceAddress ?? 0);
 
         private void AttachOwnedHoldTick()
         {
@@ -800,7 +800,7 @@ namespace ZenbeTro
             => DesktopChargingPolicy.FinishedTargetForDevice(
                 finishedTarget,
                 finishedDevice,
-                (ulong)(ble?.currentDeviceAddress ?? 0));
+                ble?.currentDeviceAddress ?? 0);
 
         public void Destroy()
         {
@@ -1015,7 +1015,7 @@ namespace ZenbeTro
             DateTime now = DateTime.UtcNow;
 
             if (finishedTarget is { } retired &&
-                finishedDevice != (ulong)(ble?.currentDeviceAddress ?? 0))
+                finishedDevice != (ble?.currentDeviceAddress ?? 0))
             {
                 // A retirement belongs to the device it retired under; drop it for any other address.
                 finishedTarget = null;
@@ -1231,7 +1231,7 @@ namespace ZenbeTro
             activeTopUpLevel = state.Level;
             // The engaged device is recorded only while active, so a device change can release the
             // previous device's hold.
-            engagedDevice = state.Active ? (ulong)(ble?.currentDeviceAddress ?? 0) : null;
+            engagedDevice = state.Active ? (ble?.currentDeviceAddress ?? 0) : null;
         }
 
         /// <summary>
@@ -1256,7 +1256,7 @@ namespace ZenbeTro
             if (outcome.Retired is { } retiredAt)
             {
                 finishedTarget = retiredAt;
-                finishedDevice = (ulong)(ble?.currentDeviceAddress ?? 0);
+                finishedDevice = ble?.currentDeviceAddress ?? 0;
             }
 
             // Expired rows are removed by reference from the week schedule, then saved and copied
@@ -1421,9 +1421,9 @@ namespace ZenbeTro
             nextBaseLimit = scheduleStructure.BaseLimit is { } authoredBase
                 ? DesktopChargingPolicy.ResolveBaseLimit(authoredBase, NextTopUpLevel)
                 : null;
-            DateTime status = DesktopChargingPolicy.ScheduleDisplayTime(scheduleTime);
-            DayOfNextSchedule = (int)status.DayOfWeek;
-            TimeOfTheNextSchedule = TimeOnly.FromDateTime(status);
+            DateTime displayTime = DesktopChargingPolicy.ScheduleDisplayTime(scheduleTime);
+            DayOfNextSchedule = (int)displayTime.DayOfWeek;
+            TimeOfTheNextSchedule = TimeOnly.FromDateTime(displayTime);
             // The selection counts as in progress only when the active hold is on this device at
             // this level and aims at this occurrence, either recurring by exact time or one-time
             // through its pinned engaged occurrence.
@@ -1513,15 +1513,15 @@ namespace ZenbeTro
             // neighbours.
             for (int i = 1; i < (deviceProfile.DeviceProfileStruct.Data.Count - 1); i++)
             {
-                double levelBefore = deviceProfile.DeviceProfileStruct.Data[i - 1].Watts;
-                double levelAfter = deviceProfile.DeviceProfileStruct.Data[i + 1].Watts;
-                double levelCurr = deviceProfile.DeviceProfileStruct.Data[i].Watts;
-                if (levelCurr > 100 || levelCurr <= 0)
+                double wattsBefore = deviceProfile.DeviceProfileStruct.Data[i - 1].Watts;
+                double wattsAfter = deviceProfile.DeviceProfileStruct.Data[i + 1].Watts;
+                double wattsCurrent = deviceProfile.DeviceProfileStruct.Data[i].Watts;
+                if (wattsCurrent > 100 || wattsCurrent <= 0)
                 {
-                    if (levelBefore > 0 && levelAfter > 0)
+                    if (wattsBefore > 0 && wattsAfter > 0)
                     {
                         // Replaces the outlier by the avg between the surrounding levels
-                        deviceProfile.DeviceProfileStruct.Data[i].Watts = (levelBefore + levelAfter) / 2;
+                        deviceProfile.DeviceProfileStruct.Data[i].Watts = (wattsBefore + wattsAfter) / 2;
                         deviceProfile.DeviceProfileStruct.Data[i].Volts = deviceProfile.DeviceProfileStruct.Data[i - 1].Volts + 0.1;
                         deviceProfile.DeviceProfileStruct.Data[i].Amps = deviceProfile.DeviceProfileStruct.Data[i - 1].Amps;
                         deviceProfile.DeviceProfileStruct.Data[i].WattHours = deviceProfile.DeviceProfileStruct.Data[i - 1].WattHours;
@@ -1579,7 +1579,7 @@ namespace ZenbeTro
                 }
                 try
                 {
-                    ulong address = (ulong)(ble?.currentDeviceAddress ?? 0);
+                    ulong address = ble?.currentDeviceAddress ?? 0;
                     ChargingProfileRecorder.Step? step = vars.ChargingProfileRecorder
                         .OnLevelChanged(
                         batteryLevel,
@@ -1589,7 +1589,7 @@ namespace ZenbeTro
                         CurrentLinkGeneration,
                         vars.SystemIsSleeping || vars.isSuspended,
                         DateTime.UtcNow,
-                        ble?.HeartbeatIntervalSeconds ?? 3);
+                        ble?.HeartbeatIntervalSeconds ?? BleHeartbeatPolicy.DefaultSeconds);
                     // A step is saved only when the recorder produced one and a device address is
                     // known.
                     if (step is not { } valid || address == 0)

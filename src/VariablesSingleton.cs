@@ -100,7 +100,7 @@ public class DeviceSettingsStructure
     public int ScanTime { get; set; } = 10;
     public int PowerDeliveryMode { get; set; } = 2;
     public string DeviceType { get; set; } = "";
-    public int BleHeartbeatSeconds { get; set; } = 3;
+    public int BleHeartbeatSeconds { get; set; } = BleHeartbeatPolicy.DefaultSeconds;
     public Dictionary<int, ZenbeTro.Settings.ChargingProfileSample> ChargingProfile { get; set; } = new Dictionary<int, ZenbeTro.Settings.ChargingProfileSample>();
     public long ChargingProfileRevision { get; set; }
 

@@ -449,7 +449,7 @@ public partial class PowerModeDialog : Page, INotifyPropertyChanged
     }
 
     private void BluetoothEngine_StatReceived(
-        (double Voltage, double Amperage) sample,
+        (double Amps, double Volts) sample,
         ZenbeTro.Engines.ChargingProfileRecorder.BleSession session)
     {
         Dispatcher.BeginInvoke(() =>

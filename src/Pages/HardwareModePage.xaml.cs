@@ -369,13 +369,13 @@ namespace ZenbeTro.Pages
             }));
         }
 
-        private void OnStatMessageReceived((double voltage, double current) statData, ChargingProfileRecorder.BleSession session)
+        private void OnStatMessageReceived((double amps, double volts) statData, ChargingProfileRecorder.BleSession session)
         {
             // Update instant power display
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 // Instant power is volts times amps, for example 5.1 V at 2.0 A shows "10.20W".
-                InstantPowerText = Fixed2(statData.voltage * statData.current) + "W";
+                InstantPowerText = Fixed2(statData.amps * statData.volts) + "W";
                 UpdateTextStatusHardwareLimiterActive();
             }));
         }

@@ -536,7 +536,7 @@ namespace ZenbeTro.Pages
             if (connection != App.BluetoothEngine) return null;
             var control = App.ControlEngine;
             var connected = connection?.IsConnected == true;
-            var link = (ulong)(connection?.currentDeviceAddress ?? 0);
+            var link = connection?.currentDeviceAddress ?? 0;
             var generation = connection?.ConnectionGeneration ?? 0;
             var state = connected ? control?.CaptureDiagnosticState(connection) : null;
             var commands = connected ? connection.GetDiagnosticCommands() : null;
