@@ -380,11 +380,11 @@ namespace ZenbeTro.Pages
                         if (!ConnectionStillCurrent())
                             return;
                         await _deviceManager.DisconnectFromDevice();
-                        var replacement = App.BluetoothEngine;
+                        var currentEngine = App.BluetoothEngine;
                         // Navigates back only if the same engine remains and is fully idle, so a
                         // reconnect started during the disconnect is not interrupted.
-                        if (!isClosed && ReferenceEquals(replacement, connectionBle)
-                            && replacement is { IsConnected: false, ConnectionInProgress: false })
+                        if (!isClosed && ReferenceEquals(currentEngine, connectionBle)
+                            && currentEngine is { IsConnected: false, ConnectionInProgress: false })
                             await _pageManager.BackToPage(nameof(SelectSysanixPage));
                         if (coverMode && !isClosed)
                             CloseRequested?.Invoke();

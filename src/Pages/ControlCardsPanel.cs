@@ -174,12 +174,12 @@ public class ControlCardsPanel : Panel
     {
         var available = Finite(availableSize.Width);
         var host = FindLayoutPanel();
-        bool thirdPortraitColumn;
+        bool twoColumns;
         double contentWidth;
         // Portrait controls size the cards from the layout host's dimensions.
         if (host is not null && host.PortraitLayoutActive)
         {
-            thirdPortraitColumn = false;
+            twoColumns = false;
             contentWidth = ControlLayoutRules.CardWidth(
                 host.LayoutWidth, host.LayoutHeight, host.LayoutDisplayHeight);
             _centreWidth = host.LayoutWidth;
@@ -187,19 +187,19 @@ public class ControlCardsPanel : Panel
         else
         {
             var usable = ControlLayoutRules.CardContentWidth(available);
-            // The flag is true when two columns fit; the name is kept as it stands.
-            thirdPortraitColumn =
+            // The flag is true when two columns fit.
+            twoColumns =
                 ControlLayoutRules.TwoCardColumnsFit(usable);
             contentWidth = Math.Min(
                 usable,
-                thirdPortraitColumn
+                twoColumns
                     ? DualColumnMaxWidth
                     : SingleColumnMaxWidth);
             _centreWidth = 0;
         }
         // Two columns split the width minus one gap, e.g. 1100 wide gives (1100 - 12) / 2 = 544
         // per column.
-        var columnWidth = thirdPortraitColumn
+        var columnWidth = twoColumns
             ? (contentWidth - ColumnGap) / 2
             : contentWidth;
         var count = Children.Count;
@@ -229,7 +229,7 @@ public class ControlCardsPanel : Panel
         var colHeight = new double[2];
         foreach (var i in order.Where(idx => !spanning[idx]))
         {
-            var col = thirdPortraitColumn ? columnOf[i] : 0;
+            var col = twoColumns ? columnOf[i] : 0;
             column[i] = col;
             if (desired[i] > 0)
                 colHeight[col] += (colHeight[col] > 0 ? CardSpacing : 0)
@@ -240,7 +240,7 @@ public class ControlCardsPanel : Panel
         var spannedAbove = 0.0;
         // In one column the spanning cards count against MinHeight, so the fill card stretches
         // only to what is left after them.
-        if (!thirdPortraitColumn)
+        if (!twoColumns)
         {
             var layer = colHeight[0];
             foreach (var i in order.Where(
@@ -255,7 +255,7 @@ public class ControlCardsPanel : Panel
         // infinite MinHeight counts as 0.
         var minHeight = Math.Max(
             0, Finite(MinHeight) - TopInset - BottomInset);
-        var columnsHeight = thirdPortraitColumn
+        var columnsHeight = twoColumns
             ? Math.Max(colHeight[0], colHeight[1])
             : Math.Max(colHeight[0], minHeight - spannedAbove);
 
@@ -287,11 +287,11 @@ public class ControlCardsPanel : Panel
             var top = columnTop[col] > 0
                 ? columnTop[col] + CardSpacing
                 : 0;
-            var left = thirdPortraitColumn ? col * (columnWidth + ColumnGap) : 0;
+            var left = twoColumns ? col * (columnWidth + ColumnGap) : 0;
             slots[i] = new Rect(left, top, columnWidth, desired[i]);
             columnTop[col] = top + desired[i];
         }
-        var totalHeight = thirdPortraitColumn
+        var totalHeight = twoColumns
             ? Math.Max(columnTop[0], columnTop[1])
             : columnTop[0];
         // Spanning cards stack below the taller column at the full content width.

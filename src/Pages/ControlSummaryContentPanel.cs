@@ -52,12 +52,11 @@ public sealed class ControlSummaryContentPanel : Panel
         var download = InternalChildren[2];
         var toggle = InternalChildren[3];
         // Metrics start one gap after the title.
-        double rightBoundary = title.DesiredSize.Width + HorizontalGap;
-        double middleX = rightBoundary;
+        double middleX = title.DesiredSize.Width + HorizontalGap;
         double middleWidth = MiddleWidth(finalSize.Width);
         // Upload never takes more than the middle, so download gets only what is left.
         double uploadWidth = Math.Min(middleWidth, upload.DesiredSize.Width);
-        double leftBoundary = middleX + uploadWidth + HorizontalGap;
+        double downloadX = middleX + uploadWidth + HorizontalGap;
 
         ArrangeCentered(title, 0, title.DesiredSize.Width, finalSize.Height);
         ArrangeCentered(toggle, Math.Max(0, finalSize.Width - toggle.DesiredSize.Width), toggle.DesiredSize.Width, finalSize.Height);
@@ -73,7 +72,7 @@ public sealed class ControlSummaryContentPanel : Panel
             // fills the middle.
             double downloadWidth = Math.Max(0, middleWidth - uploadWidth - HorizontalGap);
             ArrangeCentered(upload, middleX, uploadWidth, finalSize.Height);
-            ArrangeCentered(download, leftBoundary, downloadWidth, finalSize.Height);
+            ArrangeCentered(download, downloadX, downloadWidth, finalSize.Height);
         }
         return finalSize;
     }

@@ -46,8 +46,8 @@ namespace ZenbeTro.Pages
         private bool _isHardwareLimiterActive;
         private int _smartModePercentage = 10;
         private HardwareLimiterMode _hardwareLimiterMode = HardwareLimiterMode.Basic;
-        private double _lPwrInternal;
-        private double _hPwrInternal;
+        private double _lowPowerThreshold;
+        private double _highPowerThreshold;
         private int _remeasureTimeValueInternal;
         private double _powerInjectionAmountValueInternal;
         private uint _capabilities;
@@ -252,25 +252,25 @@ namespace ZenbeTro.Pages
 
                 _isHardwareLimiterEnabled = settings.HardwareMode.IsHardwareLimiterEnabled;
                 _isHardwareLimiterActive = settings.HardwareMode.IsHardwareLimiterActive;
-                _lPwrInternal = settings.HardwareMode.LowPowerThreshold;
-                _hPwrInternal = settings.HardwareMode.HighPowerThreshold;
+                _lowPowerThreshold = settings.HardwareMode.LowPowerThreshold;
+                _highPowerThreshold = settings.HardwareMode.HighPowerThreshold;
                 _remeasureTimeValueInternal = settings.HardwareMode.RemeasureTimeMinutes;
                 _powerInjectionAmountValueInternal = settings.HardwareMode.PowerInjectionAmount;
                 // Stored percentages outside 5..50 are pulled into range, for example 3 becomes 5
                 // and 80 becomes 50.
-                _smartModePercentage = Math.Clamp(settings.HardwareMode.SmartModePercentage, 5, 50);
+                _smartModePercentage = Math.Clamp(settings.HardwareMode.SmartModePercentage, SmartModeDialog.MinimumPercentage, SmartModeDialog.MaximumPercentage);
                 // Any stored mode other than 0 is read as Smart.
                 _hardwareLimiterMode = settings.HardwareMode.HardwareLimiterMode == 0
                     ? HardwareLimiterMode.Basic
                     : HardwareLimiterMode.Smart;
 
-                LoggingHelper.Log($"HardwareModePage: Loaded settings - LowPowerThreshold: {Fixed2(_lPwrInternal)}W, SmartModePercentage: {_smartModePercentage}%, HardwareLimiterEnabled: {_isHardwareLimiterEnabled?.ToString() ?? "unknown"}, Mode: {_hardwareLimiterMode}");
+                LoggingHelper.Log($"HardwareModePage: Loaded settings - LowPowerThreshold: {Fixed2(_lowPowerThreshold)}W, SmartModePercentage: {_smartModePercentage}%, HardwareLimiterEnabled: {_isHardwareLimiterEnabled?.ToString() ?? "unknown"}, Mode: {_hardwareLimiterMode}");
             }
             catch (Exception ex)
             {
                 LoggingHelper.Log($"HardwareModePage: Failed to load settings, using defaults: {ex.Message}");
-                _lPwrInternal = 0.0;
-                _hPwrInternal = 0.0;
+                _lowPowerThreshold = 0.0;
+                _highPowerThreshold = 0.0;
                 _remeasureTimeValueInternal = 0;
                 _powerInjectionAmountValueInternal = 0.0;
                 _smartModePercentage = 10;
@@ -287,8 +287,8 @@ namespace ZenbeTro.Pages
                 // Power settings (0 = not set)
                 settings.HardwareMode.IsHardwareLimiterEnabled = _isHardwareLimiterEnabled;
                 settings.HardwareMode.IsHardwareLimiterActive = _isHardwareLimiterActive;
-                settings.HardwareMode.LowPowerThreshold = _lPwrInternal;
-                settings.HardwareMode.HighPowerThreshold = _hPwrInternal;
+                settings.HardwareMode.LowPowerThreshold = _lowPowerThreshold;
+                settings.HardwareMode.HighPowerThreshold = _highPowerThreshold;
                 settings.HardwareMode.RemeasureTimeMinutes = _remeasureTimeValueInternal;
                 settings.HardwareMode.PowerInjectionAmount = _powerInjectionAmountValueInternal;
                 settings.HardwareMode.SmartModePercentage = _smartModePercentage;
@@ -296,7 +296,7 @@ namespace ZenbeTro.Pages
 
                 _settingsManager.Save(settings);
 
-                LoggingHelper.Log($"HardwareModePage: Saved settings - LowPowerThreshold: {Fixed2(_lPwrInternal)}W, SmartModePercentage: {_smartModePercentage}%");
+                LoggingHelper.Log($"HardwareModePage: Saved settings - LowPowerThreshold: {Fixed2(_lowPowerThreshold)}W, SmartModePercentage: {_smartModePercentage}%");
             }
             catch (Exception ex)
             {
@@ -595,7 +595,7 @@ namespace ZenbeTro.Pages
                 OnPropertyChanged(nameof(CanActivateHardwareLimiter));
 
                 // Smart Mode needs a PD supply; ask for the PD status only when the device can report it.
-                if (!HasCapability(16u))
+                if (!HasCapability(Constants.CAPA_PD))
                 {
                     _isPdSupply = false;
                     NotifyPdDependentState();
@@ -605,14 +605,14 @@ namespace ZenbeTro.Pages
                     await SendAsync("AT+ISPD?");
                 }
 
-                // Capability 4 gates the threshold and retry reads, and capability 16384 the
+                // The current sensor gates the threshold and retry reads, and power injection the
                 // injection read, matching the checks used by the edit cards.
-                if (HasCapability(4u))
+                if (HasCapability(Constants.CAPA_CURRENT_SENSOR))
                 {
                     await SendAsync("AT+LPWR?");
                     await SendAsync("AT+RETR?");
 
-                    if (HasCapability(16384u))
+                    if (HasCapability(Constants.CAPA_POWER_INJECTION))
                     {
                         await SendAsync("AT+INJP?");
                     }
@@ -657,25 +657,25 @@ namespace ZenbeTro.Pages
                     LoggingHelper.Log($"HardwareModePage: Processing HPWR response: {payload}");
                     // HPWR is stored only; nothing shown depends on it, but it is saved with the
                     // settings.
-                    if (double.TryParse(payload, NumberStyles.Float, CultureInfo.InvariantCulture, out double hpVal))
-                        _hPwrInternal = hpVal;
+                    if (double.TryParse(payload, NumberStyles.Float, CultureInfo.InvariantCulture, out double highPowerThreshold))
+                        _highPowerThreshold = highPowerThreshold;
                     break;
 
                 case "RETR":
                     LoggingHelper.Log($"HardwareModePage: Processing RETR response: {payload}");
-                    if (!int.TryParse(payload, NumberStyles.Integer, CultureInfo.InvariantCulture, out int retr))
+                    if (!int.TryParse(payload, NumberStyles.Integer, CultureInfo.InvariantCulture, out int remeasureMinutes))
                         break;
 
-                    _remeasureTimeValueInternal = retr;
+                    _remeasureTimeValueInternal = remeasureMinutes;
                     UpdateRemeasureTimeText();
                     break;
 
                 case "INJP":
                     LoggingHelper.Log($"HardwareModePage: Processing INJP response: {payload}");
-                    if (!double.TryParse(payload, NumberStyles.Float, CultureInfo.InvariantCulture, out double injp))
+                    if (!double.TryParse(payload, NumberStyles.Float, CultureInfo.InvariantCulture, out double injectionAmount))
                         break;
 
-                    _powerInjectionAmountValueInternal = injp;
+                    _powerInjectionAmountValueInternal = injectionAmount;
                     UpdatePowerInjectionText();
                     break;
 
@@ -731,10 +731,10 @@ namespace ZenbeTro.Pages
         private void ProcessLpwrCommand(string payload)
         {
             // Direct value from device
-            if (double.TryParse(payload, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
+            if (double.TryParse(payload, NumberStyles.Float, CultureInfo.InvariantCulture, out double lowPowerThreshold))
             {
-                LoggingHelper.Log($"HardwareModePage: Received LPWR directly: {Fixed2(val)}W");
-                _lPwrInternal = val;
+                LoggingHelper.Log($"HardwareModePage: Received LPWR directly: {Fixed2(lowPowerThreshold)}W");
+                _lowPowerThreshold = lowPowerThreshold;
                 UpdateLowPowerText();
                 return;
             }
@@ -795,9 +795,9 @@ namespace ZenbeTro.Pages
 
         private void UpdateLowPowerText()
         {
-            if (_lPwrInternal > 0.0)
+            if (_lowPowerThreshold > 0.0)
             {
-                PowerThresholdText = "Cuts off below " + Fixed2(_lPwrInternal) + "W";
+                PowerThresholdText = "Cuts off below " + Fixed2(_lowPowerThreshold) + "W";
             }
             else
             {
@@ -873,7 +873,7 @@ namespace ZenbeTro.Pages
             if (!RequireConnection())
                 return false;
 
-            if (!RequireCapability(4096u, NotSupportedTitle, NotSupportedMessage))
+            if (!RequireCapability(Constants.CAPA_HW_LIMITER_DISABLE, NotSupportedTitle, NotSupportedMessage))
                 return false;
 
             // The persistent HLEN gate and the session PLEN gate are switched together.
@@ -1029,13 +1029,13 @@ namespace ZenbeTro.Pages
 
                 // When a control engine is running, it has to release the limiter itself so its
                 // own state stays in step with the device.
-                var target = GetRunningControlEngine();
+                var runningEngine = GetRunningControlEngine();
 
-                if (target != null)
+                if (runningEngine != null)
                 {
                     // Let the running control engine leave the hardware limiter; if it cannot,
                     // confirm via AUTO? that the limiter is off before going on.
-                    if (!await target.ExitHardwareLimiterForExplicitLimitAsync(
+                    if (!await runningEngine.ExitHardwareLimiterForExplicitLimitAsync(
                             "forceHardwareModeOff", wasHardwareLimiterActive, true, null))
                     {
                         // A false from the engine does not prove the limiter is still on, so the
@@ -1205,7 +1205,7 @@ namespace ZenbeTro.Pages
                 {
                     Title = "Cutoff Threshold",
                     Message = "This is the power value that the physical Sysanix device will cut off at when not connected to the app. You can use it to manage the charging process of any device or battery not running the Sysanix app.",
-                    CurrentValue = _lPwrInternal,
+                    CurrentValue = _lowPowerThreshold,
                     Owner = Window.GetWindow(this)
                 };
 
@@ -1226,7 +1226,7 @@ namespace ZenbeTro.Pages
                     if (!RequireEditorTarget(target))
                         return;
 
-                    _lPwrInternal = valueToSend;
+                    _lowPowerThreshold = valueToSend;
                     UpdateLowPowerText();
                     SaveSettingsValues();
                 }
@@ -1572,10 +1572,10 @@ namespace ZenbeTro.Pages
             if (requiresConnection && !RequireConnection())
                 return false;
 
-            if (requiresCurrentSensor && !RequireCapability(4u, NotSupportedTitle, CurrentSensorUnsupportedMessage))
+            if (requiresCurrentSensor && !RequireCapability(Constants.CAPA_CURRENT_SENSOR, NotSupportedTitle, CurrentSensorUnsupportedMessage))
                 return false;
 
-            if (requiresPowerInjection && !RequireCapability(16384u, NotSupportedTitle, NotSupportedMessage))
+            if (requiresPowerInjection && !RequireCapability(Constants.CAPA_POWER_INJECTION, NotSupportedTitle, NotSupportedMessage))
                 return false;
 
             return true;

@@ -524,7 +524,7 @@ namespace ZenbeTro.Pages
             // The version card always comes first. The group cards follow, with ids taken from
             // their position, for example "release-notes-0" and "release-notes-1". Expansion state
             // keyed by these ids therefore follows position, not title.
-            var heading = new List<HelpCardJSON>
+            var cards = new List<HelpCardJSON>
             {
                 new HelpCardJSON
                 {
@@ -535,7 +535,7 @@ namespace ZenbeTro.Pages
                     Subsections = null
                 }
             };
-            heading.AddRange(notes.Groups.Select((group, index) => new HelpCardJSON
+            cards.AddRange(notes.Groups.Select((group, index) => new HelpCardJSON
             {
                 Id = $"release-notes-{index}",
                 Title = group.Title,
@@ -553,7 +553,7 @@ namespace ZenbeTro.Pages
                 SystemImage = "sparkles",
                 Gradient = new List<string> { "purple", "pink" },
                 Order = 6,
-                Cards = heading,
+                Cards = cards,
                 Subsections = null
             });
         }

@@ -414,7 +414,7 @@ namespace ZenbeTro.Pages
 			// The row shifts right by at most 12 px and never past the space left on either side
 			// of the scaled row; a row wider than the pane gets no shift.
 			var maxShift = (ControlPane.ActualWidth - scaledRowWidth) / 2;
-			QuickControlsShift.X = Math.Max(0, Math.Min(12d, maxShift));
+			QuickControlsShift.X = Math.Max(0, Math.Min(LimitRowLandscapeShift, maxShift));
 		}
 
 		private void UpdateBatteryArtSlot(bool landscape)
@@ -431,8 +431,8 @@ namespace ZenbeTro.Pages
 				var pane = ControlLayoutRules.LandscapePaneWidth(ControlLayout.ActualWidth);
 				var available = Math.Max(0d, pane - 24d);
 				var width = Math.Min(pane * 0.92, available);
-				ControlPane.Margin = new Thickness(0, 12d, 0,
-					12d);
+				ControlPane.Margin = new Thickness(0, PaneVerticalInset, 0,
+					PaneVerticalInset);
 				BatteryViewbox.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
 				BatteryViewbox.Width = width;
 				BatteryComponent.TrackAspectWidthOverHeight = Battery.ArtAspectWidthOverHeight;
@@ -442,12 +442,12 @@ namespace ZenbeTro.Pages
 				// reserve.
 				var centeringPad = Math.Min((pane - width) / 2, available - width);
 				BatteryViewbox.Margin = new Thickness(centeringPad, 8d, 0, 0);
-				BatteryShift.Y = 3d;
+				BatteryShift.Y = HeroLandscapeDrop;
 			}
 			else
 			{
 				BatteryShift.Y = 0;
-				ControlPane.Margin = new Thickness(0, 0, 0, 12d);
+				ControlPane.Margin = new Thickness(0, 0, 0, PaneVerticalInset);
 				BatteryComponent.TrackAspectWidthOverHeight = PortraitBatteryTrackAspect;
 				BatteryViewbox.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
 				// NaN restores auto sizing so the portrait Viewbox sizes from its content again.
@@ -603,8 +603,8 @@ namespace ZenbeTro.Pages
 			try
 			{
 				busy = true;
-				var wants2CloseApp = await this.AskYesNoDialog("Are you sure you want to exit Sysanix?");
-				if (wants2CloseApp)
+				var confirmed = await this.AskYesNoDialog("Are you sure you want to exit Sysanix?");
+				if (confirmed)
 				{
 					// Events are detached before the disconnect so device callbacks do not update
 					// a page that is shutting down.
@@ -638,8 +638,8 @@ namespace ZenbeTro.Pages
 			try
 			{
 				busy = true;
-				var wants2CloseApp = await this.AskYesNoDialog("Are you sure you want to disconnect from Sysanix?");
-				if (wants2CloseApp)
+				var confirmed = await this.AskYesNoDialog("Are you sure you want to disconnect from Sysanix?");
+				if (confirmed)
 				{
 					await _deviceManager.DisconnectFromDevice();
 					await Disconnect();
@@ -802,12 +802,12 @@ namespace ZenbeTro.Pages
 			{
 				// The stored profile is shown only in an offline context whose target is the last
 				// managed address; otherwise the summary is built from null.
-				var enabledSummary = OfflineLocalProfileAccess.OfflineContextNow(settingsManager)
+				var summaryProfile = OfflineLocalProfileAccess.OfflineContextNow(settingsManager)
 					&& schedulerSummaryTarget.Address
 						== OfflineLocalProfileAccess.LastManagedAddress(App.JsonSettingsManager)
 					? offlineSchedulerSummaryProfile
 					: null;
-				var summary = SchedulerSummary.Describe(enabledSummary, now, "Enabled");
+				var summary = SchedulerSummary.Describe(summaryProfile, now, "Enabled");
 				if (SchedulerSummaryText.Text != summary)
 				{
 					SchedulerSummaryText.Text = summary;
@@ -944,7 +944,7 @@ namespace ZenbeTro.Pages
 			// Steps down stop at 5 and never raise a limit already below 5; steps up stop at
 			// ChargeLimitMaximum. With step 5: 7 minus gives 5, 4 minus stays 4.
 			var next = step < 0
-				? Math.Min(current, Math.Max(5, current + step))
+				? Math.Min(current, Math.Max(ChargeLimitMinimum, current + step))
 				: Math.Min(ChargeLimitMaximum, current + step);
 			if (next == current)
 			{

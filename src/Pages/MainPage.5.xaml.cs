@@ -376,10 +376,10 @@ namespace ZenbeTro.Pages
         {
             chargingStatusMessage = text;
             var presentation = PresentChargingStatus(
-                text, out var remainingMilliseconds, out var schedulerResumeBinding);
+                text, out var countdownSeconds, out var schedulerResumeBinding);
             ChargingStatusLabel.Text = presentation.Title;
             RenderChargingStatusSubtitle(
-                presentation.Subtitle, remainingMilliseconds, schedulerResumeBinding);
+                presentation.Subtitle, countdownSeconds, schedulerResumeBinding);
             ChargingStatusGlyph.Text = presentation.Glyph;
             // In high contrast every accent uses the primary text brush, so the glyph, ring and
             // disc stay readable against the system colours.
@@ -782,7 +782,7 @@ namespace ZenbeTro.Pages
                     // refresh queues one more pass and is not lost.
                     Interlocked.Exchange(ref chargingStatusRefreshQueued, 0);
                     // Only refresh while this page is loaded and shown.
-                    if (!IsLoaded || NavigationService?.Content != (object)this
+                    if (!IsLoaded || NavigationService?.Content != this
                         || Dispatcher.HasShutdownStarted || Dispatcher.HasShutdownFinished)
                     {
                         return;
@@ -828,7 +828,7 @@ namespace ZenbeTro.Pages
                 {
                     Interlocked.Exchange(ref schedulerStatusRefreshQueued, 0);
                     // Only refresh while this page is loaded and shown.
-                    if (!IsLoaded || NavigationService?.Content != (object)this
+                    if (!IsLoaded || NavigationService?.Content != this
                         || Dispatcher.HasShutdownStarted || Dispatcher.HasShutdownFinished)
                     {
                         return;

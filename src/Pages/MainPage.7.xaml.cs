@@ -230,8 +230,7 @@ namespace ZenbeTro.Pages
             // Starts from a new structure so the offline schedule, when present, overlays the
             // defaults; if it is absent the plain defaults are returned.
             var schedule = new DeviceSettingsStructure();
-            var off = jsonSettingsManager?.Settings.OfflineSchedule;
-            off?.ApplyTo(schedule);
+            jsonSettingsManager?.Settings.OfflineSchedule?.ApplyTo(schedule);
             return schedule;
         }
 
@@ -254,15 +253,15 @@ namespace ZenbeTro.Pages
             if (target.Source == LocalProfileSource.StoredKnown)
             {
                 if (settingsManager is null) return false;
-                var pending = settingsManager.SaveOfflineLocalFields(
+                var outcome = settingsManager.SaveOfflineLocalFields(
                     target.Address, disableDeviceCheck, allowedChargeDrop, null);
                 // Unchanged counts as success, so writing the same values again is not reported as
                 // a failure.
-                if (pending is LocalProfileWriteOutcome.Changed
+                if (outcome is LocalProfileWriteOutcome.Changed
                     or LocalProfileWriteOutcome.Unchanged) return true;
 
                 LoggingHelper.Log(
-                    $"Offline settings not saved: {pending}", nameof(OfflineLocalProfileAccess));
+                    $"Offline settings not saved: {outcome}", nameof(OfflineLocalProfileAccess));
                 return false;
             }
 
@@ -292,18 +291,18 @@ namespace ZenbeTro.Pages
 
         public static DeviceSettingsStructure LoadDeviceSettingsFor(ulong address, SettingsManager? settingsManager)
         {
-            VariablesSingleton v = VariablesSingleton.Instance;
+            VariablesSingleton vars = VariablesSingleton.Instance;
             // Address zero means no device, so null is returned before the cached settings are
             // touched.
             if (address == 0 || settingsManager is null) return null;
             // The cached settings are reused only when they belong to the requested address;
             // otherwise they are replaced by a read-only load.
-            if (v.settings == null || v.settings.DeviceAddress != address)
+            if (vars.settings == null || vars.settings.DeviceAddress != address)
             {
-                try { v.settings = settingsManager.LoadSettingsReadOnly(address); }
+                try { vars.settings = settingsManager.LoadSettingsReadOnly(address); }
                 catch (Exception ex) { LoggingHelper.Log("Device settings load failed: " + ex.Message, nameof(OfflineLocalProfileAccess)); return null; }
             }
-            return v.settings;
+            return vars.settings;
         }
 
         /// <summary>

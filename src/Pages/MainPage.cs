@@ -207,7 +207,7 @@ namespace ZenbeTro.Pages
         {
             var current = (int)BatteryChargeLimit;
             var editable = IsMainChargeLimitEditable() && !manualLimitPromptPending;
-            ChargeLimitMinusButton.IsEnabled = editable && (IsDeviceConnected || current > 5);
+            ChargeLimitMinusButton.IsEnabled = editable && (IsDeviceConnected || current > ChargeLimitMinimum);
             ChargeLimitPlusButton.IsEnabled = editable && (IsDeviceConnected || current < ChargeLimitMaximum);
         }
 
@@ -418,10 +418,10 @@ namespace ZenbeTro.Pages
                 return adopted;
             }
 
-            if (prompt is { } capturedPromise)
+            if (prompt is { } committedPrompt)
             {
                 // The prompt is offered for the limit the burst committed.
-                var offered = capturedPromise with { ExpectedLimit = burst.End };
+                var offered = committedPrompt with { ExpectedLimit = burst.End };
                 if (ManualLimitPromptCurrent(offered)) QueueManualLimitPrompt(offered);
             }
             return adopted;

@@ -266,7 +266,7 @@ namespace ZenbeTro.Pages
         {
             var movement = point - compactPressPoint;
             return touch
-                ? movement.Length >= 8
+                ? movement.Length >= CompactTouchDragDistance
                 : Math.Abs(movement.X) >= SystemParameters.MinimumHorizontalDragDistance
                   || Math.Abs(movement.Y) >= SystemParameters.MinimumVerticalDragDistance;
         }
@@ -309,9 +309,9 @@ namespace ZenbeTro.Pages
             if (!movedDuringGesture)
             {
                 // A release still over the pressed tile is a tap of that tile.
-                var other = new Rect((Point)VisualTreeHelper.GetOffset(pressed), pressed.RenderSize);
+                var pressedBounds = new Rect((Point)VisualTreeHelper.GetOffset(pressed), pressed.RenderSize);
                 CancelCompactCardGesture();
-                if (!other.Contains(point)) return;
+                if (!pressedBounds.Contains(point)) return;
                 if (pressed == PowerStatusCard) OpenPowerOrSoundAlarm(); else OpenConnectionSettings();
                 return;
             }
@@ -320,9 +320,9 @@ namespace ZenbeTro.Pages
             // The drop target is the tile the pressed one lands on: dragging the power tile
             // targets "connection", dragging connection targets the power slot that was active at
             // press time.
-            var activeId = pressed == PowerStatusCard ? "connection" : compactHeldPowerSlot;
+            var targetId = pressed == PowerStatusCard ? "connection" : compactHeldPowerSlot;
             var from = compactCardOrder.IndexOf(draggedId);
-            var to = compactCardOrder.IndexOf(activeId);
+            var to = compactCardOrder.IndexOf(targetId);
             // An identical index means both IDs resolved to the same entry, so there is nothing to
             // move; a missing ID (-1) also cancels rather than corrupting the list.
             if (from < 0 || to < 0 || from == to) { CancelCompactCardGesture(); return; }
@@ -530,7 +530,7 @@ namespace ZenbeTro.Pages
         private async System.Threading.Tasks.Task<ZenbeTro.Dialogs.ControlEngineDebugView.Reading> ReadControlDiagnosticsAsync()
         {
             var connection = App.BluetoothEngine;
-            var connectionGuard = connection != null && await connection.IsSilentReconnectRunning();
+            var reconnecting = connection != null && await connection.IsSilentReconnectRunning();
             // If the engine was replaced during the await, the reading would mix two connections,
             // so it is discarded.
             if (connection != App.BluetoothEngine) return null;
@@ -548,7 +548,7 @@ namespace ZenbeTro.Pages
             return new ZenbeTro.Dialogs.ControlEngineDebugView.Reading(
                 control?.IsRunning == true,
                 control != null && IsLoaded && IsVisible,
-                connectionGuard,
+                reconnecting,
                 connected,
                 _liveEditLimit.HasValue,
                 state,

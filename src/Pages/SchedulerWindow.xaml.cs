@@ -495,7 +495,7 @@ namespace ZenbeTro.Pages
 
             // DayOfWeek has exactly the seven values, Sunday to Saturday, so this covers every
             // slot of the week array.
-            ClearSchedules(Enum.GetValues<DayOfWeek>().Cast<DayOfWeek>());
+            ClearSchedules(Enum.GetValues<DayOfWeek>());
         }
 
         private bool ConfirmScheduleDeletion(string title, string message, string action)

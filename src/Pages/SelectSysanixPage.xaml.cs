@@ -736,8 +736,7 @@ namespace ZenbeTro.Pages
 
             try
             {
-                var scanEngine = _scanManager;
-                var scanSvc = scanEngine;
+                var scanSvc = _scanManager;
                 if (scanSvc != null)
                 {
                     scanSvc.StartDeviceScan();
@@ -1973,8 +1972,7 @@ namespace ZenbeTro.Pages
                 // The manual-scan mark set here is cleared again by CancelOperations.
                 App.IsManualScan = true; // Mark as manual scan to prevent automatic connections
 
-                var scanEngine = _scanManager;
-                var scanSvc = scanEngine;
+                var scanSvc = _scanManager;
                 if (scanSvc != null)
                 {
                     scanSvc.StartDeviceScan();
@@ -2291,27 +2289,26 @@ namespace ZenbeTro.Pages
             ResetDevicesFilter();
 
             // get list of devices above the signal limit
-            var foundDevices = FoundDevices.Where(x => x.ScanResult.RSSI > SignalStrengthLimit).ToList();
+            var passingDevices = FoundDevices.Where(x => x.ScanResult.RSSI > SignalStrengthLimit).ToList();
 
             // No device passes the limit, so the whole list moves to HiddenDevices.
-            if (foundDevices.Count == 0)
+            if (passingDevices.Count == 0)
             {
                 while (FoundDevices.Count > 0)
                 {
-                    var tempDevice = FoundDevices[0];
-                    HiddenDevices.Add(tempDevice);
+                    HiddenDevices.Add(FoundDevices[0]);
                     FoundDevices.RemoveAt(0);
                 }
                 return;
             }
 
-            var minimumSignal = foundDevices.Min(x => x.ScanResult.RSSI);
+            var minimumSignal = passingDevices.Min(x => x.ScanResult.RSSI);
 
             // Example: the list is [-50, -60, -80, -90] and the limit is -70. The weakest passing
             // RSSI is -60, last at index 1, so the cut index is 2, and -80
             // and -90 become hidden.
             int index = 0;
-            foreach (var device in foundDevices)
+            foreach (var device in passingDevices)
             {
                 if (device.ScanResult.RSSI == minimumSignal)
                 {
@@ -2327,8 +2324,7 @@ namespace ZenbeTro.Pages
                 // keeps the indices stable while the copy runs.
                 for (int i = index; i < FoundDevices.Count; i++)
                 {
-                    var tempDevice = FoundDevices[i];
-                    HiddenDevices.Add(tempDevice);
+                    HiddenDevices.Add(FoundDevices[i]);
                 }
 
                 while (FoundDevices.Count > index)
