@@ -484,7 +484,7 @@ namespace ZenbeTro.Pages
         private int StoredAllowedChargeDrop =>
             IsDeviceConnected
                 ? vars.settings.AllowedChargeDrop
-                : (_offlineDropRow?.Stored ?? 5);
+                : (_offlineDropRow?.Stored ?? OfflineLocalProfilePolicy.NoDeviceAllowedChargeDrop);
 
         /// <summary>
         /// Offline with no row, the raw maximum is 20.
@@ -493,7 +493,7 @@ namespace ZenbeTro.Pages
             IsDeviceConnected
                 ? AllowedChargeDropPolicy.ControlMaximumFor(
                     OfflineLocalProfileAccess.DropCeilingLimit(vars.settings.ChargeLimit))
-                : (_offlineDropRow?.RawMaximum ?? 20);
+                : (_offlineDropRow?.RawMaximum ?? AllowedChargeDropPolicy.FallbackMaximum);
 
         private int AllowedChargeDropMaximum =>
             AllowedChargeDropPolicy.EditingMaximum(AllowedChargeDropRawMaximum);
@@ -729,7 +729,7 @@ namespace ZenbeTro.Pages
             var editable = AllowedChargeDropEditable;
             // 1 is the lowest value the minus button can reach. The plus button stops at
             // AllowedChargeDropMaximum.
-            AllowedChargeDropMinusButton.IsEnabled = editable && current > 1;
+            AllowedChargeDropMinusButton.IsEnabled = editable && current > AllowedChargeDropPolicy.ControlFloor;
             AllowedChargeDropPlusButton.IsEnabled = editable && current < AllowedChargeDropMaximum;
             var resetTarget = AllowedChargeDropResetTarget;
             AllowedChargeDropResetButton.Content = $"Reset to {resetTarget}%";

@@ -57,7 +57,7 @@ namespace ZenbeTro.Pages
             foreach (var model in Schedules)
             {
                 model.Schedules.Clear();
-                var rows = week is { Length: 7 } ? week[(int)model.Day] : null;
+                var rows = week is { Length: ScheduleConflictRules.DaysInWeek } ? week[(int)model.Day] : null;
                 if (rows is null)
                 {
                     continue;

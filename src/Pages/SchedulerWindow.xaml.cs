@@ -517,7 +517,7 @@ namespace ZenbeTro.Pages
             var schedule = ReadEditableSettings();
             // Days are indexed by (int)DayOfWeek, Sunday = 0 to Saturday = 6, so anything other
             // than seven lists is left alone and nothing is saved.
-            if (schedule?.WeekScheduleArray?.Length != 7)
+            if (schedule?.WeekScheduleArray?.Length != ScheduleConflictRules.DaysInWeek)
             {
                 return;
             }
@@ -667,7 +667,7 @@ namespace ZenbeTro.Pages
             var request = conflictContext.RequestFor(args);
             var check = conflictContext.Verify(request, ScheduleEditRevalidation.WeekOf(schedule));
             if (!check.IsSaveable) return check;
-            if (schedule.WeekScheduleArray.Length != 7) return new ScheduleSaveCheck(ScheduleSaveVerdict.Unavailable, check.Day, -1, false); // corrupt schedule must not reach the engine
+            if (schedule.WeekScheduleArray.Length != ScheduleConflictRules.DaysInWeek) return new ScheduleSaveCheck(ScheduleSaveVerdict.Unavailable, check.Day, -1, false); // corrupt schedule must not reach the engine
 
             // Optimistic concurrency: the expected-current copies the local
             // revalidation classified on. Save and verify must apply only to

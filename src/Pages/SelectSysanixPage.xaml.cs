@@ -1593,7 +1593,7 @@ namespace ZenbeTro.Pages
 
             // Action card width in the right landscape column.
             double viewportWidth = w;
-            double columnW = 0.55 * (viewportWidth - 2 * edge) - DiscoverLandscapeGap
+            double columnW = (1 - DiscoverLandscapeLeftShare) * (viewportWidth - 2 * edge) - DiscoverLandscapeGap
                              - DiscoverRightLeadingInset;
             double rightWidth = Math.Max(0, Math.Min(DiscoverLandscapeActionMaxWidth, columnW));
             DiscoverRightPane.HorizontalAlignment = landscape ? HorizontalAlignment.Center : HorizontalAlignment.Stretch;

@@ -38,7 +38,7 @@ namespace ZenbeTro.Pages
             // Sysanix's own preference.
             var json = App.JsonSettingsManager?.Settings;
             _binding = new SettingsBinding(ZenbeTro.Settings.Settings.Default,
-                json?.ScanTimeoutSeconds ?? 10,
+                json?.ScanTimeoutSeconds ?? Constants.DefaultScanTime,
                 json?.EnablePowerRampUp ?? true,
                 Engines.Passthrough.PerDeviceHalfPower.IsEnabled(vars.settings));
             _binding.PropertyChanged += Binding_PropertyChanged;
