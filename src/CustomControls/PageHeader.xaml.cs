@@ -294,9 +294,9 @@ namespace ZenbeTro.CustomControls
 
             // Example: not compact, TopInset 40 and BandMinHeight NaN gives inset 40 and band 125.
             // Compact with nothing configured gives 36 and 83.
-            var topInset = compact ? OrDefault(CompactTopInset, 36) : TopInset;
+            var topInset = compact ? OrDefault(CompactTopInset, HeaderLayoutRules.LandscapeTopInset) : TopInset;
             var bandMinHeight = compact
-                ? OrDefault(CompactBandMinHeight, 83)
+                ? OrDefault(CompactBandMinHeight, HeaderLayoutRules.LandscapeBandMinHeight)
                 : double.IsNaN(BandMinHeight) ? TopInset + BandBodyHeight : BandMinHeight;
             // The banner rule runs last, so it adjusts the already chosen compact values rather
             // than the configured ones.
@@ -330,14 +330,14 @@ namespace ZenbeTro.CustomControls
 
             // Compact sizes are icon 26, gap 8, title 20, subtitle 9. The full sizes (34, 12, 25,
             // 11, 6) repeat the XAML values.
-            var iconSize = compact ? 26 : 34;
+            var iconSize = compact ? HeaderLayoutRules.LandscapeIconSize : HeaderLayoutRules.PortraitIconSize;
             PageIcon.Width = iconSize;
             PageIcon.Height = iconSize;
-            PageIcon.Margin = new Thickness(0, 0, compact ? 8 : 12, 0);
+            PageIcon.Margin = new Thickness(0, 0, compact ? HeaderLayoutRules.LandscapeIconGap : HeaderLayoutRules.PortraitIconGap, 0);
 
-            PageTitle.FontSize = compact ? 20 : 25;
-            PageSubtitle.FontSize = compact ? 9 : 11;
-            PageSubtitle.Margin = new Thickness(0, compact ? OrDefault(CompactSubtitleTopMargin, 2) : 6, 0, 0);
+            PageTitle.FontSize = compact ? HeaderLayoutRules.LandscapeTitleFontSize : HeaderLayoutRules.PortraitTitleFontSize;
+            PageSubtitle.FontSize = compact ? HeaderLayoutRules.LandscapeSubtitleFontSize : HeaderLayoutRules.PortraitSubtitleFontSize;
+            PageSubtitle.Margin = new Thickness(0, compact ? OrDefault(CompactSubtitleTopMargin, HeaderLayoutRules.LandscapeSubtitleTopMargin) : HeaderLayoutRules.PortraitSubtitleTopMargin, 0, 0);
         }
 
         private static double OrDefault(double value, double fallback)

@@ -411,8 +411,8 @@ namespace ZenbeTro.Pages
                 (ShellViewport.TryLayoutSize(this, out double width, out double height) &&
                  HeaderLayoutRules.IsLandscape(width, height));
 
-            double headerTopPadding = compactOrientation ? 38.5 : 40.0;
-            double headerMinHeight = compactOrientation ? 87.0 : 125.0;
+            double headerTopPadding = compactOrientation ? HeaderLayoutRules.HardwareCompactTopInset : CustomControls.PageHeader.DefaultTopInset;
+            double headerMinHeight = compactOrientation ? HeaderLayoutRules.HardwareCompactBandMinHeight : 125.0;
 
             if (hasBanner)
             {
@@ -424,13 +424,13 @@ namespace ZenbeTro.Pages
             HwHeaderBand.Padding = new Thickness(20, headerTopPadding, 20, 0);
             HwHeaderBand.MinHeight = headerMinHeight;
             HwTitleRow.Height = compactOrientation ? 27 : 36;
-            double iconBoxSize = compactOrientation ? 26.0 : 34.0;
+            double iconBoxSize = compactOrientation ? HeaderLayoutRules.LandscapeIconSize : HeaderLayoutRules.PortraitIconSize;
             HwIconBox.Width = iconBoxSize;
             HwIconBox.Height = iconBoxSize;
-            HwIconBox.Margin = new Thickness(0, 0, compactOrientation ? 8 : 12, 0);
-            HwTitle.FontSize = compactOrientation ? 20 : 25;
-            HwSubtitle.FontSize = compactOrientation ? 9 : 11;
-            HwSubtitle.Margin = new Thickness(0, compactOrientation ? 4.5 : 6, 0, 0);
+            HwIconBox.Margin = new Thickness(0, 0, compactOrientation ? HeaderLayoutRules.LandscapeIconGap : HeaderLayoutRules.PortraitIconGap, 0);
+            HwTitle.FontSize = compactOrientation ? HeaderLayoutRules.LandscapeTitleFontSize : HeaderLayoutRules.PortraitTitleFontSize;
+            HwSubtitle.FontSize = compactOrientation ? HeaderLayoutRules.LandscapeSubtitleFontSize : HeaderLayoutRules.PortraitSubtitleFontSize;
+            HwSubtitle.Margin = new Thickness(0, compactOrientation ? HeaderLayoutRules.HardwareCompactSubtitleTopMargin : HeaderLayoutRules.PortraitSubtitleTopMargin, 0, 0);
         }
 
         private async void HardwareModePage_Loaded(object sender, RoutedEventArgs e)
