@@ -15,7 +15,7 @@ namespace ZenbeTro
     // This is the central class that orchestrates all power management operations
     public partial class ControlEngine : IDisposable
     {
-        #region Manual mode pipeline (ownership + intent + mode)
+        #region PDMO2 two-step flow, silent reconnect and ramp-up events
 
         private async Task ExecutePdmo2TwoStepFlow(long ownership, System.Threading.CancellationToken cancellationToken,
             bool allowDuringPause = false, Action<PowerMode> reportOutcome = null,

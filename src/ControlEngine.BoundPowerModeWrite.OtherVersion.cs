@@ -1,6 +1,6 @@
 // From another version of the program: these seven methods have no caller and use types that
 // exist nowhere (PowerModeTransition, ManualSwitchHalfPowerCommands, ATCommands, ChargingMode, ...).
-// They were moved here out of ControlEngine.8.cs; src/ZenbeTro.csproj keeps this file out of the build.
+// They were moved here out of ControlEngine.BoundPowerModeWrite.cs; src/ZenbeTro.csproj keeps this file out of the build.
 using ZenbeTro.Engines;
 using ZenbeTro.Engines.ManualSwitch;
 using ZenbeTro.Engines.Passthrough;
