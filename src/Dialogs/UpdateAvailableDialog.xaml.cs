@@ -118,6 +118,7 @@ namespace ZenbeTro.Dialogs
                     // Start download
                     var success = await _updateService.DownloadAndInstallAsync(
                         _updateResult.PlatformDownload,
+                        _updateResult.LatestVersion,
                         _downloadCts.Token);
 
                     if (success)

@@ -156,7 +156,7 @@ namespace ZenbeTro.Services.Updates
         /// Download and install the update.
         /// Returns true if update was initiated successfully (app will shut down).
         /// </summary>
-        public async Task<bool> DownloadAndInstallAsync(DownloadInfo downloadInfo, CancellationToken cancellationToken = default)
+        public async Task<bool> DownloadAndInstallAsync(DownloadInfo downloadInfo, Version version, CancellationToken cancellationToken = default)
         {
             if (downloadInfo == null)
             {
@@ -203,18 +203,18 @@ namespace ZenbeTro.Services.Updates
                 // Download with progress
                 await DownloadFileWithProgressAsync(downloadUrl, downloadPath, downloadInfo.FileSize, cancellationToken);
 
-                // Verify hash if provided
-                if (!string.IsNullOrEmpty(downloadInfo.Sha256))
+                // Verify hash; an entry without one is refused
+                ZenbeTro.Helpers.LoggingHelper.Log($"GoogleDriveUpdateService: Verifying file integrity...");
+                if (string.IsNullOrEmpty(downloadInfo.Sha256) || !VerifyFileHash(downloadPath, downloadInfo.Sha256))
                 {
-                    ZenbeTro.Helpers.LoggingHelper.Log($"GoogleDriveUpdateService: Verifying file integrity...");
-                    if (!VerifyFileHash(downloadPath, downloadInfo.Sha256))
-                    {
-                        ZenbeTro.Helpers.LoggingHelper.Log($"GoogleDriveUpdateService: File hash verification failed");
-                        File.Delete(downloadPath);
-                        return false;
-                    }
-                    ZenbeTro.Helpers.LoggingHelper.Log($"GoogleDriveUpdateService: File integrity verified");
+                    ZenbeTro.Helpers.LoggingHelper.Log($"GoogleDriveUpdateService: File hash verification failed");
+                    File.Delete(downloadPath);
+                    return false;
                 }
+                ZenbeTro.Helpers.LoggingHelper.Log($"GoogleDriveUpdateService: File integrity verified");
+
+                // Verify the installer's signature and version; a failure throws and is cleaned up below
+                await Task.Run(() => InstallerTrust.Verify(downloadPath, InstallerUpdateService.Executable, InstallerUpdateService.Normalize(version)), cancellationToken);
 
                 // Launch installer
                 ZenbeTro.Helpers.LoggingHelper.Log($"GoogleDriveUpdateService: Launching installer: {downloadPath}");
