@@ -78,4 +78,15 @@ public class BatteryTests
         Assert.True(line.Observe(AcLineState.Offline, out var previous));
         Assert.Equal(AcLineState.Online, previous);
     }
+
+    [Fact]
+    public void ABatteryThatCannotBeReadReportsNoCapacityOrWear()
+    {
+        // Job 15. This machine has no battery class driver, so the SetupAPI read fails.
+        Assert.ThrowsAny<Exception>(() => BatteryInfoExtern.GetBatteryInformation());
+        var info = new BatteryInfo();
+        Assert.Equal(0, info.DesignMaxChargeCapacity);
+        Assert.Equal(0, info.MaxChargeCapacity);
+        Assert.Equal(0, info.Degradation);
+    }
 }

@@ -21,8 +21,8 @@ public class BatteryInfo
     public double EstimatedLifePercentage { get { return CalculateEstimatedLife(); } }
 
     /// <summary>
-    /// Design capacity is read only here; Refresh never updates it. On failure, fixed defaults fill
-    /// every field.
+    /// Design capacity is read only here; Refresh never updates it. On failure every field stays
+    /// zero, which reads as not reported.
     /// </summary>
     public BatteryInfo()
     {
@@ -37,12 +37,8 @@ public class BatteryInfo
         }
         catch (Exception ex)
         {
-            LoggingHelper.Log($"Failed to initialize BatteryInfo: {ex.Message}. Using default values.");
-            DesignMaxChargeCapacity = 50000;
-            MaxChargeCapacity = 45000;
-            CurrentChargeCapacity = 25000;
+            LoggingHelper.Log($"Failed to initialize BatteryInfo: {ex.Message}. Values stay unreported.");
             CycleCount = 0;
-            Voltage = 11100;
             DischargeRate = 0;
         }
     }

@@ -11,22 +11,9 @@ namespace ZenbeTro.Engines.Battery;
 /// IOCTLs; every failure path throws and leaves cleanup to the finally block.
 /// </summary>
 public static class BatteryInfoExtern {
+    /// <summary>Any failure throws, so callers never take made-up values for a real reading.</summary>
     public static BatteryInformation GetBatteryInformation() {
-        try {
-            return ReadBatteryInformation();
-        } catch (Exception) {
-            // Any failure yields fixed values instead of an exception, so callers can't tell a
-            // real reading from this set: 45000 of 50000 is 90% health and 22500 of 45000 is 50%
-            // charge.
-            return new BatteryInformation {
-                DesignedMaxCapacity = 50000,
-                FullChargeCapacity = 45000,
-                CurrentCapacity = 22500,
-                Voltage = 11100,
-                DischargeRate = 0,
-                CycleCount = 100,
-            };
-        }
+        return ReadBatteryInformation();
     }
 
     /// <summary>
