@@ -72,10 +72,11 @@ namespace ZenbeTro {
         }
 
         /// <summary>
-        /// Starts the device testing process using the global scan results.
+        /// Starts the device testing process on the passed devices, or on the global scan results
+        /// when none are passed.
         /// </summary>
         public async Task<bool> StartDeviceTestingAsync(List<MyScanResult> devices, ISysanixDeviceCheckerCallback? callback, CancellationToken cancellationToken = default) {
-            LoggingHelper.Log($"SysanixDeviceChecker starting device testing - disposing BLEScanEngine, using global device array");
+            LoggingHelper.Log($"SysanixDeviceChecker starting device testing - disposing BLEScanEngine, using {devices?.Count ?? 0} passed devices or the global device array");
             App.DisposeBLEScanEngine();
             listenerCallback = callback;
             isConnectionConfirmed = false;
@@ -88,11 +89,11 @@ namespace ZenbeTro {
             testingCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
             try {
-                // Retrieve scan results from the global device array
-                List<MyScanResult>? rawScanResults = null;
-                // Polls up to 5 times, 200 ms apart (about 800 ms at most), because the global
-                // scan list can still be empty just after the scan engine is disposed. The loop
-                // stops as soon as a non-empty list comes back.
+                // Retrieve scan results from the passed list, else from the global device array
+                List<MyScanResult>? rawScanResults = devices;
+                // Without passed devices, polls up to 5 times, 200 ms apart (about 800 ms at most),
+                // because the global scan list can still be empty just after the scan engine is
+                // disposed. The loop stops as soon as a non-empty list comes back.
                 for (int retryCount = 0; retryCount < 5 && (rawScanResults == null || rawScanResults.Count == 0); retryCount++) {
                     if (retryCount > 0) {
                         LoggingHelper.Log($"Retry {retryCount}/{5}: Waiting {200}ms for global scan results");
