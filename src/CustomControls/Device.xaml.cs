@@ -209,16 +209,14 @@ namespace ZenbeTro.CustomControls
 
             if (!DeactivateClickedEvent)
             {
-                // Subscribed on each Loaded, but Device_Unloaded removes the Loaded handler, so
-                // this normally runs once.
+                // Subscribed on each Loaded; Device_Unloaded removes it again.
                 DeviceButton.Click += DeviceButton_Click;
             }
         }
 
         private void Device_Unloaded(object? sender, RoutedEventArgs e)
         {
-            Loaded -= Device_Loaded;
-            Unloaded -= Device_Unloaded;
+            DeviceButton.Click -= DeviceButton_Click;
 
             // Detaching from the FoundDevice avoids it keeping this control alive after unload.
             if (context == null) return;
