@@ -6,9 +6,9 @@ namespace ZenbeTro.Services.Fleet;
 /// How one batch reaches fleet, injected so the drain loop is testable without a network.
 /// </summary>
 /// <param name="batch">The events to record, oldest first.</param>
-/// <returns>How many of the batch fleet now holds.</returns>
+/// <returns>The HTTP status fleet answered with; only a 2xx acknowledges the whole batch.</returns>
 /// <exception cref="Exception">
-/// Any failure — connection, refusal, rejection, timeout. The drain stops and reports it; the queue is
+/// Any failure to get an answer — connection, timeout. The drain stops and backs off; the queue is
 /// unchanged, so the same events go again next time.
 /// </exception>
 internal delegate Task<int> ChargeEventSender(
